@@ -1,0 +1,208 @@
+using CaseTracker.App.ViewModels;
+using CaseTracker.Core;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Windows.Storage.Streams;
+using WinRT.Interop;
+
+namespace CaseTracker.App.Services;
+
+public static partial class Dialogs
+{
+    public static async Task ImportCardAsync(MainPage page)
+    {
+        // Import is refused in demo mode.
+        if (page.Vm.IsDemo)
+        {
+            page.Vm.Notify("Для загрузки карточки из файла вернитесь к своим данным.", false);
+            return;
+        }
+        var picker = new FileOpenPicker { FileTypeFilter = { ".json", ".html", ".htm" } };
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
+        var file = await picker.PickSingleFileAsync();
+        if (file is null) return;
+        var properties = await file.GetBasicPropertiesAsync();
+        // Size is checked from file properties before reading, so a large file is never loaded as
+        // text.
+        if (properties.Size > 10_000_000)
+        {
+            page.Vm.Notify("Файл больше 10 МБ.", true);
+            return;
+        }
+        var source = Id(new TextBox { Header = "Ссылка на исходную карточку суда", PlaceholderText = "https://…", MaxLength = 2048 }, "ImportSourceUrl");
+        var confirm = await Dialog(page, "Загрузка карточки из файла", source,
+            "Загрузить", "Отмена").ShowAsync();
+        if (confirm != ContentDialogResult.Primary) return;
+        // The trimmed text must be an absolute https URI; any other scheme is rejected before the
+        // file is read.
+        if (!Uri.TryCreate(source.Text.Trim(), UriKind.Absolute, out var sourceUri) || sourceUri.Scheme != "https")
+        {
+            page.Vm.Notify("Нужна HTTPS-ссылка на исходную карточку.", true);
+            return;
+        }
+        var text = await FileIO.ReadTextAsync(file);
+        await page.Vm.ImportAsync(source.Text.Trim(), text);
+    }
+
+    public static async Task PrepareLegalRequestAsync(MainPage page)
+    {
+        if (!page.Vm.CanEdit)
+            return;
+        var scope = page.Vm.Scope;
+        var provider = page.Vm.LegalProvider;
+        var all = page.Vm.AvailableCards.ToList();
+        var available = page.Vm.AvailableRequests.ToList();
+        var requestList = Id(new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 150 },
+            "LegalRequestSelection", "Запросы для услуги «Живой контроль»");
+        foreach (var request in available)
+            requestList.Items.Add(Id(new ListViewItem
+            {
+                Content = request.Title + " · " + request.Input,
+                Tag = request
+            }, "LegalRequest-" + request.Id));
+        var caseList = Id(new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 150 },
+            "LegalCaseSelection", "Отдельные дела для услуги «Живой контроль»");
+        // Cards sharing a group key appear as one row, and only the first card of each group is
+        // tagged, so picking a row selects just that card's id.
+        foreach (var group in all.GroupBy(MonitoringWorkspace.GroupKey))
+        {
+            var first = group.First();
+            caseList.Items.Add(Id(new ListViewItem
+            {
+                Content = first.Data.Case.Number + " · " + first.Data.Case.CourtName,
+                Tag = first
+            }, "LegalCase-" + first.Id));
+        }
+        List<CaseTracker.Core.Observation> SelectedRequests() =>
+            requestList.SelectedItems.OfType<ListViewItem>()
+                .Select(item => item.Tag).OfType<CaseTracker.Core.Observation>().ToList();
+        List<TrackedCase> SelectedCases() =>
+            caseList.SelectedItems.OfType<ListViewItem>()
+                .Select(item => item.Tag).OfType<TrackedCase>().ToList();
+        var estimate = Id(Text("Выберите запросы или дела"), "LegalEstimate");
+        requestList.SelectionChanged += (_, _) =>
+        {
+            // Case ids from requests and single cases go into one set, so a case picked both ways
+            // is counted once; ids not present in the available cards are dropped by the count
+            // below.
+            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
+                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
+            var count = all.Count(c => ids.Contains(c.Id));
+            // Each started block of 1000 monitorings counts as one month: 1 selected case gives 1
+            // month, 1000 give 1, 1001 give 2.
+            var months = (int)Math.Ceiling(count / 1000.0);
+            // The fee has a floor of 500: 1 month gives max(500, 300) = 500, 3 months give 900.
+            // Zero selections still show 500 because Math.Max applies before any count check.
+            var fee = Math.Max(500, months * 300);
+            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
+        };
+        caseList.SelectionChanged += (_, _) =>
+        {
+            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
+                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
+            var count = all.Count(c => ids.Contains(c.Id));
+            var months = (int)Math.Ceiling(count / 1000.0);
+            var fee = Math.Max(500, months * 300);
+            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
+        };
+        var name = Id(new TextBox { Header = "Ваше имя", MaxLength = 200 }, "LegalName");
+        var contact = Id(new TextBox { Header = "Телефон или почта", MaxLength = 250 }, "LegalContact");
+        var comment = Id(new TextBox { Header = "Комментарий", AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap, MaxLength = 5000 }, "LegalComment");
+        var panel = new StackPanel { Spacing = 12, MinWidth = 280, MaxWidth = 600 };
+        foreach (UIElement item in new UIElement[]
+        {
+            Text(provider.Name),
+            Text("Запросы мониторинга"),
+            requestList,
+            Text("Отдельные дела (стадии одного УИД считаются одним делом)"),
+            caseList,
+            estimate,
+            name,
+            contact,
+            comment,
+            Text("Расчёт предварительный. После подготовки сохраните черновик .eml с таблицей CSV " +
+                 "и откройте его в почтовой программе. Вы отправляете письмо самостоятельно.")
+        })
+            panel.Children.Add(item);
+        var dialog = Dialog(page, "Живой контроль", Scroll(panel),
+            "Подготовить письмо", "Отмена");
+        // Cancelling the click keeps the dialog open, so an empty selection never reaches the
+        // draft code below.
+        dialog.PrimaryButtonClick += (_, args) =>
+        {
+            if (SelectedRequests().Count == 0 && SelectedCases().Count == 0)
+            {
+                page.Vm.Notify("Выберите хотя бы один запрос мониторинга или одно дело.", true);
+                args.Cancel = true;
+            }
+        };
+        // The scope is compared with the value captured before the dialog; if it changed while the
+        // dialog was open, the selections belong to other data and nothing is prepared.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary || scope != page.Vm.Scope)
+            return;
+        var selectedRequests = SelectedRequests();
+        var selectedCases = SelectedCases();
+        var ids = selectedRequests.SelectMany(r => r.CaseIds)
+            .Concat(selectedCases.Select(c => c.Id)).ToHashSet();
+        // The card list is filtered from the snapshot taken when the dialog opened, not from the
+        // live collection.
+        var cards = all.Where(c => ids.Contains(c.Id)).ToList();
+        var draft = new LegalControlDraft(
+            Guid.NewGuid(), name.Text, contact.Text, comment.Text,
+            selectedRequests.Select(r => r.Id).ToList(),
+            cards.Select(c => c.Id).ToList(), DateTimeOffset.UtcNow,
+            "Письмо подготовлено"
+        );
+        var picker = new FileSavePicker { SuggestedFileName = "CaseTracker-живой-контроль" };
+        picker.FileTypeChoices.Add("Черновик письма с CSV", new List<string> { ".eml" });
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
+        var file = await picker.PickSaveFileAsync();
+        // Checked again because the save picker is another await during which the scope can
+        // change.
+        if (file is null || scope != page.Vm.Scope) return;
+        // Set inside the ExecuteAsync callback and read after it, so the file is launched only
+        // when preparation reported success.
+        var prepared = false;
+        await page.Vm.ExecuteAsync(async _ =>
+        {
+            var result = await new LegalControlService(
+                page.Vm.Storage.BasePath, AppState.LocationFor(page.Vm.LegalProvider))
+                .PrepareAndSaveAsync(cards, draft, file.Path);
+            prepared = result.Succeeded;
+            page.Vm.ApplyLegalResult(result, result.Draft);
+            page.Vm.Status = result.Message + "; " + result.Version;
+        });
+        // When the system cannot open the .eml file, the user gets its path to open it manually.
+        if (prepared && scope == page.Vm.Scope &&
+            !await Windows.System.Launcher.LaunchFileAsync(file))
+            page.Vm.Notify("Черновик сохранён. Откройте файл в почтовой программе: " +
+                file.Path, false);
+    }
+
+    public static async Task ShowLegalHistoryAsync(MainPage page)
+    {
+        try
+        {
+            // History is reloaded before display; a failure in reload or in showing the dialog
+            // ends up in the catch below as a notification.
+            await page.Vm.ReloadAsync();
+            var list = Id(new ListView
+            {
+                ItemsSource = page.Vm.LegalHistory.Select(row => row.Text).ToList(),
+                MinWidth = 280,
+                MaxHeight = 420
+            }, "LegalOrderHistory", "История подготовленных писем");
+            await Dialog(page, "История подготовленных писем", list,
+                "Готово", "Закрыть").ShowAsync();
+        }
+        catch (Exception ex)
+        {
+            page.Vm.Notify("Не удалось загрузить историю: " + ex.Message, true);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+namespace CaseTracker.Core;
+
+using CaseTracker.Core.Parsing;
+
+public sealed class CaseCheck
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Scope { get; set; } = "local";
+    public Guid CaseId { get; set; }
+    public DateTimeOffset StartedAt { get; set; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset? FinishedAt { get; set; }
+    public DateTimeOffset? CheckedAt { get; set; }
+    public DateTimeOffset? ReceivedAt { get; set; }
+    public CaseCheckStatus Status { get; set; }
+    public string Executor { get; set; } = "local";
+    public bool Changed { get; set; }
+    public bool OlderSnapshot { get; set; }
+    public string Error { get; set; } = string.Empty;
+    public string SnapshotJson { get; set; } = string.Empty;
+    public bool HistoricalSnapshot { get; set; }
+    public string TrackPublicationJson { get; set; } = string.Empty;
+    public DateTimeOffset? SnapshotStoredAt { get; set; }
+    public bool PendingPublication { get; set; }
+    public bool Published { get; set; }
+    public bool TrackPublished { get; set; }
+    public string CasePublicationJson { get; set; } = string.Empty;
+    public string CasePublicationOperationId { get; set; } = string.Empty;
+    public string PublicationError { get; set; } = string.Empty;
+}
