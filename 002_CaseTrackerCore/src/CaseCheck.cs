@@ -26,4 +26,11 @@ public sealed class CaseCheck
     public string CasePublicationJson { get; set; } = string.Empty;
     public string CasePublicationOperationId { get; set; } = string.Empty;
     public string PublicationError { get; set; } = string.Empty;
+    /// <summary>Idempotency key of the check's publication; fixed when the check is made.</summary>
+    public string? OperationId { get; set; }
+    /// <summary>
+    /// Form of SnapshotJson on the wire: 1 sends it raw as track_shot (rows stored before the
+    /// envelope existed), 2 sends it as the gzip envelope track_shot_z.
+    /// </summary>
+    public int SnapshotVersion { get; set; } = 1;
 }

@@ -186,6 +186,10 @@ PRAGMA user_version=2;
         }, token);
     }
 
+    /// <summary>Keeps the time of the last complete sync as the cursor of the "sync" resource.</summary>
+    public Task RecordSyncSuccessAsync(string scope, CancellationToken token = default) =>
+        CommitAsync(scope, [], resource: "sync", cursor: DateTimeOffset.UtcNow.ToString("O"), token: token);
+
     public Task<string?> CursorAsync(string scope, string resource, CancellationToken token = default) => WithConnection(connection =>
     {
         using var command = connection.CreateCommand();
@@ -425,7 +429,7 @@ PRAGMA user_version=2;
                 var check = Decode<CaseCheck>(migrated);
                 // Only unpublished checks that ended in Success or Changed are flagged for
                 // publication. Other statuses keep their current flag.
-                if (!check.Published && check.Status is CaseCheckStatus.Success or CaseCheckStatus.Changed)
+                if (!check.Published && check.Status is CaseCheckStatus.Success)
                     check.PendingPublication = true;
                 migrated = Row("check", row.Id, check);
             }
@@ -477,7 +481,9 @@ PRAGMA user_version=2;
             SnapshotJson = json,
             SnapshotStoredAt = storedAt,
             Status = CaseCheckStatus.Success,
-            PendingPublication = scope.StartsWith("soltedex:", StringComparison.Ordinal)
+            PendingPublication = scope.StartsWith("soltedex:", StringComparison.Ordinal),
+            OperationId = Guid.NewGuid().ToString(),
+            SnapshotVersion = 2
         };
     }
 

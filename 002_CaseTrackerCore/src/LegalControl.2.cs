@@ -13,7 +13,7 @@ public static class LegalControl
     {
         return request.Kind switch
         {
-            MonitoringRequestKind.Url => LegalRequestKind.Url,
+            MonitoringRequestKind.DirectUrl => LegalRequestKind.Url,
             MonitoringRequestKind.Filter => LegalRequestKind.Search,
             _ => LegalRequestKind.Uid
         };
@@ -105,7 +105,7 @@ public static class LegalControl
         var opened = preset.ToHashSet();
         // Cards already covered by a non-search request are skipped. Hidden or historical cards
         // are shown only when their Id is preset.
-        return Group(cards.Where(c => !covered.Contains(c.Id) && (opened.Contains(c.Id) || (!c.Hidden && c.MonitoringMode != MonitoringModes.Historical))));
+        return Group(cards.Where(c => !covered.Contains(c.Id) && (opened.Contains(c.Id) || (!c.Hidden && c.MonitoringMode != MonitoringMode.Archived))));
     }
 
     public static LegalControlSelection Resolve(IReadOnlyList<Observation> requests, IReadOnlyList<TrackedCase> cards, IEnumerable<Guid> caseIds)

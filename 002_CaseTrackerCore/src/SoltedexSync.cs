@@ -154,20 +154,12 @@ public sealed class SoltedexSync
         // (or -1 when absent) means the conditions moved.
         if (usn != current.ServerUsn)
             throw new InvalidOperationException("Условия изменились во время расчёта. Получите цену ещё раз.");
-        DateTimeOffset expires = DateTimeOffset.Parse(quote.Quote.RequestExpiresAt, null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime();
+        string expiresAt = SoltedexClient.String(result, "request_expires_at")
+            ?? throw new InvalidDataException("Soltedex не передал полный расчёт стоимости (request_expires_at).");
+        DateTimeOffset expires = DateTimeOffset.Parse(expiresAt, null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime();
         if (expires <= DateTimeOffset.UtcNow)
             throw new InvalidOperationException("Срок расчёта истёк. Получите цену ещё раз.");
-        return new QuotedServerRequest
-        {
-            Scope = Scope,
-            RequestId = current.Id,
-            CaseId = current.CaseIds.Count <= 1 ? current.CaseIds.FirstOrDefault() : null,
-            BaseUsn = current.ServerUsn,
-            RequestUsn = usn,
-            ExpiresAt = expires,
-            Quote = quote.Quote,
-            CasePackage = quote.CasePackage
-        };
+        return new QuotedServerRequest(current.Id, Scope, current.Title, current.ServerUsn, quote);
     }
 
     public async Task StartQuotedAsync(QuotedServerRequest confirmed, CancellationToken token = default)
@@ -176,7 +168,7 @@ public sealed class SoltedexSync
         AccountSession? session = _client.Session;
         if (session?.Access?.CanMonitor == false) throw new InvalidOperationException("Модуль мониторинга не подключён.");
         if (!confirmed.Quote.CanAfford)
-            throw new SoltedexException(402, "Не хватает средств для серверной проверки.", ErrorCode: "insufficient_funds", Quote: confirmed.Quote);
+            throw new SoltedexException(402, "Не хватает средств для серверной проверки.", code: "insufficient_funds", quote: confirmed.Quote);
         var observations = await _repository.LoadAsync<Observation>(Scope, "observation", token).ConfigureAwait(false);
         var current = observations.FirstOrDefault(o => o.Id == confirmed.RequestId);
         // Launch is allowed only when the local request is still at the priced revision with
@@ -249,7 +241,7 @@ public sealed class SoltedexSync
             }
             // Clearing the start error and removing the queued run commit together, so the queue
             // entry is never dropped without the observation update.
-            await _repository.CommitAsync(Scope, changes, removals: new[] { ("server-run", command.Id) },
+            await _repository.CommitAsync(Scope, changes, deleted: new[] { ("server-run", command.Id) },
                 token: CancellationToken.None).ConfigureAwait(false);
         }
         catch (SoltedexException error) when (error.IsBillingRefusal || (!error.RetryLater && error.Status != 401))
@@ -268,7 +260,7 @@ public sealed class SoltedexSync
                 changes.Add(new StoredRecord("observation", observation.Id.ToString(),
                     JsonSerializer.Serialize(observation, CaseRepository.Json)));
             }
-            await _repository.CommitAsync(Scope, changes, removals: new[] { ("server-run", command.Id) },
+            await _repository.CommitAsync(Scope, changes, deleted: new[] { ("server-run", command.Id) },
                 token: CancellationToken.None).ConfigureAwait(false);
             throw;
         }
@@ -444,7 +436,7 @@ public sealed class SoltedexSync
                 : JsonSerializer.Deserialize<CaseCheck>(JsonSerializer.Serialize(old, CaseRepository.Json), CaseRepository.Json)!;
             check.Executor = SoltedexClient.String(track, "source") ?? "";
             check.Status = SoltedexClient.Number(track, "track_is_failure") == 0
-                ? CaseCheckStatus.Succeeded : CaseCheckStatus.Failed;
+                ? CaseCheckStatus.Success : CaseCheckStatus.Failed;
             check.Changed = SoltedexClient.Number(track, "have_changes") != 0;
             // CheckedAt and Error are reset and refilled only from the snapshot, so stale local
             // values do not survive.
@@ -496,49 +488,33 @@ public sealed class SoltedexSync
 
     public async Task PublishLocalUploadsAsync(CancellationToken token = default)
     {
-        var uploads = await _repository.LoadAsync<PendingUpload>(Scope, "upload", token).ConfigureAwait(false);
-        foreach (PendingUpload upload in uploads.OrderBy(u => u.CreatedAt))
+        // The repository hands out one upload at a time, the one already in flight first, so a
+        // resend after a lost response carries the same operation id and body.
+        while (await _repository.PrepareUploadAsync(Scope, token).ConfigureAwait(false) is { } upload)
         {
-            JsonElement result = await _client.RequestAsync(HttpMethod.Post, "/sync/v1/upload",
-                JsonNode.Parse(upload.PayloadJson), upload.OperationId, token).ConfigureAwait(false);
+            // A conflicting upload waits until the user keeps one of the two versions.
+            if (upload.Conflict) return;
+            var payload = new JsonObject
+            {
+                ["resource"] = upload.Resource, ["item"] = upload.EntityId.ToString(),
+                ["item_data"] = JsonNode.Parse(upload.WireBody)
+            };
+            JsonElement result;
+            try
+            {
+                result = await _client.RequestAsync(HttpMethod.Post, "/sync/v1/upload",
+                    payload, upload.Id, token).ConfigureAwait(false);
+            }
+            catch (SoltedexException error) when (error.IsRevisionConflict)
+            {
+                upload.Conflict = true; upload.Error = error.Message;
+                await _repository.SaveAsync(Scope, "outbox", upload.Id, upload, CancellationToken.None).ConfigureAwait(false);
+                throw;
+            }
             if (!result.TryGetProperty("item", out JsonElement item) || !item.TryGetProperty("item_data", out JsonElement data) ||
                 !Guid.TryParse(SoltedexClient.String(item, "item"), out Guid resultId))
                 throw new InvalidDataException("Soltedex не подтвердил отправку файла.");
-            var cards = await _repository.LoadAsync<TrackedCase>(Scope, "case", token).ConfigureAwait(false);
-            TrackedCase? card = cards.FirstOrDefault(c => c.Id == upload.CaseId);
-            if (card != null)
-            {
-                TrackedCase merged = MapCase(data, Scope, card);
-                // The server may answer with the same case id or a different one that appears in
-                // the card URL; either confirms this upload.
-                if (resultId == upload.CaseId ||
-                    merged.Data.Url.Contains(resultId.ToString(), StringComparison.OrdinalIgnoreCase))
-                {
-                    merged.Id = card.Id;
-                    var localChecks = (await _repository.LoadAsync<CaseCheck>(Scope, "check", token).ConfigureAwait(false))
-                        .Where(c => c.CaseId == card.Id);
-                    var records = CaseRecords(merged, localChecks.ToDictionary(c => c.Id));
-                    records.Add(new StoredRecord("case", merged.Id.ToString(), JsonSerializer.Serialize(merged, CaseRepository.Json)));
-                    await _repository.CommitAsync(Scope, records, removals: new[] { ("upload", upload.Id) },
-                        token: token).ConfigureAwait(false);
-                    continue;
-                }
-            }
-            else
-            {
-                TrackedCase created = MapCase(data, Scope);
-                created.AddedAt = upload.CreatedAt;
-                // A created card older than the revision the upload was based on would lose local
-                // changes, so it is rejected.
-                if (created.ServerUsn < upload.BaseServerUsn)
-                    throw new InvalidDataException("Soltedex подтвердил результат до ревизии локального дела.");
-                await _repository.CommitAsync(Scope, new[] { new StoredRecord("case", created.Id.ToString(), JsonSerializer.Serialize(created, CaseRepository.Json)) },
-                    removals: new[] { ("upload", upload.Id) }, token: token).ConfigureAwait(false);
-                continue;
-            }
-            // Reached when a local card exists but the response matches neither its id nor its
-            // URL.
-            throw new InvalidDataException("Soltedex не подтвердил результат локальной загрузки.");
+            await _repository.AcknowledgeUploadAsync(Scope, upload, data, resultId, token).ConfigureAwait(false);
         }
     }
 
@@ -629,8 +605,8 @@ public sealed class SoltedexSync
         var observation = new Observation { Id = ParseGuid(item, "guid"), Scope = scope };
         // Kind follows the filled filter: URL first, then case number, otherwise a person search.
         var wireKind = string.IsNullOrEmpty(wireUrl) ? string.IsNullOrEmpty(wireNumber)
-            ? CaseTracker.Core.Parsing.MonitoringRequestKind.Person : CaseTracker.Core.Parsing.MonitoringRequestKind.CaseNumber
-            : CaseTracker.Core.Parsing.MonitoringRequestKind.CaseUrl;
+            ? CaseTracker.Core.Parsing.MonitoringRequestKind.Filter : CaseTracker.Core.Parsing.MonitoringRequestKind.Uid
+            : CaseTracker.Core.Parsing.MonitoringRequestKind.DirectUrl;
         observation.IsServer = previous?.IsServer ?? true;
         // A missing usn is stored as -1, which later checks treat as unconfirmed.
         observation.ServerUsn = SoltedexClient.Number(item, "usn", -1);

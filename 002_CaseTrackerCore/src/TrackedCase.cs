@@ -9,7 +9,8 @@ public sealed class TrackedCase
  public Guid Id{get;set;}=Guid.NewGuid();
  public string Scope{get;set;}="local";
  public string Title{get;set;}="";public string Url{get;set;}="";public CanonicalCase Data{get;set;}=new();
- public int MonitoringMode{get;set;}=2;
+ /// <summary>One of <see cref="Core.MonitoringMode"/>; the app labels them in PortfolioLabels.Modes.</summary>
+ public int MonitoringMode{get;set;}=Core.MonitoringMode.Local;
  public DateTimeOffset? LastAttemptAt{get;set;}
  public DateTimeOffset? LastSuccessAt{get;set;}
  public DateTimeOffset? ImportedAt{get;set;}
@@ -29,4 +30,14 @@ public sealed class TrackedCase
  /// </summary>
  [JsonIgnore]public string? DisplayError=>SnapshotReadError??LastError;
  public bool Hidden{get;set;}
+}
+
+/// <summary>Values of <see cref="TrackedCase.MonitoringMode"/>: 0 a new finding, 1 in work, 2 watched, 3 archive.</summary>
+public static class MonitoringMode
+{
+ /// <summary>Watched: the mode of a card added on this computer.</summary>
+ public const int Local=2;
+ public const int Archived=3;
+ /// <summary>An archived card is no longer checked.</summary>
+ public const int Paused=Archived;
 }

@@ -301,7 +301,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
                 }
                 Notify(check.Status switch
                 {
-                    CaseCheckStatus.Changed => check.OlderSnapshot ? "Получена более ранняя версия карточки. Текущие сведения сохранены." : "Проверка в приложении завершена. Результат сохранён в истории.",
+                    CaseCheckStatus.Success => check.OlderSnapshot ? "Получена более ранняя версия карточки. Текущие сведения сохранены." : "Проверка в приложении завершена. Результат сохранён в истории.",
                     CaseCheckStatus.Cancelled => "Проверка остановлена. Сохранённые сведения доступны.",
                     _ => "Проверка в приложении не удалась. Подробности сохранены в истории."
                 }, check.Status == CaseCheckStatus.Failed);

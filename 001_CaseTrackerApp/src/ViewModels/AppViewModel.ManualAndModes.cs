@@ -51,7 +51,7 @@ public sealed partial class AppViewModel
 		var pending = outbox.SingleOrDefault(o => o.Resource == "case" && o.EntityId == server.Id && o.Conflict) ?? throw new InvalidOperationException("Конфликт уже изменился. Обновите данные.");
 		// Accepting the server copy removes both the outbox entry and the local upload in one
 		// commit.
-		await Repository.CommitAsync(server.Scope, new[] { new StoredRecord("case", server.Id.ToString(), JsonSerializer.Serialize(server, CaseRepository.Json)) }, deleteKeys: new[] { ("outbox", pending.Id), ("local-upload", "case:" + server.Id.ToString()) }, token: token);
+		await Repository.CommitAsync(server.Scope, new[] { new StoredRecord("case", server.Id.ToString(), JsonSerializer.Serialize(server, CaseRepository.Json)) }, deleted: new[] { ("outbox", pending.Id), ("local-upload", "case:" + server.Id.ToString()) }, token: token);
 		await ReloadAsync(token); SelectCard(server.Id, server.Scope); Notify("Приняты сведения Soltedex. Локальная история сохранена.");
 	}
 }

@@ -57,3 +57,115 @@ public sealed class CanonicalCase
     [JsonPropertyName("extra")]
     public Dictionary<string, string> Extra { get; set; } = [];
 }
+
+public sealed class CanonicalCaseHeader
+{
+    [JsonPropertyName("number")]
+    public string Number { get; set; } = "";
+
+    [JsonPropertyName("uid")]
+    public string Uid { get; set; } = "";
+
+    [JsonPropertyName("instance_id")]
+    public string InstanceId { get; set; } = "";
+
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("category")]
+    public string Category { get; set; } = "";
+
+    [JsonPropertyName("court_id")]
+    public string CourtId { get; set; } = "";
+
+    [JsonPropertyName("court_name")]
+    public string CourtName { get; set; } = "";
+
+    [JsonPropertyName("judge")]
+    public string Judge { get; set; } = "";
+
+    /// <summary>ISO date (yyyy-MM-dd).</summary>
+    [JsonPropertyName("receipt_date")]
+    public string ReceiptDate { get; set; } = "";
+
+    [JsonPropertyName("decision_date")]
+    public string DecisionDate { get; set; } = "";
+
+    [JsonPropertyName("result")]
+    public string Result { get; set; } = "";
+
+    [JsonPropertyName("consideration")]
+    public string Consideration { get; set; } = "";
+
+    [JsonPropertyName("current_state")]
+    public string CurrentState { get; set; } = "";
+
+    [JsonPropertyName("updated_at")]
+    public string UpdatedAt { get; set; } = "";
+
+    [JsonPropertyName("extra")]
+    public Dictionary<string, string> Extra { get; set; } = new();
+}
+
+public sealed class CanonicalParty
+{
+    [JsonPropertyName("role")]
+    public string Role { get; set; } = "";
+
+    [JsonPropertyName("role_raw")]
+    public string RoleRaw { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("inn")]
+    public string Inn { get; set; } = "";
+
+    [JsonPropertyName("kpp")]
+    public string Kpp { get; set; } = "";
+
+    [JsonPropertyName("ogrn")]
+    public string Ogrn { get; set; } = "";
+
+    [JsonPropertyName("ogrnip")]
+    public string Ogrnip { get; set; } = "";
+
+    [JsonPropertyName("address")]
+    public string Address { get; set; } = "";
+
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("extra")]
+    public Dictionary<string, string> Extra { get; set; } = new();
+}
+
+public sealed class CanonicalEvent
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("date")]
+    public string Date { get; set; } = "";
+
+    [JsonPropertyName("time")]
+    public string Time { get; set; } = "";
+
+    [JsonPropertyName("place")]
+    public string Place { get; set; } = "";
+
+    [JsonPropertyName("result")]
+    public string Result { get; set; } = "";
+
+    [JsonPropertyName("reason")]
+    public string Reason { get; set; } = "";
+
+    [JsonPropertyName("comment")]
+    public string Comment { get; set; } = "";
+
+    [JsonPropertyName("published_at")]
+    public string PublishedAt { get; set; } = "";
+
+    [JsonPropertyName("extra")]
+    public Dictionary<string, string> Extra { get; set; } = new();
+}

@@ -39,5 +39,5 @@ public static class CourtPageEncoding
         return encoding.GetString(bytes);
     }
 
-    private static Encoding Fallback(CourtPortal portal) => portal is CourtPortal.Arbitration or CourtPortal.Cassation or CourtPortal.FederalMagistrate ? Encoding.GetEncoding(1251) : Encoding.UTF8;
+    private static Encoding Fallback(CourtPortal portal) => portal is CourtPortal.KadArbitr or CourtPortal.KasSudrf or CourtPortal.FederalMagistrate ? Encoding.GetEncoding(1251) : Encoding.UTF8;
 }

@@ -136,7 +136,7 @@ public static class MonitoringSnapshotComparison
                 continue;
             // Roles are recomputed from the raw text, and raw roles are upper-cased, so casing
             // differences do not count.
-            party["role"] = CourtRoleMap.Normalize(raw).Normalized;
+            party["role"] = CourtRoleMap.Normalize(raw).Role;
             party["role_raw"] = raw.ToUpperInvariant();
         }
 
