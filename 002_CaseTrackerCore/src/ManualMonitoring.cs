@@ -156,6 +156,30 @@ public sealed class ManualMonitoring:IDisposable
   await repo.CommitAsync(scope,records,new(card.Id,now,payload,CanonicalCaseProjection.ToSnapshot(data,now).ContentHash),token: token).ConfigureAwait(false);
   return card;
  }
+ /// <summary>
+ /// Runs a local request. A link request fetches its card and stores the result as a check, adding
+ /// the card on the first run and joining it to the request; a failed fetch is recorded on a card
+ /// already tracked. Other kinds need a court search, which only Soltedex runs.
+ /// </summary>
+ public async Task<string> RunAsync(Observation observation,IProgress<string>? progress=null,CancellationToken token=default)
+ {
+  await runGate.WaitAsync(token).ConfigureAwait(false);
+  try{
+   observation.LastRunAt=DateTimeOffset.UtcNow;
+   if(observation.Kind!=MonitoringRequestKind.DirectUrl){observation.LastError="Поиск по УИД и участникам выполняется в Soltedex. Войдите в аккаунт или добавьте ссылку на карточку дела.";observation.LastRunSummary="Проверка на компьютере недоступна";}
+   else try{
+    progress?.Report("Загружаю карточку дела…");
+    var card=await SaveCardAsync(observation.Scope,await FetchAsync(observation.Input,token).ConfigureAwait(false),token).ConfigureAwait(false);
+    if(!observation.CaseIds.Contains(card.Id))observation.CaseIds.Add(card.Id);
+    observation.LastError=null;observation.LastRunSummary="Проверка завершена · "+card.Title;
+   }catch(Exception ex) when(ex is not OutOfMemoryException&&!(ex is OperationCanceledException&&token.IsCancellationRequested)){
+    await SaveFailureAsync(observation.Scope,observation.Input,ex.Message,CancellationToken.None).ConfigureAwait(false);
+    observation.LastError=ex.Message;observation.LastRunSummary="Проверка завершилась с ошибкой";
+   }
+   await repo.SaveAsync(observation.Scope,"observation",observation.Id.ToString(),observation,CancellationToken.None).ConfigureAwait(false);
+   return observation.LastError??observation.LastRunSummary;
+  }finally{runGate.Release();}
+ }
  private async Task SaveFailureAsync(string scope,string url,string message,CancellationToken token)
  {
   var cards=await repo.LoadAsync<TrackedCase>(scope,"case",token).ConfigureAwait(false);

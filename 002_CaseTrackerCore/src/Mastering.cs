@@ -149,13 +149,16 @@ public sealed class MonitoringWorkspace
     private readonly string sessionScope;
     private readonly bool demo;
 
+    /// <summary>The scope of data kept on this computer without an account.</summary>
+    public const string LocalScope = "local";
+
     public MonitoringWorkspace(string accountScope, bool demo = false)
     {
         this.sessionScope = accountScope;
         this.demo = demo;
         // Only scopes starting with "soltedex:" keep their identity; demo mode always maps to
         // "demo" and everything else, null included, becomes "local".
-        OwnerScope = demo ? "demo" : accountScope?.StartsWith("soltedex:", StringComparison.Ordinal) == true ? accountScope : "local";
+        OwnerScope = demo ? "demo" : accountScope?.StartsWith("soltedex:", StringComparison.Ordinal) == true ? accountScope : LocalScope;
     }
 
     public string OwnerScope { get; }
