@@ -55,7 +55,7 @@ public static class TimelineAdapter
                     events.Add(new CourtEvent
                     {
                         Id = id + ":" + index, StageId = id, Date = item.Date,
-                        Title = item.Title, Time = item.Time, Location = item.Place,
+                        Title = item.Title, Time = item.Time ?? "", Location = item.Place ?? "",
                         Planned = item.Date >= DateOnly.FromDateTime(DateTime.Today)
                     });
                 }
@@ -236,5 +236,17 @@ public static class TimelineAdapter
         {
             return [];
         }
+    }
+}
+
+/// <summary>
+/// The event source types each court parser writes into CanonicalEvent.SourceType.
+/// </summary>
+public static class ParserCatalog
+{
+    public static class KadPlugin
+    {
+        /// <summary>Hearings that CourtJsonParser.ParseKad reads from the card's instance documents.</summary>
+        public static IReadOnlySet<string> Types { get; } = new HashSet<string> { "kad.hearing" };
     }
 }
