@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Navigation;
-using CaseTracker.App.Controls;
 using CaseTracker.App.Services;
 
 namespace CaseTracker.App;
@@ -36,4 +35,11 @@ public sealed partial class MainPage : Page
         App.MainWindow.ApplyAppearance(theme, ColorSchemePicker.SelectedIndex);
         CourtTimeline.Refresh();
     }
+    private Task SaveAppearanceAsync() => _appearanceStore.SaveAsync(new AppearanceSettings
+    {
+        ThemeMode = ThemePicker.SelectedIndex,
+        ColorScheme = ColorSchemePicker.SelectedIndex,
+        NotificationsEnabled = Vm.NotificationsEnabled,
+        CaseListWidth = _caseListWidth
+    });
 }

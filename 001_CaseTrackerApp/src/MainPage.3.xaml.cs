@@ -72,7 +72,7 @@ namespace CaseTracker.App
                 "</StackPanel.Resources>" +
                 "<TextBlock Text=\"{Binding Title}\"/>" +
                 "<TextBlock Text=\"{Binding Date}\"/>" +
-                "<HyperlinkButton Tag=\"{Binding Url}\" IsEnabled=\"{Binding Url, Converter={StaticResource HasText}}\"/>" +
+                "<HyperlinkButton Content=\"Открыть\" Tag=\"{Binding Url}\" IsEnabled=\"{Binding Url, Converter={StaticResource HasText}}\"/>" +
                 "</StackPanel>");
         }
     }

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using CaseTracker.App.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using Uri = System.Uri;
 
@@ -12,9 +13,102 @@ namespace CaseTracker.App;
 public sealed partial class MainPage : Page
 {
     /// <summary>
-    /// Declared here but not referenced by any member in this part of the class.
+    /// What the cases section shows: the list alone, the list beside the details, or the details
+    /// alone.
     /// </summary>
     private enum CaseViewMode { List, Split, Detail }
+
+    private const double MinCaseListWidth = 280, MaxCaseListWidth = 900, MinDetailWidth = 480;
+    private CaseViewMode _caseView = CaseViewMode.List;
+
+    /// <summary>
+    /// Gives the history, case-change and document lists their run-time row templates and
+    /// connects the timer that saves the case list width.
+    /// </summary>
+    private void InitializeCaseLayout()
+    {
+        HistoryList.ItemTemplate = CreateHistoryRowTemplate();
+        CaseChangesList.ItemTemplate = CreateCaseChangeHistoryRowTemplate();
+        DocumentsList.ItemTemplate = CreateDocumentRowTemplate();
+        _layoutSaveTimer.Tick += LayoutSaveTimer_Tick;
+    }
+
+    private void RestoreCaseLayout(AppearanceSettings appearance)
+    {
+        // Normalize also brings the theme and palette indexes into the pickers' range before
+        // Page_Loaded sets them.
+        _caseListWidth = appearance.Normalize().CaseListWidth;
+        ApplyLayout();
+    }
+
+    /// <summary>
+    /// A page wide enough for the list and the details shows both side by side; a narrower one
+    /// shows the details of a selected case, and the list otherwise.
+    /// </summary>
+    private void ApplyLayout()
+    {
+        _caseView = ActualWidth >= _caseListWidth + MinDetailWidth ? CaseViewMode.Split
+            : Vm.HasSelection ? CaseViewMode.Detail : CaseViewMode.List;
+        CaseListColumn.Width = _caseView == CaseViewMode.Split ? new GridLength(_caseListWidth)
+            : new GridLength(_caseView == CaseViewMode.List ? 1 : 0, GridUnitType.Star);
+        CaseDetailColumn.Width = new GridLength(_caseView == CaseViewMode.List ? 0 : 1, GridUnitType.Star);
+        CaseListPane.Visibility = Visible(_caseView != CaseViewMode.Detail);
+        CaseListSplitter.Visibility = Visible(_caseView == CaseViewMode.Split);
+        CaseDetailPane.Visibility = Visible(_caseView != CaseViewMode.List);
+        UpdateCaseNavigation();
+    }
+
+    /// <summary>
+    /// The back button leads from the details of a case back to the list when the page is too
+    /// narrow to show both.
+    /// </summary>
+    private void UpdateCaseNavigation() =>
+        Navigation.IsBackEnabled = _section == "cases" && _caseView == CaseViewMode.Detail && Vm.SelectedCase is not null;
+
+    private void Navigation_BackRequested(NavigationView sender, NavigationViewBackRequestedEventArgs args) =>
+        Vm.SelectedCase = null;
+
+    /// <summary>
+    /// Brings a case opened from elsewhere (a change, an event, a notification) into view in the
+    /// list and shows its details.
+    /// </summary>
+    private void ShowSelectedCase()
+    {
+        if (Vm.SelectedCase is { } row) CaseList.ScrollIntoView(row);
+        ApplyLayout();
+    }
+
+    private void CaseListSplitter_ManipulationDelta(object sender, ManipulationDeltaRoutedEventArgs e)
+    {
+        _caseListWidth = Math.Clamp(_caseListWidth + e.Delta.Translation.X, MinCaseListWidth,
+            Math.Max(MinCaseListWidth, Math.Min(MaxCaseListWidth, ActualWidth - MinDetailWidth)));
+        ApplyLayout();
+        // The width is saved once dragging has paused for the timer's interval, not on every move.
+        _layoutSaveTimer.Stop();
+        _layoutSaveTimer.Start();
+    }
+
+    private async void LayoutSaveTimer_Tick(object? sender, object e)
+    {
+        _layoutSaveTimer.Stop();
+        try { await SaveAppearanceAsync(); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        { Vm.Notify("Не удалось сохранить ширину списка дел.", true); }
+    }
+
+    /// <summary>
+    /// The document row template is loaded at run time and cannot name a handler, so the link of
+    /// each realized row is wired here; it is unwired first because containers are reused.
+    /// </summary>
+    private void DocumentsList_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
+    {
+        if (args.ItemContainer.ContentTemplateRoot is Panel panel
+            && panel.Children.OfType<HyperlinkButton>().FirstOrDefault() is { } link)
+        {
+            link.Click -= Document_Click;
+            link.Click += Document_Click;
+        }
+    }
 
     private async void SelectorBar_SelectionChanged(SelectorBar sender, SelectorBarSelectionChangedEventArgs args)
     {

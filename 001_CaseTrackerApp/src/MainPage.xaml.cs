@@ -20,6 +20,12 @@ public sealed partial class MainPage : Page
     private bool _restoringAppearance = true;
     private readonly AppearanceSettingsStore _appearanceStore = new(App.DataDirectory);
     private string _section = "cases";
+    private bool _ready;
+    private bool _loaded;
+    // Set once the view model has loaded its data; editing handlers ignore values bound before.
+    private bool _portfolioReady;
+    private bool _notificationsHooked;
+    private Flyout? _timelineFlyout;
 
     public MainPage()
     {
@@ -38,6 +44,7 @@ public sealed partial class MainPage : Page
             AutomationProperties.SetAutomationId(settingsItem, "NavSettings");
         }
         Vm.PropertyChanged += Vm_PropertyChanged;
+        ConnectVmBindings();
         TimelineDiagnostics.Attach(Vm, CourtTimeline);
         ShowSection("cases");
     }
@@ -364,6 +371,22 @@ public sealed partial class MainPage : Page
         }
         if (Vm.NotificationsEnabled && NotificationService.Register() is { } error) Vm.Notify(error, false);
     }
+
+    /// <summary>
+    /// Runs once the view model has loaded: editing handlers start saving, notifications attach to
+    /// the page, and the minute sync runs while the window is active.
+    /// </summary>
+    private void InitializePortfolio()
+    {
+        _portfolioReady = true;
+        ConfigureNotifications();
+        _syncTimer.Tick += SyncTimer_Tick;
+        App.MainWindow.Activated += Window_Activated;
+        _syncTimer.Start();
+    }
+
+    // The toggle is bound to the view model, so the saved value reaches it through the property.
+    private void RestoreNotificationPreference(bool enabled) => Vm.NotificationsEnabled = enabled;
 
     public void OpenCard(Guid id, string scope)
     {

@@ -50,5 +50,27 @@ public sealed class AppearanceSettingsStore(string directory)
     }
 }
 
+/// <summary>
+/// ThemeMode and ColorScheme are the picker indexes (0 follows the system, 0 merges no brand
+/// palette); CaseListWidth is the width of the case list beside the case details.
+/// </summary>
+public sealed class AppearanceSettings
+{
+    public int ThemeMode { get; set; }
+    public int ColorScheme { get; set; }
+    public bool NotificationsEnabled { get; set; } = true;
+    public double CaseListWidth { get; set; } = 420;
+
+    /// <summary>Brings values outside their range, such as the -1 of a cleared picker, back to the
+    /// defaults.</summary>
+    public AppearanceSettings Normalize()
+    {
+        if (ThemeMode is < 0 or > 2) ThemeMode = 0;
+        if (ColorScheme is < 0 or > 2) ColorScheme = 0;
+        if (CaseListWidth is not (>= 280 and <= 900)) CaseListWidth = 420;
+        return this;
+    }
+}
+
 [JsonSerializable(typeof(AppearanceSettings))]
 internal partial class AppearanceJsonContext : JsonSerializerContext;
