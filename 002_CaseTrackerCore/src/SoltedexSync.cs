@@ -60,20 +60,12 @@ public sealed class SoltedexSync
                     observation.LastStartErrorCode = null;
                     observation.LastStartErrorAt = null;
                 }
-                long status = SoltedexClient.Number(latest, "status");
                 // finished_at falls back to started_at; values outside 1..253402300799 (the last
                 // second of year 9999) are ignored because FromUnixTimeSeconds would throw.
                 long finished = SoltedexClient.Number(latest, "finished_at", SoltedexClient.Number(latest, "started_at"));
                 if (finished is > 0 and <= 253402300799L)
                     observation.LastRunAt = DateTimeOffset.FromUnixTimeSeconds(finished);
-                observation.LastRunSummary = status switch
-                {
-                    0 => "Проверка выполняется",
-                    1 => $"Проверка завершена · найдено: {SoltedexClient.Number(latest, "cases_found")} · изменено: {SoltedexClient.Number(latest, "cases_changed")}",
-                    2 => "Проверка завершилась с ошибкой",
-                    3 => "Проверка завершена частично · проверены не все источники",
-                    _ => "Состояние проверки неизвестно"
-                };
+                observation.LastRunSummary = RunSummary(latest);
                 // A conflicted observation keeps its conflict message instead of the run error.
                 if (!observation.Conflict) observation.LastError = SoltedexClient.String(latest, "error_message");
             }
@@ -88,6 +80,16 @@ public sealed class SoltedexSync
         // All observations are written in one commit.
         await _repository.CommitAsync(Scope, records, token: token).ConfigureAwait(false);
     }
+
+    /// <summary>The state of a server run in words, from its status, found and changed counts.</summary>
+    public static string RunSummary(JsonElement run) => SoltedexClient.Number(run, "status") switch
+    {
+        0 => "Проверка выполняется",
+        1 => $"Проверка завершена · найдено: {SoltedexClient.Number(run, "cases_found")} · изменено: {SoltedexClient.Number(run, "cases_changed")}",
+        2 => "Проверка завершилась с ошибкой",
+        3 => "Проверка завершена частично · проверены не все источники",
+        _ => "Состояние проверки неизвестно"
+    };
 
     public async Task PushAsync(Observation observation, CancellationToken token = default)
     {

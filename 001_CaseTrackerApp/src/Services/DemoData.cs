@@ -37,7 +37,7 @@ public static class DemoData
         // case's Offset of 3.
         var change = new CaseChange { Id = Guid.Parse("F4FED406-19F8-428C-ABCE-8D6C854652FB"), Scope = "demo", CaseId = examples[0].Id, Title = "Изменилась дата заседания", Description = "2-1042/2026 · Жилищный спор", Fields = [new FieldChange("Заседание", today.AddDays(1).ToString("d MMMM"), today.AddDays(3).ToString("d MMMM"))] };
         await repository.SaveAsync("demo", "change", change.Id.ToString(), change, token);
-        var observation = new Observation { Id = Guid.Parse("3D9312D6-6093-4CEE-A5C8-7F48AF88039B"), Scope = "demo", Title = "Мои дела — пример", Kind = MonitoringRequestKind.TrackingArchive, Input = "Вымышленные данные", LastRunSummary = "Пример результата · сетевых запросов не было" };
+        var observation = new Observation { Id = Guid.Parse("3D9312D6-6093-4CEE-A5C8-7F48AF88039B"), Scope = "demo", Title = "Мои дела — пример", Kind = MonitoringRequestKind.Filter, Input = "Вымышленные данные", LastRunSummary = "Пример результата · сетевых запросов не было" };
         await repository.SaveAsync("demo", "observation", observation.Id.ToString(), observation, token);
     }
 }

@@ -56,7 +56,7 @@ internal static class TestProfileCourtApi
             // the fixture rules so that signing in later is served offline.
             return new AppViewModel(repository, startDisconnected ? null
                 : new SoltedexClient(session, new Handler(rules)),
-                client: () => new SoltedexClient(null, new Handler(rules)));
+                soltedexClientFactory: () => new SoltedexClient(null, new Handler(rules)));
         }
         catch (Exception exception) when (exception is System.Text.Json.JsonException
             or InvalidDataException or IOException or UnauthorizedAccessException)
@@ -67,7 +67,7 @@ internal static class TestProfileCourtApi
                     $"{DateTimeOffset.UtcNow:O} court-api-fixture.json: {exception.Message}{Environment.NewLine}"); }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
             return new AppViewModel(repository, null,
-                client: () => new SoltedexClient(null, new Handler(new JsonArray())));
+                soltedexClientFactory: () => new SoltedexClient(null, new Handler(new JsonArray())));
         }
     }
 

@@ -100,6 +100,57 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(ShowAccountStatus))]
     public partial bool SoltedexSignInRequired { get; set; }
 
+    [ObservableProperty]
+    public partial string BillingCaption { get; set; }
+
+    [ObservableProperty]
+    public partial string AccessCaption { get; set; }
+
+    [ObservableProperty]
+    public partial bool NotificationsEnabled { get; set; }
+
+    [ObservableProperty]
+    public partial int CaseFilterIndex { get; set; }
+
+    [ObservableProperty]
+    public partial int CaseSortIndex { get; set; }
+
+    [ObservableProperty]
+    public partial bool UnreadOnly { get; set; }
+
+    [ObservableProperty]
+    public partial string DashboardSummary { get; set; }
+
+    [ObservableProperty]
+    public partial int PendingCount { get; set; }
+
+    [ObservableProperty]
+    public partial string SyncStatus { get; set; }
+
+    [ObservableProperty]
+    public partial string LastExchange { get; set; }
+
+    [ObservableProperty]
+    public partial string? DetailNote { get; set; }
+
+    /// <summary>
+    /// The selected card's MonitoringMode, an index into PortfolioLabels.Modes.
+    /// </summary>
+    [ObservableProperty]
+    public partial int DetailMode { get; set; }
+
+    [ObservableProperty]
+    public partial string PinLabel { get; set; }
+
+    [ObservableProperty]
+    public partial string NoteStatus { get; set; }
+
+    [ObservableProperty]
+    public partial string RequestSummary { get; set; }
+
+    [ObservableProperty]
+    public partial string RequestConditions { get; set; }
+
     // Production uses the parameterless constructor which wires the real ones up.
     public AppViewModel() : this(new CaseRepository(Path.Combine(App.DataDirectory, "casetracker.db")), null, null, null) { }
 }

@@ -1,5 +1,6 @@
 using CaseTracker.App.Services;
 using CaseTracker.Core;
+using CaseTracker.Core.Parsing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
@@ -9,7 +10,8 @@ namespace CaseTracker.App.ViewModels;
 
 public sealed partial class AppViewModel : ObservableObject, IDisposable
 {
-    private List<TrackedCase> _cards = [], _changes = [], _allCards = [], _allChanges = [];
+    private List<TrackedCase> _cards = [], _allCards = [];
+    private List<CaseChange> _changes = [], _allChanges = [];
     private List<Observation> _allObservations = [];
     private List<LegalControlEntry> _legal = [];
 
@@ -17,7 +19,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     private List<CaseAlias> _aliases = [];
     private List<PendingUpload> _pendingUploads = [];
     private List<SnapshotHeader> _snapshotHeaders = [];
-    private List<(string Id, JsonElement Details)> _runs = [];
+    private List<(string Scope, JsonElement Run)> _runs = [];
     private Dictionary<Guid, CasePreference> _preferences = [];
     private readonly SemaphoreSlim _preferenceGate = new(1, 1);
     private string _scope = "local", _search = "";
@@ -166,7 +168,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         UpdatePortfolioDetails();
         var card = SelectedStage?.Card;
-        HistoryNotice = HasServerHistory && HistoryCards.Any(item => !item.IsReference)
+        HistoryNotice = HasServerHistory && HistoryCards.Any(item => Workspace.CanWriteServer(item.Scope) && !item.ServerTracksIncluded)
             ? "Сервер Soltedex пока не передаёт все версии карточки. Показана сохранённая история."
             : "";
         DetailTitle = card?.Title ?? "Выберите дело";
@@ -206,42 +208,46 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             }
             foreach (var item in CaseFacts.Events(card).OrderByDescending(e => e.Date))
                 DetailEvents.Add(new EventRow(item));
-            // Only dated documents without a time of day are listed; timed items appear among the
-            // events instead.
-            foreach (var item in card.Data.Documents.Where(d => !d.Time.HasValue && d.Date != default))
+            // Only dated documents that are not case movements are listed; movements appear among
+            // the events instead.
+            foreach (var item in card.Data.Documents.Where(d => !CanonicalCaseProjection.IsMovementDocument(d) && d.Date.Length > 0))
                 Documents.Add(new(item));
             var historyCards = HistoryCards;
-            // Changes and checks are matched on the (stage, registry id) pair, so two stages that
-            // share a registry id stay apart.
-            var ids = historyCards.Select(item => (item.Stage, item.RegistryId)).ToHashSet();
-            var changes = _allChanges.Where(change => ids.Contains(change.Card))
-                .OrderByDescending(change => change.Created).ToList();
+            // Changes and checks are matched on the (scope, case id) pair, so two stages that
+            // share an id in different scopes stay apart.
+            var ids = historyCards.Select(item => (item.Scope, item.Id)).ToHashSet();
+            var changes = _allChanges.Where(change => change.CaseId is { } id && ids.Contains((change.Scope, id)))
+                .OrderByDescending(change => change.At).ToList();
             foreach (var change in changes.Where(CaseChangeHistoryRow.IsPortfolioEvent))
                 DetailChanges.Add(new(change, historyCards.First(card =>
-                    (card.Stage, card.RegistryId) == change.Card)));
+                    (card.Scope, card.Id) == (change.Scope, change.CaseId))));
             var rows = new List<HistoryRow>();
-            rows.AddRange(_checks.Where(item => ids.Contains((item.Stage, item.RegistryId)))
-                .Select(item => new HistoryRow("Локальная проверка", item.Outcome, item.OccurredAt, IsError: item.Kind == "failed",
-                    RegistryChangeId: item.RegistryChangeId, StageKey: item.Stage, StageName: item.StageName)));
+            rows.AddRange(_checks.Where(item => ids.Contains((item.Scope, item.CaseId)))
+                .Select(item => new HistoryRow("Локальная проверка", item.Status switch
+                {
+                    CaseCheckStatus.Failed => item.Error,
+                    CaseCheckStatus.Cancelled => "Проверка остановлена",
+                    CaseCheckStatus.Running => "Проверка выполняется",
+                    _ => item.Changed ? "Найдены изменения" : "Изменений нет"
+                }, item.FinishedAt ?? item.StartedAt,
+                    IsError: item.Status == CaseCheckStatus.Failed)));
             // Changed or failed checks already stand for the snapshot captured at the same moment;
-            // a snapshot with an identical stage, id and timestamp is left out so it does not
+            // a snapshot with an identical scope, id and timestamp is left out so it does not
             // appear twice.
-            var accounted = _checks.Where(item => item.Kind is "changed" or "failed")
-                .Select(item => (item.Stage, item.RegistryId, item.OccurredAt)).ToHashSet();
-            rows.AddRange(_snapshotHeaders.Where(item => ids.Contains((item.Stage, item.RegistryId))
-                    && !accounted.Contains((item.Stage, item.RegistryId, item.CapturedAt)))
-                .Select(item => new HistoryRow("Сохранённая версия", item.Summary, item.CapturedAt)));
+            var accounted = _checks.Where(item => item.Changed || item.Status == CaseCheckStatus.Failed)
+                .Select(item => (item.Scope, item.CaseId, item.SnapshotStoredAt)).ToHashSet();
+            rows.AddRange(_snapshotHeaders.Where(item => ids.Contains((item.Scope, item.CaseId))
+                    && !accounted.Contains((item.Scope, item.CaseId, (DateTimeOffset?)item.At)))
+                .Select(item => new HistoryRow("Сохранённая версия", "Версия карточки сохранена на этом компьютере", item.At)));
             rows.AddRange(changes.Where(CaseChangeHistoryRow.IsCheckEvent)
-                .Select(change => new HistoryRow("Проверка", change.Title, change.Created,
-                    RegistryChangeId: change.RegistryChangeId,
-                    StageKey: change.Card.Stage, StageName: change.Card.StageName)));
+                .Select(change => new HistoryRow("Проверка", change.Title, change.At)));
             foreach (var item in rows.OrderByDescending(item => item.OccurredAt))
                 DetailHistory.Add(item);
         }
         // Lawyer status covers only open observations for the registry ids of all stages of the
         // selected case, and is empty when nothing is selected.
-        var stageIds = card == null ? [] : HistoryCards.Select(item => item.RegistryId).ToHashSet();
-        var observationIds = _allObservations.Where(item => item.Status == "open" && stageIds.Contains(item.CaseId))
+        var stageIds = card == null ? [] : HistoryCards.Select(item => item.Id).ToHashSet();
+        var observationIds = _allObservations.Where(item => item.Active && item.CaseIds.Any(stageIds.Contains))
             .Select(item => item.Id);
         LawyerStatus = card == null ? "" : LegalControl.StatusText(stageIds, observationIds, _legal);
         // These properties are derived from the selection without backing fields, so the change

@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Text.Json;
-using CaseTracker.App.DesignSystem;
 using CaseTracker.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using UiPalette = CaseTracker.App.DesignSystem.AppTheme.Palette;
 using RawCredentialStore = CaseTracker.App.Services.CredentialStore;
 
 namespace CaseTracker.App.ViewModels;
@@ -234,15 +232,24 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             // instead of being told it was saved.
             var pending = _allObservations.FirstOrDefault(candidate => candidate.Id == observation.Id && candidate.Scope == observation.Scope && candidate.PendingOperationId is not null);
             var queued = updating && pending is not null;
-            await _workspaceService.SaveRequestAsync(observation, queued, token);
+            // A new request belongs to the current workspace. Outside the local scope every edit
+            // becomes the request's pending body, which the push below sends to Soltedex.
+            if (!updating) observation.Scope = Scope;
+            if (observation.Scope != MonitoringWorkspace.LocalScope)
+            {
+                observation.PendingOperationId = Guid.NewGuid().ToString();
+                observation.PendingBodyJson = observation.ToWire().ToJsonString();
+            }
+            await Repository.SaveAsync(observation.Scope, "observation", observation.Id.ToString(), observation, token);
+            await ReloadAsync(token);
             if (!updating)
             {
                 // After an add, the row is looked up by id first. If that fails, it is matched on
-                // display text, term and court, for cases where saving changed the id.
+                // display text, input and court, for cases where saving changed the id.
                 SelectedCase = Cases.FirstOrDefault(c => c.Cards.Any(s => s.Scope == observation.Scope));
-                var display = ObservationRow.EditableText(observation.Text);
+                var display = ObservationRow.EditableText(observation.Title);
                 SelectedObservation = Observations.FirstOrDefault(o => o.Item.Id == observation.Id && o.Item.Scope == observation.Scope)
-                    ?? Observations.FirstOrDefault(o => o.Text == display && o.Item.Term == observation.Term && o.Item.Court == observation.Court);
+                    ?? Observations.FirstOrDefault(o => o.Text == display && o.Item.Input == observation.Input && o.Item.CourtName == observation.CourtName);
             }
 
             // This check runs after the request has already been saved locally. A scope the user
@@ -256,9 +263,14 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             {
                 Notify("Запрос отредактирован. Дождитесь завершения текущей проверки, затем запустите новую.");
             }
+            else if (observation.Scope != MonitoringWorkspace.LocalScope)
+            {
+                try { await new SoltedexSync(Repository, _soltedex!).PushAsync(observation, token); }
+                finally { await ReloadAsync(CancellationToken.None); }
+            }
             if (run)
             {
-                await _workspaceService.StartObservationCheckAsync(observation, ServerCancel, token);
+                await RunManualAsync(observation, token);
             }
             else if (!queued)
             {
@@ -316,11 +328,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
 
     public async Task RunServerForSelectedAsync(Observation request)
     {
-        await ExecuteAsync(async token =>
-        {
-            await _workspaceService.RunRequestAsync(request, ServerCancel, token);
-            Notify("Запрос выполнен.");
-        }, false);
+        await ExecuteAsync(token => RunManualAsync(request, token), false);
     }
     private bool CanRefreshHistory() => CanEdit && HasServerHistory;
 
@@ -463,40 +471,11 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await ExecuteAsync(async token =>
-        {
-            await _workspaceService.StartObservationCheckAsync(observation, ServerCancel, token);
-        }, false);
+        await ExecuteAsync(token => RunManualAsync(observation, token), false);
     }
 
-    public async Task SignInAsync(string server, string login, string password)
-    {
-        await ExecuteAsync(async token =>
-        {
-            // A relative or malformed address throws here, before the current client is disposed.
-            var uri = new Uri(server.Trim(), UriKind.Absolute);
-            _billing = null;
-            BillingCaption = "";
-            BillingRefused = false;
-            _soltedex?.Dispose();
-            _soltedex = new SoltedexClient(uri);
-            SoltedexSignInRequired = false;
-            if (!App.IsTestProfile)
-            {
-                // In the test profile, session changes are not persisted, so stored credentials
-                // are not touched.
-                _soltedex.SessionChanged = RawCredentialStore.Save;
-            }
-            // Runs reported during connection are gathered into this list and then discarded.
-            var ignoredRuns = new List<ImportedRun>();
-            await new CaseImportService(_soltedex).ConnectAsync(login, password, ignoredRuns, token);
-            RefreshAccess();
-            foreach (var property in new[] { nameof(IsConnected), nameof(IsDemo), nameof(WorkspaceLabel), nameof(ModeDescription), nameof(AccountLabel), nameof(AccountName), nameof(AccountStatus), nameof(AccountButtonLabel) })
-            {
-                OnPropertyChanged(property);
-            }
-        }, false);
-    }
+    public Task SignInAsync(string server, string login, string password) =>
+        ExecuteAsync(token => SignInAsync(server, login, password, token), false);
 
     /// <summary>
     /// This performs the same reset as SignInAsync, but for a client that was created elsewhere. It
@@ -578,14 +557,12 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
 
         await ExecuteAsync(async token =>
         {
-            await _workspaceService.UpdateCardMonitoringAsync(card, ServerCancel, token, mode,
-                mode is 1 or 2 && card.Prefs.MonitoringMode != CaseTracker.Core.MonitoringMode.Pinned);
-            // The change filter and the hourly filter are reset so the card stays visible. The
-            // card is then reselected because the save rebuilds the rows.
-            ChangeFilter = "Все";
-            HourlyOnly = false;
+            await SetCaseModeAsync(card, mode, token);
+            // The case filter is reset to all cases so the card stays visible. The card is then
+            // reselected because the save rebuilds the rows.
+            CaseFilterIndex = 1;
             SelectedCase = Cases.FirstOrDefault(c => c.Cards.Any(s => s.Id == card.Id && s.Scope == card.Scope));
-            SelectedStage = SelectedCase?.Cards.FirstOrDefault(s => s.Id == card.Id && s.Scope == card.Scope);
+            SelectedStage = Stages.FirstOrDefault(s => s.Card.Id == card.Id && s.Card.Scope == card.Scope);
         }, false);
     }
 }

@@ -24,6 +24,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     public string[] CaseModes => PortfolioLabels.Modes;
 
     public int UnreadCount => _allChanges.Count(IsUnreadCaseChange);
+    /// <summary>The predicate of LegalControl.UnreadCaseIds: an unread change of a case that is not an error.</summary>
+    private static bool IsUnreadCaseChange(CaseChange change) => LegalControl.UnreadCaseIds([change]).Count > 0;
     /// <summary>
     /// Monitoring is assumed allowed unless the session explicitly reports CanMonitor as false. A
     /// missing session or access block does not block it.
@@ -241,9 +243,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         {
             if (server is null || !IsConnected || server.Scope != _soltedex!.Session!.Scope)
                 throw new InvalidOperationException("Рабочая область изменилась.");
-            await Repository.CommitAsync(server.Scope, [new("case", server.Id.ToString(), JsonSerializer.Serialize(server, CaseRepository.Json))],
-                null, null, null, [("case-conflict", server.Id.ToString())], token);
-            await ReloadAsync(token); Notify("Приняты условия Soltedex. Можно снова сохранить выбранные варианты.");
+            await ResolveCaseConflictAsync(server, token);
         });
 
     public void Dispose()

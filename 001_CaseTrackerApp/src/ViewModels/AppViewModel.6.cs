@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Text.Json;
-using CaseTracker.App.Notifications;
 using CaseTracker.Core;
 using CaseTracker.Core.Parsing;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -83,29 +82,12 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         var card = SelectedStage?.Card;
         if (card == null || !CanEdit) return;
-        await ExecuteAsync(async token =>
-        {
-            // The new state is the inverse of the group as a whole: if any card in the group is
-            // pinned, the toggle unpins all of them.
-            var pinned = !PreferenceCards(card).Any(c => _preferences.GetValueOrDefault(c.Id)?.Pinned == true);
-            // The current group note goes into each saved preference, so pinning keeps the note on
-            // every card in the group.
-            foreach (var item in GroupPreferences(card, GroupNote(PreferenceCards(card)), pinned)) await _preferencesStore.SaveAsync(item, token);
-            // Preferences are reloaded from the store instead of patched in memory, so the details
-            // reflect what was actually saved.
-            _preferences = await _preferencesStore.LoadAsync();
-            UpdatePortfolioDetails();
-        });
+        await ExecuteAsync(token => TogglePinAsync(card, token));
     }
 
     public async Task MarkReadAsync(CaseChange? change = null)
     {
-        await ExecuteAsync(async token =>
-        {
-            _runs = await _repository.ReadServerRunsAsync(token);
-            await ReloadChangesAsync(change);
-            UpdateDashboard();
-        });
+        await ExecuteAsync(token => MarkAllChangesReadAsync(change, token));
     }
     [RelayCommand]
     private Task ReadAllAsync() => MarkReadAsync();
@@ -179,12 +161,22 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         // Background sync is skipped while sign-in is required or a dialog is open, so it does not
         // compete with the user's interaction.
         if (!CanSync || SoltedexSignInRequired || InteractionOpen) return;
+        // New changes reach NotificationService through NewChange, raised by ExecuteAsync.
         await ExecuteAsync(async token =>
         {
-            var result = await _repository.SynchronizeAsync(token);
-            if (result.UnreadRuns > 0) _notifier.ShowSummary(result.UnreadRuns, result.Changes);
-            await ReloadAsync();
-        }, statusMessage: true);
+            try
+            {
+                await new SoltedexSync(Repository, _soltedex!).SyncAsync(null, token);
+                BackgroundExchangeError = "";
+                LastExchange = "Обновлено: " + DateTime.Now.ToString("t");
+            }
+            catch (Exception error) when (error is HttpRequestException or SoltedexException { Status: not 401 } or InvalidDataException
+                                          || error is OperationCanceledException && !token.IsCancellationRequested)
+            {
+                BackgroundExchangeError = "Фоновая синхронизация не выполнена. " + UserError(error);
+            }
+            await ReloadAsync(token);
+        }, preserveMessage: true);
     }
     private void RefreshAccess()
     {
@@ -230,8 +222,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             Snapshots.Clear();
             // A server track keeps its own prior shot when it has one; otherwise the previous
             // entry in time order is used as the baseline, and the oldest entry has none.
-            for (var i = 0; i < ordered.Count; i++) Snapshots.Add(ordered[i] with { Prior = ordered[i].Prior ?? (i > 0 ? ordered[i - 1].Json : null) });
-        }, statusMessage: false);
+            for (var i = 0; i < ordered.Count; i++) Snapshots.Add(ordered[i] with { Prior = ordered[i].Prior ?? (i > 0 ? ordered[i - 1].Json : null), VersionNo = i + 1 });
+        }, preserveMessage: false);
     }
 
     public IReadOnlyList<TrackedCase> AvailableCards => _allCards.Where(c => !c.Hidden).ToList();

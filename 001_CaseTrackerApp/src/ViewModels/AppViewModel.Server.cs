@@ -26,4 +26,30 @@ public sealed partial class AppViewModel
 		}
 		finally { await ReloadAsync(CancellationToken.None); }
 	}
+
+	/// <summary>
+	/// Prices every request, shows the plan through ConfirmServerRun and starts each run at the
+	/// priced revision. Several requests share one quota, so the plan takes the current billing
+	/// summary. A plan the balance cannot pay is refused before any run starts.
+	/// </summary>
+	private async Task RunPricedServerRequestsAsync(IReadOnlyList<Observation> requests, CancellationToken token)
+	{
+		if (requests.Count == 0) return;
+		var sync = new SoltedexSync(Repository, _soltedex!);
+		var quotes = new List<QuotedServerRequest>();
+		// Conditions still waiting to be sent are published first, so the price is theirs.
+		foreach (var request in requests)
+			quotes.Add(await sync.QuoteAsync(request, request.PendingOperationId is not null, token));
+		await RefreshBillingAsync(token);
+		var plan = ServerRunPlan.Create(quotes, _billing);
+		// Without a confirmation handler a run is never started silently.
+		if (ConfirmServerRun is null)
+			throw new InvalidOperationException("Не удалось показать стоимость серверной проверки. Запуск не выполнен.");
+		if (!await ConfirmServerRun(plan, token)) { Notify("Серверная проверка не запущена."); return; }
+		if (!plan.CanAfford)
+			throw new SoltedexException(402, "Не хватает средств для серверной проверки.", "insufficient_funds");
+		foreach (var quoted in plan.Requests)
+			await sync.StartQuotedAsync(quoted, token);
+		Notify("Soltedex принял серверную проверку. Результаты появятся после синхронизации.");
+	}
 }

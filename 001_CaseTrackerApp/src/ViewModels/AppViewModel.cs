@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CaseTracker.App.Views;
 using CaseTracker.Core;
 using CaseTracker.Core.Parsing;
 using CommunityToolkit.Mvvm.ComponentModel;
