@@ -45,6 +45,22 @@ public class CourtPageParserTests
         Assert.Equal("2024-05-01T12:00:00+03:00", result.ParsedAt);
     }
 
+    [Fact]
+    public void OlderMoscowMagistrateMarkupFallsBackToHeadingTextAndPath()
+    {
+        const string html = """
+            <html><body><h1>Дело № 2-77/2025 | Мировой судья</h1><div class="detail-cart">
+            <div class="row"><div class="left">Стороны</div><div class="right">Истец: ООО «Ромашка», Ответчик: Петров П. П.</div></div>
+            </div></body></html>
+            """;
+
+        CanonicalCase result = Parse("https://7mos-sud.ru/312/cases/civil/details/0a1b2c3d", html);
+
+        Assert.Equal(("2-77/2025", "Судебный участок мирового судьи № 312", "moscow_magistrate"), (result.Case.Number, result.Case.CourtName, result.ParserId));
+        Assert.Equal([("plaintiff", "ООО «Ромашка»"), ("defendant", "Петров П. П.")], Parties(result));
+        Assert.Equal("https://mos-sud.ru/312/cases/civil/details/0a1b2c3d", result.Url);
+    }
+
     const string SudrfPage = """
         <html><body><h5 class="heading_title">Ленинский районный суд г. Екатеринбурга</h5>
         <div class="casenumber">ДЕЛО № 2-100/2024</div>

@@ -169,9 +169,10 @@ public class LegalControlTests
     public void CsvCellsAreQuotedAndFormulasDefused()
     {
         TrackedCase card = Card("=HYPERLINK(\"x\")", "", "Суд; первый", ("Истец", "-5"));
+        card.Data.Events = [new() { Name = "Судебное заседание", Date = "2099-01-01", Time = "10:00" }, new() { Name = "Прошлое заседание", Date = "2000-01-01" }];
         string text = Encoding.UTF8.GetString(LegalControlText.Csv([("Отдельное дело", "", LegalControl.Group([card])[0])]));
         Assert.StartsWith("\uFEFFДело №;Под контроль как;", text);
-        Assert.Contains("\r\n1;Отдельное дело;;\"'=HYPERLINK(\"\"x\"\")\";;\"Суд; первый\";;;Истец: -5;;;https://", text);
+        Assert.Contains("\r\n1;Отдельное дело;;\"'=HYPERLINK(\"\"x\"\")\";;\"Суд; первый\";;;Истец: -5;01.01.2099 10:00;;https://", text);
         Assert.EndsWith("\r\n", text);
 
         string legacy = LegalControl.Csv([card, card]);
