@@ -24,8 +24,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             Id = draft.Id,
             Scope = Scope,
             Provider = LegalProvider.Name,
-            Cases = draft.CaseIds,
-            Requests = draft.RequestIds,
+            Cases = draft.CaseIds ?? [],
+            Requests = draft.RequestIds ?? [],
             CreatedAt = draft.At,
             Status = draft.Status
         }));
