@@ -27,7 +27,7 @@ public class CourtJsonParserTests
         Assert.Equal([("plaintiff", "ООО «Альфа»"), ("defendant", "ООО «Бета»"), ("other", "ФНС")], result.Parties.Select(p => (p.Role, p.Name)));
         Assert.Equal("7700000001", result.Parties[0].Inn);
         CanonicalEvent hearing = Assert.Single(result.Events);
-        Assert.Equal(("2024-04-15", "10:30", "зал 5"), (hearing.Date, hearing.Time, hearing.Place));
+        Assert.Equal(("2024-04-15", "10:30", "зал 5", "kad.hearing"), (hearing.Date, hearing.Time, hearing.Place, hearing.SourceType));
         Assert.Equal(["Определение", "Исковое заявление"], result.Documents.Select(d => d.Type));
         Assert.Single(result.Instances);
         Assert.Equal(("kad", KadUrl), (result.Source, result.Url));

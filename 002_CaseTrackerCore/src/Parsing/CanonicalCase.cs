@@ -166,6 +166,10 @@ public sealed class CanonicalEvent
     [JsonPropertyName("published_at")]
     public string PublishedAt { get; set; } = "";
 
+    /// <summary>Which parser made the event, e.g. "kad.hearing"; provenance, not a case fact.</summary>
+    [JsonPropertyName("source_type")]
+    public string SourceType { get; set; } = "";
+
     [JsonPropertyName("extra")]
     public Dictionary<string, string> Extra { get; set; } = new();
 }

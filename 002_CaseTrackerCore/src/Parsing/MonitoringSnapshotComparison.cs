@@ -83,6 +83,7 @@ public static class MonitoringSnapshotComparison
         JsonArray events = node["events"]!.AsArray();
         foreach (JsonObject value in events.OfType<JsonObject>())
         {
+            value.Remove("source_type");
             JsonObject? extra = value["extra"] as JsonObject;
             string result = Text(value["result"]);
             string source = Text(extra?["Результат"]);
