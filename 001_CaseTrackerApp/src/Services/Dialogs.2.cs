@@ -13,7 +13,7 @@ namespace CaseTracker.App.Services;
 public static partial class Dialogs
 {
     /// <summary>Вход. «Забыли пароль?» подставляет e-mail из поля и ведёт на этап восстановления.</summary>
-    public static async Task<AccountScreen> SignIn(MainPage page, AccountDraft draft)
+    private static async Task<AccountScreen> SignIn(MainPage page, AccountDraft draft)
     {
         var grid = new StackPanel { Spacing = 16, Width = 380 };
         var server = new TextBox { Header = "Сервер", Text = draft.Server, IsReadOnly = true,
@@ -22,13 +22,14 @@ public static partial class Dialogs
         var login = new TextBox { Header = "Логин или e-mail", Text = draft.Email, PlaceholderText = "Вольный",
             Description = "Либо логин, либо email, который сервер хранит отдельно в payload." };
         var password = new PasswordBox { Header = "Пароль", Password = draft.Password };
-        var error = new InfoBar { IsClosable = false, Severity = InfoBarSeverity.Error };
+        // A failed sign-in reopens this screen with its message already shown.
+        var error = new InfoBar { IsClosable = false, Severity = InfoBarSeverity.Error, IsOpen = draft.Problem is not null, Message = draft.Problem ?? "" };
         grid.Children.Add(server);
         grid.Children.Add(login);
         grid.Children.Add(password);
         grid.Children.Add(error);
         var navigated = false;
-        var next = AccountScreen.SignIn;
+        var next = AccountScreen.Close;
         var signIn = new ContentDialog { Title = "Вход", Content = grid, CloseButtonText = "Отмена",
             PrimaryButtonText = "Войти", DefaultButton = ContentDialogButton.Primary,
             SecondaryButtonText = "Создать аккаунт", XamlRoot = page.XamlRoot };
@@ -88,18 +89,48 @@ public static partial class Dialogs
             next = AccountScreen.Register;
             signIn.Hide();
         };
+        signIn.PrimaryButtonClick += (_, args) =>
+        {
+            // Setting Cancel keeps the dialog open so the error can be seen. The login is rejected
+            // when it is blank or whitespace, but the password is rejected only when it is empty,
+            // so a password made of spaces gets through.
+            if (string.IsNullOrWhiteSpace(login.Text) || string.IsNullOrEmpty(password.Password))
+            {
+                args.Cancel = true;
+                error.Message = "Введите email или логин и пароль.";
+                error.IsOpen = true;
+            }
+        };
         var r = await signIn.ShowAsync();
         // The secondary button and the "create" link both lead to Register. Any other close
-        // returns whatever next holds, which is SignIn unless a handler changed it.
+        // returns whatever next holds, which is Close unless a handler changed it.
         if (r == ContentDialogResult.Secondary)
         {
             next = AccountScreen.Register;
             return next;
         }
+        if (r == ContentDialogResult.Primary)
+        {
+            // The password is read only after the dialog has closed, and the box is cleared at once.
+            var secret = password.Password;
+            password.Password = "";
+            draft.Email = login.Text ?? "";
+            draft.Server = server.Text ?? "";
+            try
+            {
+                await page.Vm.SignInAsync(draft.Server, draft.Email, secret);
+            }
+            catch (Exception problem)
+            {
+                // Any failure returns to the sign-in screen with the message shown there.
+                draft.Problem = AccountProblem(problem);
+                return AccountScreen.SignIn;
+            }
+        }
         return next;
     }
 
-    public static async Task<AccountScreen> Register(MainPage page, AccountDraft draft)
+    private static async Task<AccountScreen> Register(MainPage page, AccountDraft draft)
     {
         var grid = new StackPanel { Spacing = 14, Width = 420 };
         grid.Children.Add(new TextBlock { Text = "Данные участника", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
@@ -279,9 +310,9 @@ public static partial class Dialogs
 
     /// <summary>
     /// Returns Register only when the "back to account data" button was used. Closing with "Готово"
-    /// or "Назад" returns Confirm.
+    /// or "Назад" ends the account flow.
     /// </summary>
-    public static async Task<AccountScreen> Confirm(MainPage page, AccountDraft draft)
+    private static async Task<AccountScreen> Confirm(MainPage page, AccountDraft draft)
     {
         var alive = true;
         var navigated = false;
@@ -363,7 +394,7 @@ public static partial class Dialogs
             }
         };
         await dialog.ShowAsync();
-        return navigated ? next : AccountScreen.Confirm;
+        return navigated ? next : AccountScreen.Close;
     }
 
     public static async Task PreservationHistory(MainPage page, SnapshotView snapshot)

@@ -81,58 +81,6 @@ public static partial class Dialogs
             await page.Vm.SaveScheduleAsync(item, frequency.SelectedIndex, active.IsOn);
     }
 
-    public static async Task<AccountScreen> ShowRegisterAsync(MainPage page, AccountDraft draft)
-    {
-        var message = Id(Text(ConfirmText(draft)), "SoltedexConfirmText");
-        var error = new InfoBar { Severity = InfoBarSeverity.Error, IsClosable = false,
-            IsOpen = draft.ConfirmProblem != null, Message = draft.ConfirmProblem ?? "" };
-        var resendError = new InfoBar { Severity = InfoBarSeverity.Error, IsClosable = false };
-        var resend = Id(new Button { Content = "Отправить письмо ещё раз",
-            HorizontalAlignment = HorizontalAlignment.Stretch }, "SoltedexResend");
-        var retry = Id(new Button { Content = "Повторить регистрацию",
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            Visibility = draft.ConfirmProblem != null ? Visibility.Visible : Visibility.Collapsed }, "SoltedexRetryRegister");
-        var panel = new StackPanel { Spacing = 12, MinWidth = 320, MaxWidth = 420 };
-        panel.Children.Add(Text("Ссылка из письма открывается на сайте и включает учётную запись."));
-        panel.Children.Add(error);
-        panel.Children.Add(message);
-        panel.Children.Add(resendError);
-        panel.Children.Add(resend);
-        panel.Children.Add(retry);
-        var dialog = Dialog(page, "Подтвердите почту", panel, "Перейти ко входу", "Закрыть");
-        var alive = true; var navigated = false; var next = AccountScreen.Close;
-        // Retry ends the dialog through Hide, so ShowAsync reports no button; the navigated flag
-        // is what tells this apart from the user closing the dialog.
-        void retryEvent(object? s, RoutedEventArgs a) { next = AccountScreen.Register; navigated = true; dialog.Hide(); }
-        // async void because it is an event handler: every exception has to be caught inside, or
-        // it would reach the UI thread unhandled.
-        async void resendEvent(object? s, RoutedEventArgs a)
-        {
-            if (s is not Button b) return; b.IsEnabled = false; resendError.IsOpen = false;
-            page.Vm.Working("Отправляем письмо…");
-            // When a verification is already pending and the failure is not an API error, the
-            // registration is counted as accepted and the user is pointed to their mail instead of
-            // shown an error.
-            try { await page.Vm.Api.RegisterAsync(draft.Login, draft.Password); await page.Vm.Api.SaveSessionAsync(); page.Vm.Notify("Письмо отправлено ещё раз.", true); }
-            catch (Exception e) { if (!string.IsNullOrWhiteSpace(page.Api.PendingVerification) && e is not SoltedexApiException) { page.Vm.Notify("Регистрация принята, посмотрите почту.", true); return; } resendError.Message = e is InvalidOperationException || e is SoltedexApiException ? e.Message : NetMessage(e); resendError.IsOpen = true; }
-            finally { if (alive) b.IsEnabled = true; page.Vm.Ready(); }
-        }
-        // Closed clears the password once the dialog is gone, so a resend still running afterwards
-        // sends an empty password; alive stops that resend from re-enabling a button that is no
-        // longer shown.
-        dialog.Closed += (s, a) => { alive = false; draft.Password = ""; };
-        retry.Click += retryEvent; resend.Click += resendEvent;
-        var result = await dialog.ShowAsync();
-        // The problem is cleared on every exit path, so the next screen starts without the old
-        // error.
-        draft.Problem = null;
-        if (!navigated) return result == ContentDialogResult.Primary ? AccountScreen.SignIn : AccountScreen.Close;
-        // Task.Yield lets the dialog finish closing before the caller opens the next account
-        // screen, since only one ContentDialog can be open at a time.
-        await Task.Yield();
-        return next;
-    }
-
     public static async Task RestoreAsync(MainPage page)
     {
         if (!page.Vm.CanEdit) return;
