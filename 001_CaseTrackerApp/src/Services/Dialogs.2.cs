@@ -414,7 +414,7 @@ public static partial class Dialogs
             destination.FileTypeChoices.Add("Исходные данные Soltedex", [".json"]);
             // In a WinUI 3 desktop app a picker must be tied to a window handle before it is
             // shown, otherwise showing it fails.
-            WinRT.Interop.InitializeWithWindow.Initialize(destination, Host.MainWindowHandle);
+            WinRT.Interop.InitializeWithWindow.Initialize(destination, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
             var chosen = await destination.PickSaveFileAsync();
             // A null result means the user cancelled the picker, so nothing is written.
             if (chosen is null) return;
@@ -428,7 +428,7 @@ public static partial class Dialogs
             var picker = new ComboBox
             {
                 Header = "С какой версией сравнивать",
-                ItemsSource = page.Vm.History,
+                ItemsSource = page.Vm.Snapshots,
                 DisplayMemberPath = "VersionNo",
                 SelectedValuePath = "VersionNo",
             };

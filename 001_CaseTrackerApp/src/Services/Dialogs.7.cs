@@ -13,7 +13,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task ImportCardAsync(MainPage page)
+    public static async Task ImportAsync(MainPage page)
     {
         // Import is refused in demo mode.
         if (page.Vm.IsDemo)
@@ -48,7 +48,11 @@ public static partial class Dialogs
         await page.Vm.ImportAsync(source.Text.Trim(), text);
     }
 
-    public static async Task PrepareLegalRequestAsync(MainPage page)
+    /// <summary>
+    /// The «Живой контроль» request form. The given cases start selected, through the request that
+    /// covers them where there is one, and a question for the lawyer fills the comment.
+    /// </summary>
+    public static async Task LegalControlAsync(MainPage page, IEnumerable<Guid>? caseIds = null, string? question = null)
     {
         if (!page.Vm.CanEdit)
             return;
@@ -56,13 +60,15 @@ public static partial class Dialogs
         var provider = page.Vm.LegalProvider;
         var all = page.Vm.AvailableCards.ToList();
         var available = page.Vm.AvailableRequests.ToList();
+        var preset = LegalControl.Resolve(available, all, caseIds ?? []);
         var requestList = Id(new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 150 },
             "LegalRequestSelection", "Запросы для услуги «Живой контроль»");
         foreach (var request in available)
             requestList.Items.Add(Id(new ListViewItem
             {
                 Content = request.Title + " · " + request.Input,
-                Tag = request
+                Tag = request,
+                IsSelected = preset.RequestIds.Contains(request.Id)
             }, "LegalRequest-" + request.Id));
         var caseList = Id(new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 150 },
             "LegalCaseSelection", "Отдельные дела для услуги «Живой контроль»");
@@ -74,7 +80,8 @@ public static partial class Dialogs
             caseList.Items.Add(Id(new ListViewItem
             {
                 Content = first.Data.Case.Number + " · " + first.Data.Case.CourtName,
-                Tag = first
+                Tag = first,
+                IsSelected = group.Any(c => preset.CaseIds.Contains(c.Id))
             }, "LegalCase-" + first.Id));
         }
         List<CaseTracker.Core.Observation> SelectedRequests() =>
@@ -84,35 +91,15 @@ public static partial class Dialogs
             caseList.SelectedItems.OfType<ListViewItem>()
                 .Select(item => item.Tag).OfType<TrackedCase>().ToList();
         var estimate = Id(Text("Выберите запросы или дела"), "LegalEstimate");
-        requestList.SelectionChanged += (_, _) =>
-        {
-            // Case ids from requests and single cases go into one set, so a case picked both ways
-            // is counted once; ids not present in the available cards are dropped by the count
-            // below.
-            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
-                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
-            var count = all.Count(c => ids.Contains(c.Id));
-            // Each started block of 1000 monitorings counts as one month: 1 selected case gives 1
-            // month, 1000 give 1, 1001 give 2.
-            var months = (int)Math.Ceiling(count / 1000.0);
-            // The fee has a floor of 500: 1 month gives max(500, 300) = 500, 3 months give 900.
-            // Zero selections still show 500 because Math.Max applies before any count check.
-            var fee = Math.Max(500, months * 300);
-            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
-        };
-        caseList.SelectionChanged += (_, _) =>
-        {
-            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
-                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
-            var count = all.Count(c => ids.Contains(c.Id));
-            var months = (int)Math.Ceiling(count / 1000.0);
-            var fee = Math.Max(500, months * 300);
-            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
-        };
+        // The estimate is the provider's tariff applied the same way as in the letter, so a case
+        // picked both as a request and as a single case is counted once.
+        void ShowEstimate() => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
+        requestList.SelectionChanged += (_, _) => ShowEstimate();
+        caseList.SelectionChanged += (_, _) => ShowEstimate();
         var name = Id(new TextBox { Header = "Ваше имя", MaxLength = 200 }, "LegalName");
         var contact = Id(new TextBox { Header = "Телефон или почта", MaxLength = 250 }, "LegalContact");
         var comment = Id(new TextBox { Header = "Комментарий", AcceptsReturn = true,
-            TextWrapping = TextWrapping.Wrap, MaxLength = 5000 }, "LegalComment");
+            TextWrapping = TextWrapping.Wrap, MaxLength = 5000, Text = question ?? "" }, "LegalComment");
         var panel = new StackPanel { Spacing = 12, MinWidth = 280, MaxWidth = 600 };
         foreach (UIElement item in new UIElement[]
         {
@@ -125,12 +112,14 @@ public static partial class Dialogs
             name,
             contact,
             comment,
-            Text("Расчёт предварительный. После подготовки сохраните черновик .eml с таблицей CSV " +
-                 "и откройте его в почтовой программе. Вы отправляете письмо самостоятельно.")
+            Text("Расчёт предварительный. Письмо с таблицей дел откроется в почтовой программе. " +
+                 "Вы отправляете письмо самостоятельно.")
         })
             panel.Children.Add(item);
         var dialog = Dialog(page, "Живой контроль", Scroll(panel),
             "Подготовить письмо", "Отмена");
+        // Preselected rows are in the lists' selection once the dialog has opened.
+        if (preset.RequestIds.Count + preset.CaseIds.Count > 0) dialog.Opened += (_, _) => ShowEstimate();
         // Cancelling the click keeps the dialog open, so an empty selection never reaches the
         // draft code below.
         dialog.PrimaryButtonClick += (_, args) =>
@@ -147,44 +136,22 @@ public static partial class Dialogs
             return;
         var selectedRequests = SelectedRequests();
         var selectedCases = SelectedCases();
-        var ids = selectedRequests.SelectMany(r => r.CaseIds)
-            .Concat(selectedCases.Select(c => c.Id)).ToHashSet();
-        // The card list is filtered from the snapshot taken when the dialog opened, not from the
-        // live collection.
-        var cards = all.Where(c => ids.Contains(c.Id)).ToList();
-        var draft = new LegalControlDraft(
-            Guid.NewGuid(), name.Text, contact.Text, comment.Text,
-            selectedRequests.Select(r => r.Id).ToList(),
-            cards.Select(c => c.Id).ToList(), DateTimeOffset.UtcNow,
-            "Письмо подготовлено"
-        );
-        var picker = new FileSavePicker { SuggestedFileName = "CaseTracker-живой-контроль" };
-        picker.FileTypeChoices.Add("Черновик письма с CSV", new List<string> { ".eml" });
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
-        var file = await picker.PickSaveFileAsync();
-        // Checked again because the save picker is another await during which the scope can
-        // change.
-        if (file is null || scope != page.Vm.Scope) return;
-        // Set inside the ExecuteAsync callback and read after it, so the file is launched only
-        // when preparation reported success.
-        var prepared = false;
+        var tariff = new LegalControlTariff(provider.First, provider.Next, provider.IncludedSources, provider.ExtraSource);
+        var order = LegalControl.Compose(selectedRequests, LegalControl.Group(selectedCases), all, tariff);
+        // The card list is the snapshot taken when the dialog opened, not the live collection.
+        var letter = new LegalControlLetter(name.Text, contact.Text, "", comment.Text, order, all, tariff);
         await page.Vm.ExecuteAsync(async _ =>
         {
-            var result = await new LegalControlService(
-                page.Vm.Storage.BasePath, AppState.LocationFor(page.Vm.LegalProvider))
-                .PrepareAndSaveAsync(cards, draft, file.Path);
-            prepared = result.Succeeded;
-            page.Vm.ApplyLegalResult(result, result.Draft);
-            page.Vm.Status = result.Message + "; " + result.Version;
+            var (mail, message) = await LegalControlMail.ComposeAsync(letter, provider.Email);
+            // Only a letter that reached the mail program goes into the history.
+            if (mail == LegalMailResult.Opened && scope == page.Vm.Scope)
+                await page.Vm.RecordLegalControlAsync(order);
+            if (message.Length > 0)
+                page.Vm.Notify(message, mail == LegalMailResult.Failed);
         });
-        // When the system cannot open the .eml file, the user gets its path to open it manually.
-        if (prepared && scope == page.Vm.Scope &&
-            !await Windows.System.Launcher.LaunchFileAsync(file))
-            page.Vm.Notify("Черновик сохранён. Откройте файл в почтовой программе: " +
-                file.Path, false);
     }
 
-    public static async Task ShowLegalHistoryAsync(MainPage page)
+    public static async Task LegalHistoryAsync(MainPage page)
     {
         try
         {

@@ -64,14 +64,16 @@ public static partial class Dialogs
         // Switching an edited query between computer and server while its last result or error
         // reads as active sets keepPause, which blocks saving; switching back to the saved mode,
         // or an inactive status, clears it.
-        server.Toggled += (_, _) => { if (editing && input.IsEnabled) { if (server.IsOn == original!.IsServer || !HistoryRow.IsActiveText(original.LastResult ?? original.LastError ?? string.Empty)) keepPause = false; else if (!keepPause) { keepPause = true; info.Text = "Пауза перед запуском в новом режиме обязательна."; } } };
+        server.Toggled += (_, _) => { if (editing && input.IsEnabled) { if (server.IsOn == original!.IsServer || !HistoryRow.IsActiveText(original.LastRunSummary ?? original.LastError ?? string.Empty)) keepPause = false; else if (!keepPause) { keepPause = true; info.Text = "Пауза перед запуском в новом режиме обязательна."; } } };
         CourtSelection courts = original is null ? new([]) : CourtSelection.From(original);
         string? owner = page.Vm.Scope;
         var courtPanel = new StackPanel { Spacing = 8 };
         courtPanel.Visibility = participant ? Visibility.Visible : Visibility.Collapsed;
         var chooseCourts = Id(new Button { Content = "Выбрать суды", HorizontalAlignment = HorizontalAlignment.Stretch }, "ChooseCourts");
         var courtSummary = Id(Text(""), "AddCourtSummary");
-        void RefreshCourts() => courtSummary.Text = courts.Summary;
+        void RefreshCourts() => courtSummary.Text = courts.Items.Count == 0
+                ? "Суды не выбраны."
+                : string.Join("\n", courts.Items.Select(i => i.DisplayName));
         courtPanel.Children.Add(chooseCourts);
         courtPanel.Children.Add(courtSummary);
         courtPanel.Children.Add(Text(page.Vm.IsConnected
@@ -189,7 +191,7 @@ public static partial class Dialogs
         Observation value = original is null ? new() : JsonSerializer.Deserialize<Observation>(JsonSerializer.Serialize(original, CaseRepository.Json), CaseRepository.Json)!;
         // Only an absolute https link counts as a URL; anything else in case mode, including http
         // links, is stored as a case number. Active is forced off when not signed in.
-        value.Title = title.Text.Trim(); value.Input = input.Text.Trim(); value.Kind = all ? MonitoringRequestKind.Participant : Uri.TryCreate(input.Text.Trim(), UriKind.Absolute, out var link) && link.Scheme == "https" ? MonitoringRequestKind.Url : MonitoringRequestKind.CaseNumber; value.IsServer = server.IsOn; value.Schedule = schedule.SelectedIndex; value.Active = page.Vm.IsConnected && active.IsOn; value.From = from.Date is { } f1 ? f1.DateTime : null; value.Until = until.Date is { } u1 ? u1.DateTime : null; value.CaseKinds = caseKindValues[caseKinds.SelectedIndex];
+        value.Title = title.Text.Trim(); value.Input = input.Text.Trim(); value.Kind = all ? MonitoringRequestKind.Filter : Uri.TryCreate(input.Text.Trim(), UriKind.Absolute, out var link) && link.Scheme == "https" ? MonitoringRequestKind.DirectUrl : MonitoringRequestKind.Uid; value.IsServer = server.IsOn; value.Schedule = schedule.SelectedIndex; value.Active = page.Vm.IsConnected && active.IsOn; value.From = from.Date is { } f1 ? f1.DateTime : null; value.Until = until.Date is { } u1 ? u1.DateTime : null; value.CaseKinds = caseKindValues[caseKinds.SelectedIndex];
         // Courts are written only for participant searches; known cases keep whatever the copied
         // original held.
         if (all) courts.Apply(value);
@@ -197,7 +199,7 @@ public static partial class Dialogs
         if (editing) await page.Vm.UpdateObservationAsync(value, action == ContentDialogResult.Primary);
         else await page.Vm.AddObservationAsync(value, action == ContentDialogResult.Primary);
     }
-    public static async Task ShowHistoryAsync(MainPage page)
+    public static async Task RecentRunsAsync(MainPage page)
     {
         var rows = new ListView { ItemsSource = page.Vm.RecentRuns.Select(r => $"{r.Date}\n{r.Title}\n{r.Detail}").ToList(), MaxHeight = 420, MinWidth = 280, MaxWidth = 600 };
         await Dialog(page, "Последние запуски запросов", Id(rows, "RecentRuns", "Последние запуски запросов"), "Готово", "Закрыть").ShowAsync();

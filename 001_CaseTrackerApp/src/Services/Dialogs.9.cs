@@ -7,7 +7,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task RequestsAsync(MainPage page)
+    public static async Task RequestDetailsAsync(MainPage page)
     {
         if (page.Vm.SelectedObservation?.Item == null) return;
         // The scope is captured before the dialog opens; if it changes while the dialog is up, the
@@ -81,7 +81,7 @@ public static partial class Dialogs
             await page.Vm.SaveScheduleAsync(item, frequency.SelectedIndex, active.IsOn);
     }
 
-    public static async Task RestoreAsync(MainPage page)
+    public static async Task RestoreBackupAsync(MainPage page)
     {
         if (!page.Vm.CanEdit) return;
         // The scope is checked again after the file picker and after the confirmation, so a backup
@@ -97,6 +97,10 @@ public static partial class Dialogs
         // Close is the default button, so pressing Enter cancels this destructive replacement.
         dialog.DefaultButton = ContentDialogButton.Close;
         if (await dialog.ShowAsync() != ContentDialogResult.Primary || scope != page.Vm.Scope) return;
-        await page.Vm.ExecuteAsync(t => page.Vm.Api.ImportAsync(file.Path, t), false);
+        await page.Vm.ExecuteAsync(async t =>
+        {
+            await page.Vm.Repository.RestoreOwnerAsync(scope, file.Path, t);
+            await page.Vm.ReloadAsync(t);
+        }, false);
     }
 }
