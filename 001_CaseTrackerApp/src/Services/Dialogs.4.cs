@@ -248,7 +248,7 @@ public static partial class Dialogs
             lifetime.Cancel();
         }
 
-        internal bool SameAccount()
+        internal bool Same()
         {
             // The dialog is bound to the scope and connection state it opened with; a sign-in,
             // sign-out or reconnect in the meantime makes it stale.

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CaseTracker.Core;
-using CaseTracker.Core.Models;
 using CaseTracker.Core.Parsing;
 using CaseTracker.App.ViewModels;
 using Microsoft.UI;
@@ -112,54 +111,4 @@ public static partial class Dialogs
         return await dialog.ShowAsync() == ContentDialogResult.Primary && !token.IsCancellationRequested;
     }
 
-    public static async Task<CaseTracker.Core.CourtSelection?> ChooseCourtsAsync(MainPage page, string kinds, JsonElement? instances, CaseTracker.Core.CourtSelection initial)
-    {
-        // Null is returned when there is nothing to choose, meaning instances is not an array or
-        // has fewer than two options, and callers treat it like "don't change courts".
-        if (instances is not { ValueKind: JsonValueKind.Array }) return null;
-        var options = CaseTracker.Core.CourtRuleEditor.Options(instances.Value);
-        if (options.Count < 2) return null;
-        var column = new StackPanel { Spacing = 16 };
-        column.Children.Add(Text("Отметьте инстанции, которые проверяются на этом компьютере этой карточкой.", muted: true));
-        // Arbitration is listed before general jurisdiction. KindSections and CheckRows read the
-        // boxes back from this layout, so it must stay in this shape.
-        foreach (var kind in new[] { CaseKind.Arbitration, CaseKind.GeneralJurisdiction })
-        {
-            var kindOptions = options.Where(o => o.Kind == kind).ToArray();
-            if (kindOptions.Length == 0) continue;
-            column.Children.Add(new TextBlock { Text = CourtRuleEditor.KindLabel(kind), Style = (Style)Application.Current.Resources["BodyStrongTextBlockStyle"] });
-            foreach (var option in kindOptions)
-                column.Children.Add(Id(new CheckBox
-                {
-                    Content = CourtStatement.Label(kind, option.Code),
-                    Tag = option.Kind + "\u001F" + option.Code,
-                    IsChecked = initial.SelectAll || initial.Kind == kind && initial.Codes.Contains(option.Code)
-                }, "CourtOption:" + option.Kind + ":" + option.Code));
-        }
-        var dialog = Dialog(page, "Какие суды проверить сейчас", new StackPanel { MaxWidth = 480, MaxHeight = 520, Children = { new ScrollViewer { Content = column } } }, "Выбрать", "Суды не менять");
-        dialog.DefaultButton = ContentDialogButton.Close;
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
-        var checks = KindSections(column).SelectMany(CheckRows).Where(c => c.IsChecked == true).ToArray();
-        // Tag holds kind and code joined by the unit separator, so this splits back to [kind,
-        // code]. ToDictionary throws if two checked boxes share a kind; nothing stops several
-        // codes of one kind being ticked.
-        var chosen = checks.Select(c => c.Tag!.ToString()!.Split('\u001F')).ToDictionary(parts => parts[0], parts => parts[1]);
-        // When the card already has a single kind and the kinds string contains '-', combined
-        // internet codes are asked for.
-        var combinedInternet = initial.Kind is CaseKind.Arbitration or CaseKind.GeneralJurisdiction && kinds.Contains('-');
-        var allowed = CaseTracker.Core.CourtRuleEditor.PossibleInternetCodes(instances.Value, combinedInternet);
-        var kindsToCheck = kinds.Where(allowed.Keys.Contains);
-        // "All" needs every kind from kinds that has an allowed internet code to be ticked with
-        // exactly that code; an empty kindsToCheck never counts as all, since Count() > 0 is
-        // required.
-        var allSelected = kindsToCheck.Count() > 0 && kindsToCheck.All(kind => chosen.TryGetValue(kind.ToString(), out var code) && code == allowed[kind]);
-        if (allSelected) return new(initial.Kind, [], true);
-        // Anything other than exactly one distinct kind, including nothing ticked, is rejected
-        // with a notice and returns null, the same result as cancelling.
-        if (chosen.Count != 1) { page.Vm.Notify("Выберите одну инстанцию или все опубликованные.", true); return null; }
-        var pair = chosen.Single();
-        // The key is the kind's string form, and its first char is cast back to the kind, so this
-        // relies on each kind's string being a single char.
-        return new((char)pair.Key[0], [pair.Value], false);
-    }
 }

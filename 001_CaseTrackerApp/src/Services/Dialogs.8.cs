@@ -1,4 +1,3 @@
-using CaseTracker.App.Helpers;
 using CaseTracker.App.ViewModels;
 using CaseTracker.Core;
 using CaseTracker.Core.Parsing;
