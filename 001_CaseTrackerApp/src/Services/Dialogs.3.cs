@@ -21,10 +21,19 @@ public static partial class Dialogs
         // 560; a 500-pixel page gives 260, raised to the 300 floor.
         private void PageSizeChanged(object sender, SizeChangedEventArgs e) => viewport.MaxHeight = Math.Clamp(page.ActualHeight - 240, 300, 560);
 
+        // Resets every field of the regional form and drops editingRegion, so the next apply adds
+        // a new selection instead of replacing the one being edited.
         private void ResetRegion()
         {
-            editingRegion = null; regionalTitle.Text = ""; regions.Text = ""; allRegions.IsChecked = false; exclusions.Text = ""; parentCourt.Text = ""; regions.IsEnabled = regionSearch.IsEnabled = parentCourt.IsEnabled = true;
-            regionalTypes.SelectedItems.Clear(); applyRegion.Content = "Добавить выборку";
+            editingRegion = null;
+            regionalTitle.Text = "";
+            regions.Text = "";
+            allRegions.IsChecked = false;
+            parentCourt.Text = "";
+            regionalTypes.SelectedItems.Clear();
+            exclusions.Text = "";
+            regions.IsEnabled = regionSearch.IsEnabled = parentCourt.IsEnabled = true;
+            applyRegion.Content = "Добавить выборку";
         }
 
         // Loads the stored selection JSON back into the form; each property is read only when the

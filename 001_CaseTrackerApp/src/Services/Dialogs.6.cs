@@ -213,8 +213,6 @@ public static partial class Dialogs
             // handlers.
             allRegions.Click += (_, _) => { changing = true; regions.Text = allRegions.IsChecked == true ? "" : regions.Text; regions.IsEnabled = allRegions.IsChecked != true; changing = false; };
             applyRegion.Click += (_, _) => ApplyRegion();
-            // Resets every field of the regional form and drops editingRegion, so the next apply adds
-            // a new selection instead of replacing the one being edited.
             newRegion.Click += (_, _) => ResetRegion();
             loadSets.Click += async (_, _) => await LoadSetsAsync();
             useSet.Click += AddSetClick;
