@@ -247,13 +247,6 @@ public static partial class Dialogs
         await PreservationHistory(page, page.Vm.Snapshots[^1]);
     }
 
-    private static string? SelectedHash(Microsoft.UI.Xaml.Controls.ListView box)
-    {
-        return box.SelectedValue as string;
-    }
-
-
-
     internal static TextBlock Strong(string text)
     {
         TextBlock value = new() { Text = text };
