@@ -248,7 +248,7 @@ public static partial class Dialogs
             lifetime.Cancel();
         }
 
-        internal bool SameAccount()
+        internal bool Same()
         {
             // The dialog is bound to the scope and connection state it opened with; a sign-in,
             // sign-out or reconnect in the meantime makes it stale.
@@ -368,9 +368,9 @@ public static partial class Dialogs
             while (next != AccountScreen.Close)
                 next = next switch
                 {
-                    AccountScreen.SignIn => await ShowSignIn(page, draft),
-                    AccountScreen.Register => await ShowRegister(page, draft),
-                    AccountScreen.Confirm => await ShowConfirm(page, draft),
+                    AccountScreen.SignIn => await SignIn(page, draft),
+                    AccountScreen.Register => await Register(page, draft),
+                    AccountScreen.Confirm => await Confirm(page, draft),
                     AccountScreen.PasswordSent => await ShowPasswordSent(page, draft),
                     _ => AccountScreen.Close,
                 };
