@@ -74,7 +74,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице не найдены данные карточки дела. Возможно, сайт изменил разметку.",
-                retryable: true);
+                isTransient: true);
         }
 
         return snapshot;
@@ -89,7 +89,7 @@ public sealed partial class CourtPageParser
         // dropping the address.
         if (string.IsNullOrWhiteSpace(html))
         {
-            throw new CourtMonitoringException("Сайт суда вернул пустую страницу.", retryable: true);
+            throw new CourtMonitoringException("Сайт суда вернул пустую страницу.", isTransient: true);
         }
 
         var document = new HtmlDocument();
@@ -110,7 +110,7 @@ public sealed partial class CourtPageParser
             CourtPortal.TatarstanMagistrate => ParseTatarstan(document, address),
             _ => throw new CourtMonitoringException(
                 "Автоматический парсер для этого судебного портала пока недоступен.",
-                retryable: false),
+                isTransient: false),
         };
         // Every portal result gets the requested address here, even when the portal parser already
         // set Url.
@@ -121,7 +121,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "В ответе суда не найден номер запрошенной карточки.",
-                retryable: true);
+                isTransient: true);
         }
 
         // The format keeps the capture offset (for example +03:00) and uses the invariant culture,
@@ -151,7 +151,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице не найдена карточка дела mos-gorsud/mos-sud. Возможно, сайт показал проверку доступа.",
-                retryable: true);
+                isTransient: true);
         }
 
         var header = new CanonicalCaseHeader { CourtName = MoscowCourtName(document, address.Uri) };
@@ -303,7 +303,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице ГАС «Правосудие» не найдены таблицы карточки дела. Возможно, получена captcha.",
-                retryable: true);
+                isTransient: true);
         }
 
         var header = new CanonicalCaseHeader
@@ -526,7 +526,7 @@ public sealed partial class CourtPageParser
         // card.
         if (document.DocumentNode.Descendants("h2").Any(node => HasClass(node, "vs-not-found")))
         {
-            throw new CourtMonitoringException("Верховный Суд РФ не нашёл указанную карточку.", retryable: false);
+            throw new CourtMonitoringException("Верховный Суд РФ не нашёл указанную карточку.", isTransient: false);
         }
 
         List<HtmlNode> items = document.DocumentNode.Descendants()
@@ -536,7 +536,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице Верховного Суда не найдена карточка производства.",
-                retryable: true);
+                isTransient: true);
         }
 
         // Карточка выбирается по идентификатору из последнего сегмента адреса;
@@ -558,7 +558,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице Верховного Суда не найдена запрошенная карточка.",
-                retryable: false);
+                isTransient: false);
         }
 
         var header = new CanonicalCaseHeader
@@ -1039,7 +1039,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "Сайт суда показал форму с проверочным кодом; автоматическая проверка этого портала пока не поддержана.",
-                retryable: false);
+                isTransient: false);
         }
 
         string normalized = VisibleText(document.DocumentNode).ToLowerInvariant();
@@ -1047,14 +1047,14 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "Сайт суда потребовал captcha или временно ограничил автоматические запросы.",
-                retryable: true);
+                isTransient: true);
         }
 
         if (MaintenanceMarkers.Any(marker => normalized.Contains(marker, StringComparison.Ordinal)))
         {
             throw new CourtMonitoringException(
                 "Сайт суда сообщает, что сведения временно недоступны. Попробуйте позже.",
-                retryable: true);
+                isTransient: true);
         }
     }
 

@@ -176,7 +176,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице не найден номер дела мирового судьи Татарстана.",
-                retryable: true);
+                isTransient: true);
         }
         return result;
     }
@@ -195,7 +195,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице Верховного Суда нет данных карточки. Сохранённые сведения не изменены.",
-                retryable: true);
+                isTransient: true);
         }
 
         // The last path segment is compared with the claim id as text. S turns numeric ids into
@@ -207,7 +207,7 @@ public sealed partial class CourtPageParser
         {
             throw new CourtMonitoringException(
                 "На странице Верховного Суда не найдена запрошенная карточка.",
-                retryable: true);
+                isTransient: true);
         }
 
         var result = new CanonicalCase { Source = "vsrf", ParserId = "vsrf", Url = address.Uri.AbsoluteUri };

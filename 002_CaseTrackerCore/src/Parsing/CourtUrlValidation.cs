@@ -34,10 +34,10 @@ public sealed class CourtMonitoringException : Exception
     /// <summary>
     /// Retryable defaults to true; pass false when retrying the same address cannot succeed.
     /// </summary>
-    public CourtMonitoringException(string message, bool retryable = true, Exception? innerException = null)
+    public CourtMonitoringException(string message, bool isTransient = true, Exception? innerException = null)
         : base(message, innerException)
     {
-        Retryable = retryable;
+        Retryable = isTransient;
     }
 
     public bool Retryable { get; }
