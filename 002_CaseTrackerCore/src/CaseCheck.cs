@@ -18,14 +18,14 @@ public sealed class CaseCheck
     public string Error { get; set; } = string.Empty;
     public string SnapshotJson { get; set; } = string.Empty;
     public bool HistoricalSnapshot { get; set; }
-    public string TrackPublicationJson { get; set; } = string.Empty;
+    public string? TrackPublicationJson { get; set; }
     public DateTimeOffset? SnapshotStoredAt { get; set; }
     public bool PendingPublication { get; set; }
     public bool Published { get; set; }
     public bool TrackPublished { get; set; }
-    public string CasePublicationJson { get; set; } = string.Empty;
-    public string CasePublicationOperationId { get; set; } = string.Empty;
-    public string PublicationError { get; set; } = string.Empty;
+    public string? CasePublicationJson { get; set; }
+    public string? CasePublicationOperationId { get; set; }
+    public string? PublicationError { get; set; }
     /// <summary>Idempotency key of the check's publication; fixed when the check is made.</summary>
     public string? OperationId { get; set; }
     /// <summary>

@@ -292,9 +292,10 @@ public sealed class SoltedexSync
             // Checks for cases the server has not yet confirmed (ServerUsn below 0) wait for a
             // later sync.
             if (!cards.Any(c => c.Id == check.CaseId && c.ServerUsn >= 0)) continue;
+            bool failed = check.Status == CaseCheckStatus.Failed;
             // Case data is published before the check so the server card reflects the facts the
-            // check refers to.
-            await PublishCaseDataAsync(check, token).ConfigureAwait(false);
+            // check refers to. A failed check has no snapshot and sends only its error.
+            if (!failed) await PublishCaseDataAsync(check, token).ConfigureAwait(false);
             if (check.OperationId == null || check.SnapshotJson == null)
                 throw new InvalidDataException("Снимок проверки отсутствует.");
             var body = new JsonObject
@@ -302,7 +303,8 @@ public sealed class SoltedexSync
                 ["guid"] = check.Id.ToString(), ["monitoring_case"] = check.CaseId.ToString(), ["source"] = check.Executor,
                 ["error_message"] = check.Error, ["have_changes"] = check.Changed
             };
-            if (check.SnapshotVersion == 1)
+            if (failed) body["track_shot"] = null;
+            else if (check.SnapshotVersion == 1)
             {
                 using (JsonDocument legacy = JsonDocument.Parse(check.SnapshotJson))
                     body["track_shot"] = JsonValue.Create(legacy.RootElement.Clone());
@@ -331,6 +333,9 @@ public sealed class SoltedexSync
                 check.OperationId, token).ConfigureAwait(false);
             if (!result.TryGetProperty("item", out JsonElement item) || ParseGuid(item, "guid") != check.Id)
                 throw new InvalidDataException("Soltedex не подтвердил результат проверки.");
+            // A confirmed check leaves the queue, so a later sync does not send it again.
+            check.PendingPublication = false; check.Published = check.TrackPublished = true;
+            await _repository.SaveAsync(scope, "check", check.Id.ToString(), check, token).ConfigureAwait(false);
         }
     }
 
@@ -729,7 +734,11 @@ public sealed class SoltedexSync
         };
     }
 
-    private static string Kind(string resource) => resource switch { "request" => "observation", "event" => "change", _ => resource };
+    /// <summary>
+    /// Local record kind of a server resource. The server's checks are runs of a request; the
+    /// per-case "check" records are built from the tracks that come with each case.
+    /// </summary>
+    private static string Kind(string resource) => resource switch { "request" => "observation", "check" => "run", "event" => "change", _ => resource };
     /// <summary>
     /// is_deleted counts as true for JSON true or any nonzero integer.
     /// </summary>
