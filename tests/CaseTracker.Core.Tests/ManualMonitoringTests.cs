@@ -71,6 +71,30 @@ public class ManualMonitoringTests
         Assert.Equal(check.Error, Assert.Single(await db.Repo.LoadAsync<TrackedCase>("local", "case")).LastError);
         Assert.Equal(1, await db.Repo.SnapshotCountAsync("local", card.Id));
     }
+
+    [Fact]
+    public async Task LocalRequestLeavesSearchesToTheServerAndRecordsAFailureOnItsCard()
+    {
+        using var db = await TempDb.CreateAsync();
+        var failing = false;
+        var http = new FakeHttp((_, _) => failing ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) : FakeHttp.Html(CourtPages.Moscow()));
+        using var manual = new ManualMonitoring(db.Repo, new DirectCourtSiteClient(http));
+        var card = await manual.SaveCardAsync("local", await manual.FetchAsync(CourtPages.CaseUrl, default));
+        var search = new Observation { Kind = MonitoringRequestKind.Uid, Input = "77RS0001-02-2025-000123-45" };
+        var link = new Observation { Kind = MonitoringRequestKind.DirectUrl, Input = CourtPages.CaseUrl };
+        failing = true;
+
+        Assert.StartsWith("Поиск по УИД и участникам выполняется в Soltedex", await manual.RunAsync(search));
+        var message = await manual.RunAsync(link);
+
+        Assert.Equal(2, http.Requests.Count);
+        Assert.Contains("HTTP 503", message);
+        Assert.Equal((message, "Проверка завершилась с ошибкой"), (link.LastError, link.LastRunSummary));
+        Assert.Equal(2, (await db.Repo.LoadAsync<Observation>("local", "observation")).Count);
+        var change = Assert.Single(await db.Repo.LoadAsync<CaseChange>("local", "change"));
+        Assert.Equal((card.Id, true, "Не удалось проверить дело"), (change.CaseId, change.IsError, change.Title));
+        Assert.Contains(await db.Repo.LoadAsync<CaseCheck>("local", "check"), c => c.Status == CaseCheckStatus.Failed && c.Error == message);
+    }
 }
 
 public class CardImportTests

@@ -127,6 +127,94 @@ public class SoltedexSyncTests
     }
 }
 
+public class SyncBranchTests
+{
+    static readonly string Scope = SoltedexSyncTests.Session.Scope;
+
+    [Fact]
+    public async Task UploadAcceptedUnderAnotherIdMovesTheCardWithItsChecks()
+    {
+        using var db = await TempDb.CreateAsync();
+        var (card, check) = await SoltedexSyncTests.CheckedLocallyAsync(db.Repo);
+        var accepted = Guid.NewGuid();
+        var wire = $$"""{"guid":"{{accepted}}","usn":5,"uri":"{{CourtPages.CaseUrl}}","case_num":"02-1234/2025"}""";
+        var http = SoltedexSyncTests.Server(new()
+        {
+            ["POST /sync/v1/upload"] = $$"""{"item":{"item":"{{accepted}}","item_data":{{wire}}} }""",
+            ["GET /sync/v1/monitoring/case/" + accepted] = wire
+        });
+        using var client = new SoltedexClient(SoltedexSyncTests.Session, http);
+
+        await new SoltedexSync(db.Repo, client).SyncAsync();
+
+        Assert.Equal(accepted, Assert.Single(await db.Repo.LoadAsync<TrackedCase>(Scope, "case")).Id);
+        var moved = Assert.Single(await db.Repo.LoadAsync<CaseCheck>(Scope, "check"));
+        Assert.Equal((check.Id, accepted, false), (moved.Id, moved.CaseId, moved.PendingPublication));
+        Assert.Equal(new CaseAlias(card.Id, accepted), Assert.Single(await db.Repo.LoadAsync<CaseAlias>(Scope, "case-alias")));
+        Assert.Equal(1, await db.Repo.SnapshotCountAsync(Scope, accepted));
+    }
+
+    [Fact]
+    public async Task ConflictingUploadWaitsWithoutBlockingLaterSyncs()
+    {
+        using var db = await TempDb.CreateAsync();
+        await SoltedexSyncTests.CheckedLocallyAsync(db.Repo);
+        var http = new FakeHttp((request, _) => request.RequestUri!.AbsolutePath == "/sync/v1/upload"
+            ? FakeHttp.Json("""{"error":"Карточка изменена на сервере"}""", System.Net.HttpStatusCode.Conflict)
+            : FakeHttp.Json("""{"items":[],"has_more":false}"""));
+        var sync = new SoltedexSync(db.Repo, new SoltedexClient(SoltedexSyncTests.Session, http));
+
+        var conflict = await Assert.ThrowsAsync<SoltedexException>(() => sync.SyncAsync());
+        await sync.SyncAsync();
+
+        Assert.True(conflict.IsRevisionConflict);
+        var waiting = Assert.Single(await db.Repo.LoadAsync<PendingUpload>(Scope, "outbox"));
+        Assert.Equal((true, "Карточка изменена на сервере"), (waiting.Conflict, waiting.Error));
+        Assert.Single(http.Requests, r => r.Path == "/sync/v1/upload");
+        Assert.True(Assert.Single(await db.Repo.LoadAsync<CaseCheck>(Scope, "check")).PendingPublication);
+        Assert.NotNull(await db.Repo.CursorAsync(Scope, "sync"));
+    }
+
+    [Fact]
+    public async Task DeletedAndRevokedItemsAreRemovedWithTheirRecords()
+    {
+        using var db = await TempDb.CreateAsync();
+        var (card, _) = await SoltedexSyncTests.CheckedLocallyAsync(db.Repo);
+        var request = new Observation { Scope = Scope, CaseIds = [card.Id] };
+        await db.Repo.SaveAsync(Scope, "observation", request.Id.ToString(), request);
+        var http = SoltedexSyncTests.Server(new()
+        {
+            ["GET /sync/v1/monitoring/case?limit=1"] = $$"""{"items":[{"guid":"{{card.Id}}","is_deleted":1}],"has_more":false,"next_cursor":"c1"}""",
+            ["GET /sync/v1/monitoring/event?limit=100"] = $$"""{"items":[],"has_more":false,"next_cursor":"e1","revoked":[{"entity_kind":"monitoring_request","entity_guid":"{{request.Id}}"}]}"""
+        });
+        using var client = new SoltedexClient(SoltedexSyncTests.Session, http);
+
+        await new SoltedexSync(db.Repo, client).SyncAsync();
+
+        foreach (var kind in new[] { "case", "check", "observation", "local-upload" })
+            Assert.Empty(await db.Repo.LoadAsync<JsonElement>(Scope, kind));
+        Assert.Equal(0, await db.Repo.SnapshotCountAsync(Scope, card.Id));
+    }
+
+    [Theory]
+    [InlineData("""{"items":[]}""", "Нужен актуальный курсорный контракт")]
+    [InlineData("""{"items":[],"has_more":true}""", "Сервер не вернул корректное продолжение")]
+    [InlineData("""{"items":[{"guid":"нет"}],"has_more":false}""", "Сервер вернул запись без корректного GUID")]
+    public async Task MalformedPageStopsSyncBeforeItsCursorMoves(string page, string message)
+    {
+        using var db = await TempDb.CreateAsync();
+        var http = SoltedexSyncTests.Server(new() { ["GET /sync/v1/monitoring/request?limit=100"] = page });
+        using var client = new SoltedexClient(SoltedexSyncTests.Session, http);
+
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => new SoltedexSync(db.Repo, client).SyncAsync());
+
+        Assert.StartsWith(message, refused.Message);
+        Assert.Equal("end", await db.Repo.CursorAsync(Scope, "case"));
+        Assert.Null(await db.Repo.CursorAsync(Scope, "request"));
+        Assert.Null(await db.Repo.CursorAsync(Scope, "sync"));
+    }
+}
+
 public class CheckPublicationTests
 {
     [Fact]
