@@ -418,6 +418,7 @@ public sealed class SoltedexSync
             // it against the newer server card.
             check.CasePublicationJson = null;
             check.CasePublicationOperationId = null;
+            await _repository.SaveAsync(Scope, "check", check.Id.ToString(), check, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }

@@ -18,9 +18,10 @@ public class SoltedexSyncTests
     /// Answers as the server's paths do: canned pages by path and query, empty cursor pages for
     /// the rest, and echoes for uploads and publications.
     /// </summary>
-    internal static FakeHttp Server(Dictionary<string, string> pages) => new((request, body) =>
+    internal static FakeHttp Server(Dictionary<string, string> pages, Func<string, string, HttpResponseMessage?>? first = null) => new((request, body) =>
     {
         var path = request.RequestUri!.PathAndQuery;
+        if (first?.Invoke(path, body) is { } answer) return answer;
         if (pages.TryGetValue(request.Method.Method + " " + path, out var page)) return FakeHttp.Json(page);
         var sent = body.Length > 0 ? JsonNode.Parse(body)!.AsObject() : null;
         return (request.Method.Method, path) switch
@@ -236,5 +237,29 @@ public class CheckPublicationTests
         Assert.False(body.ContainsKey("track_shot_z"));
         Assert.Single(http.Requests, r => r.Path == "/sync/v1/monitoring/check/" + success.Id);
         Assert.All(await db.Repo.LoadAsync<CaseCheck>(SoltedexSyncTests.Session.Scope, "check"), c => Assert.False(c.PendingPublication));
+    }
+
+    [Fact]
+    public async Task CaseDataRefusedForAnOldRevisionIsRebuiltOnTheNextSync()
+    {
+        using var db = await TempDb.CreateAsync();
+        var (card, check) = await SoltedexSyncTests.CheckedLocallyAsync(db.Repo);
+        var pages = new Dictionary<string, string>();
+        var http = SoltedexSyncTests.Server(pages, (path, body) =>
+        {
+            if (path != "/sync/v1/monitoring/case" || JsonNode.Parse(body)!["base_usn"]!.GetValue<int>() == 7) return null;
+            // Someone else changed the card on the server meanwhile.
+            var moved = JsonNode.Parse(pages["GET /sync/v1/monitoring/case/" + card.Id])!;
+            moved["usn"] = 7;
+            pages["GET /sync/v1/monitoring/case/" + card.Id] = moved.ToJsonString();
+            return FakeHttp.Json("""{"error":"Карточка изменилась"}""", HttpStatusCode.Conflict);
+        });
+        var sync = new SoltedexSync(db.Repo, new SoltedexClient(SoltedexSyncTests.Session, http));
+
+        Assert.True((await Assert.ThrowsAsync<SoltedexException>(() => sync.SyncAsync())).IsRevisionConflict);
+        await sync.SyncAsync();
+
+        Assert.Equal([5, 7], http.Requests.Where(r => r.Path == "/sync/v1/monitoring/case").Select(r => JsonNode.Parse(r.Body)!["base_usn"]!.GetValue<int>()));
+        Assert.False(Assert.Single(await db.Repo.LoadAsync<CaseCheck>(SoltedexSyncTests.Session.Scope, "check"), c => c.Id == check.Id).PendingPublication);
     }
 }
