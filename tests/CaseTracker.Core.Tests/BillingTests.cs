@@ -11,17 +11,22 @@ public class ServerRunTests
     static string Quote(long usn, long amount = 5000, long available = 150000, string expires = "2099-01-01T00:00:00Z") =>
         $$"""{"quote":{"units":3,"from_quota":1,"from_balance":2,"unit_price":{{amount / 2}},"amount":{{amount}},"available":{{available}}},"request_usn":{{usn}},"request_expires_at":"{{expires}}"}""";
 
-    static async Task<(TempDb Db, SoltedexSync Sync, FakeHttp Http, Observation Request)> ServerAsync(string quote, HttpStatusCode track = HttpStatusCode.OK)
+    static async Task<(TempDb Db, SoltedexSync Sync, FakeHttp Http, Observation Request)> ServerAsync(string quote, params HttpStatusCode[] tracks)
     {
+        var answers = new Queue<HttpStatusCode>(tracks);
         var db = await TempDb.CreateAsync();
         var request = new Observation { Scope = Scope, Title = "Тверской", Input = "02-77/2025", IsServer = true, ServerUsn = 2 };
         await db.Repo.SaveAsync(Scope, "observation", request.Id.ToString(), request);
-        var http = new FakeHttp((message, body) => message.RequestUri!.AbsolutePath switch
+        var http = new FakeHttp((message, body) =>
         {
-            "/sync/v1/monitoring/request" => FakeHttp.Json(new JsonObject { ["item"] = JsonNode.Parse(body)!.AsObject().Apply(o => { o.Remove("base_usn"); o["usn"] = 3; }) }.ToJsonString()),
-            var path when path.EndsWith("/quote") => FakeHttp.Json(quote),
-            var path when path.EndsWith("/track") && track == HttpStatusCode.OK => FakeHttp.Json("""{"item":{"request":"ID"}}""".Replace("ID", request.Id.ToString())),
-            _ => FakeHttp.Json("""{"error":"Недостаточно средств","code":"insufficient_funds"}""", track)
+            var path = message.RequestUri!.AbsolutePath;
+            if (path == "/sync/v1/monitoring/request" && message.Method == HttpMethod.Post)
+                return FakeHttp.Json(new JsonObject { ["item"] = JsonNode.Parse(body)!.AsObject().Apply(o => { o.Remove("base_usn"); o["usn"] = 3; }) }.ToJsonString());
+            if (path.EndsWith("/quote")) return FakeHttp.Json(quote);
+            if (!path.EndsWith("/track")) return FakeHttp.Json("""{"items":[],"has_more":false}""");
+            return answers.TryDequeue(out var refusal)
+                ? FakeHttp.Json(refusal == HttpStatusCode.PaymentRequired ? """{"error":"Недостаточно средств","code":"insufficient_funds"}""" : """{"error":"Сервер занят"}""", refusal)
+                : FakeHttp.Json("""{"item":{"request":"ID"}}""".Replace("ID", request.Id.ToString()));
         });
         return (db, new SoltedexSync(db.Repo, new SoltedexClient(SoltedexSyncTests.Session, http)), http, request);
     }
@@ -61,6 +66,25 @@ public class ServerRunTests
         Assert.True(server.IsBillingRefusal);
         var stored = Assert.Single(await db.Repo.LoadAsync<Observation>(Scope, "observation"));
         Assert.Equal(("Недостаточно средств", "insufficient_funds", "Серверный запуск отклонён"), (stored.LastStartError, stored.LastStartErrorCode, stored.LastRunSummary));
+        Assert.Empty(await db.Repo.LoadAsync<PendingServerRun>(Scope, "server-run"));
+    }
+
+    [Fact]
+    public async Task RunWhoseAnswerWasLostIsResentBySyncWithTheSameKeyAndCap()
+    {
+        var (db, sync, http, request) = await ServerAsync(Quote(usn: 2), HttpStatusCode.ServiceUnavailable);
+        using var _ = db;
+        var quoted = await sync.QuoteAsync(request);
+
+        await Assert.ThrowsAsync<SoltedexException>(() => sync.StartQuotedAsync(quoted));
+        var queued = Assert.Single(await db.Repo.LoadAsync<PendingServerRun>(Scope, "server-run"));
+        Assert.Equal("Сервер занят", queued.Error);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sync.StartQuotedAsync(quoted));
+        await sync.SyncAsync();
+
+        var starts = http.Requests.Where(r => r.Path.EndsWith("/track")).ToList();
+        Assert.Equal(2, starts.Count);
+        Assert.All(starts, r => Assert.Equal((queued.Id, """{"base_usn":2,"max_amount":5000}"""), (r.Key, r.Body)));
         Assert.Empty(await db.Repo.LoadAsync<PendingServerRun>(Scope, "server-run"));
     }
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 
 namespace CaseTracker.Core.Tests;
 
@@ -56,6 +57,23 @@ public class CaseRepositoryTests
 
         Assert.Equal("Дело 02-1234/2025", Assert.Single(await db.Repo.LoadAsync<TrackedCase>("local", "case")).Title);
         Assert.Equal(account.Id, Assert.Single(await db.Repo.LoadAsync<TrackedCase>(account.Scope, "case")).Id);
+    }
+
+    [Fact]
+    public async Task FileOfANewerVersionIsRefusedUntouched()
+    {
+        using var db = new TempDb();
+        Directory.CreateDirectory(db.Folder);
+        using (var connection = new SqliteConnection("Data Source=" + db.Repo.FilePath))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA user_version=3";
+            command.ExecuteNonQuery();
+        }
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => db.Repo.InitializeAsync());
+        await Assert.ThrowsAsync<SqliteException>(() => db.Repo.LoadAsync<TrackedCase>("local", "case"));
     }
 
     [Fact]
