@@ -170,7 +170,10 @@ public sealed class ManualMonitoring:IDisposable
    else try{
     progress?.Report("Загружаю карточку дела…");
     var card=await SaveCardAsync(observation.Scope,await FetchAsync(observation.Input,token).ConfigureAwait(false),token).ConfigureAwait(false);
-    if(!observation.CaseIds.Contains(card.Id))observation.CaseIds.Add(card.Id);
+    if(!observation.CaseIds.Contains(card.Id)){observation.CaseIds.Add(card.Id);
+     // In an account each sync rebuilds CaseIds from relations, so the join is also kept as a
+     // relation and queued for upload, as guest adoption does.
+     if(observation.Scope.StartsWith("soltedex:",StringComparison.Ordinal)){var relation=LocalUpload.Relation(observation.Id,card.Id);await repo.CommitAsync(observation.Scope,[relation.Record,new("relation",relation.EntityId.ToString(),relation.Body)],token:CancellationToken.None).ConfigureAwait(false);}}
     observation.LastError=null;observation.LastRunSummary="Проверка завершена · "+card.Title;
    }catch(Exception ex) when(ex is not OutOfMemoryException&&!(ex is OperationCanceledException&&token.IsCancellationRequested)){
     await SaveFailureAsync(observation.Scope,observation.Input,ex.Message,CancellationToken.None).ConfigureAwait(false);

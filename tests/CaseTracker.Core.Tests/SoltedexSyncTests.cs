@@ -197,6 +197,21 @@ public class SyncBranchTests
         Assert.Equal(0, await db.Repo.SnapshotCountAsync(Scope, card.Id));
     }
 
+    [Fact]
+    public async Task CardFoundByALocalRequestStaysJoinedToItAfterSync()
+    {
+        using var db = await TempDb.CreateAsync();
+        using var manual = new ManualMonitoring(db.Repo, new DirectCourtSiteClient(new FakeHttp((_, _) => FakeHttp.Html(CourtPages.Moscow()))));
+        var request = new Observation { Scope = Scope, Kind = MonitoringRequestKind.DirectUrl, Input = CourtPages.CaseUrl };
+        await manual.RunAsync(request);
+        using var client = new SoltedexClient(SoltedexSyncTests.Session, SoltedexSyncTests.Server([]));
+
+        await new SoltedexSync(db.Repo, client).SyncAsync();
+
+        var card = Assert.Single(await db.Repo.LoadAsync<TrackedCase>(Scope, "case"));
+        Assert.Equal([card.Id], Assert.Single(await db.Repo.LoadAsync<Observation>(Scope, "observation")).CaseIds);
+    }
+
     [Theory]
     [InlineData("""{"items":[]}""", "Нужен актуальный курсорный контракт")]
     [InlineData("""{"items":[],"has_more":true}""", "Сервер не вернул корректное продолжение")]
