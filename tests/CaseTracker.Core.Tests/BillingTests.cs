@@ -153,8 +153,3 @@ public class BillingTests
         Assert.Equal("", BillingText.Schedule(quote, 0));
     }
 }
-
-static class JsonObjectExtensions
-{
-    public static JsonObject Apply(this JsonObject value, Action<JsonObject> change) { change(value); return value; }
-}

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
 namespace CaseTracker.Core.Tests;
@@ -61,4 +62,10 @@ static class CourtPages
             <strong>Истец:</strong> ООО «Ромашка» <strong>Ответчик:</strong> Петров П. П.</div></div>
         </div></body></html>
         """;
+}
+
+/// <summary>Edits a JSON object in place within an expression.</summary>
+static class JsonObjectExtensions
+{
+    public static JsonObject Apply(this JsonObject value, Action<JsonObject> change) { change(value); return value; }
 }
