@@ -35,6 +35,8 @@ public sealed class CourtSetItem {
     [JsonPropertyName("selection")] public JsonElement? Selection { get; set; }
     [JsonPropertyName("source")] public JsonElement? Source { get; set; }
     [JsonExtensionData] public Dictionary<string, JsonElement> Extra { get; set; } = [];
+    /// <summary>Keys of <see cref="PortalNames"/>: all Moscow courts and the Supreme Court.</summary>
+    public const string MoscowCitySet = "moscow", SupremeCourtSet = "vsrf";
     public static IReadOnlyDictionary<string, string> PortalNames { get; } = new Dictionary<string, string>
     { ["moscow"] = "Все суды Москвы (mos-gorsud.ru)", ["moscow_magistrate"] = "Все мировые судьи Москвы", ["spb_magistrate"] = "Все мировые судьи Санкт-Петербурга", ["tatarstan_magistrate"] = "Все мировые судьи Татарстана", ["kad"] = "Арбитражные суды (КАД)", ["vsrf"] = "Верховный Суд РФ" };
     /// <summary>
