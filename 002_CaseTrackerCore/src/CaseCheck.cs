@@ -27,10 +27,10 @@ public sealed class CaseCheck
     public string? CasePublicationOperationId { get; set; }
     public string? PublicationError { get; set; }
     /// <summary>Idempotency key of the check's publication; fixed when the check is made.</summary>
-    public string? OperationId { get; set; }
+    public string? OperationId { get; set; } = Guid.NewGuid().ToString();
     /// <summary>
-    /// Form of SnapshotJson on the wire: 1 sends it raw as track_shot (rows stored before the
-    /// envelope existed), 2 sends it as the gzip envelope track_shot_z.
+    /// Form of SnapshotJson on the wire: 2, for checks made here, sends it as the gzip envelope
+    /// track_shot_z; 1 sends it raw as track_shot.
     /// </summary>
-    public int SnapshotVersion { get; set; } = 1;
+    public int SnapshotVersion { get; set; } = 2;
 }

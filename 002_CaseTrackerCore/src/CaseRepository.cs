@@ -481,9 +481,7 @@ PRAGMA user_version=2;
             SnapshotJson = json,
             SnapshotStoredAt = storedAt,
             Status = CaseCheckStatus.Success,
-            PendingPublication = scope.StartsWith("soltedex:", StringComparison.Ordinal),
-            OperationId = Guid.NewGuid().ToString(),
-            SnapshotVersion = 2
+            PendingPublication = scope.StartsWith("soltedex:", StringComparison.Ordinal)
         };
     }
 

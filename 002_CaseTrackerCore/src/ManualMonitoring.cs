@@ -16,7 +16,7 @@ public sealed class ManualMonitoring:IDisposable
   if(KnownCase.IsKadCaseUrl(target.Url))throw new CourtMonitoringException("Поиск в арбитраже выполняется в Soltedex. Войдите в аккаунт: на этом компьютере такой запрос не сохраняется и не запускается.");
   // Only one manual check runs at a time; the gate is released in the finally block, so a thrown
   // fetch or parse never leaves it held.
-  await runGate.WaitAsync(token).ConfigureAwait(false);var check=new CaseCheck{Scope=target.Scope,CaseId=target.Id,OperationId=Guid.NewGuid().ToString(),SnapshotVersion=2};
+  await runGate.WaitAsync(token).ConfigureAwait(false);var check=new CaseCheck{Scope=target.Scope,CaseId=target.Id};
   try{
    // The stored record is reloaded instead of trusting the caller's copy, so the merge works on
    // the latest saved data; Single throws if the card was removed or duplicated.
@@ -136,7 +136,7 @@ public sealed class ManualMonitoring:IDisposable
   {
    // A check whose data is older than the last success is marked OlderSnapshot and does not move
    // LastSuccessAt back.
-   check??=new(){Scope=scope,CaseId=card.Id,OperationId=Guid.NewGuid().ToString(),SnapshotVersion=2};check.CaseId=card.Id;check.FinishedAt=DateTimeOffset.UtcNow;check.CheckedAt=DateTimeOffset.TryParse(data.ParsedAt,out var exactTime)?exactTime:check.FinishedAt;check.OlderSnapshot=card.LastSuccessAt is {} last&&check.CheckedAt is {} checkedAt&&checkedAt<last;
+   check??=new(){Scope=scope,CaseId=card.Id};check.CaseId=card.Id;check.FinishedAt=DateTimeOffset.UtcNow;check.CheckedAt=DateTimeOffset.TryParse(data.ParsedAt,out var exactTime)?exactTime:check.FinishedAt;check.OlderSnapshot=card.LastSuccessAt is {} last&&check.CheckedAt is {} checkedAt&&checkedAt<last;
    check.Status=CaseCheckStatus.Success;check.Changed=changed;check.SnapshotJson=payload;check.SnapshotStoredAt=now;
    // Manual checks are two-phase: the row is saved before the court fetch, and the completed
    // row is later offered for server publication.
@@ -189,7 +189,7 @@ public sealed class ManualMonitoring:IDisposable
   // A failure for a URL with no tracked card is dropped without writing anything.
   var card=cards.FirstOrDefault(c=>CourtUrl.CardKey(c.Url)==CourtUrl.CardKey(url));if(card is null)return;
   card.LastAttemptAt=DateTimeOffset.UtcNow;card.LastError=message;
-  var check=new CaseCheck{Scope=scope,CaseId=card.Id,OperationId=Guid.NewGuid().ToString(),SnapshotVersion=2,FinishedAt=card.LastAttemptAt,Status=CaseCheckStatus.Failed,Error=message,PendingPublication=scope.StartsWith("soltedex:",StringComparison.Ordinal)};
+  var check=new CaseCheck{Scope=scope,CaseId=card.Id,FinishedAt=card.LastAttemptAt,Status=CaseCheckStatus.Failed,Error=message,PendingPublication=scope.StartsWith("soltedex:",StringComparison.Ordinal)};
   var evidence=new CaseTracker.Core.CaseChange{Scope=scope,CaseId=card.Id,Title="Не удалось проверить дело",Description=message,IsError=true};
   await repo.CommitAsync(scope,[new("case",card.Id.ToString(),JsonSerializer.Serialize(card,CaseRepository.Json)),new("change",evidence.Id.ToString(),JsonSerializer.Serialize(evidence,CaseRepository.Json)),new("check",check.Id.ToString(),JsonSerializer.Serialize(check,CaseRepository.Json))],token:token).ConfigureAwait(false);
  }

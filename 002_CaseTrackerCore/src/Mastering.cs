@@ -150,7 +150,7 @@ public sealed class MonitoringWorkspace
     private readonly bool demo;
 
     /// <summary>The scope of data kept on this computer without an account.</summary>
-    public const string LocalScope = "local";
+    public string LocalScope => "local";
 
     public MonitoringWorkspace(string accountScope, bool demo = false)
     {
@@ -158,7 +158,7 @@ public sealed class MonitoringWorkspace
         this.demo = demo;
         // Only scopes starting with "soltedex:" keep their identity; demo mode always maps to
         // "demo" and everything else, null included, becomes "local".
-        OwnerScope = demo ? "demo" : accountScope?.StartsWith("soltedex:", StringComparison.Ordinal) == true ? accountScope : LocalScope;
+        OwnerScope = demo ? "demo" : accountScope?.StartsWith("soltedex:", StringComparison.Ordinal) == true ? accountScope : "local";
     }
 
     public string OwnerScope { get; }

@@ -82,10 +82,10 @@ public sealed class SoltedexSync
     }
 
     /// <summary>The state of a server run in words, from its status, found and changed counts.</summary>
-    public static string RunSummary(JsonElement run) => SoltedexClient.Number(run, "status") switch
+    public static string RunSummary(JsonElement latest) => SoltedexClient.Number(latest, "status") switch
     {
         0 => "Проверка выполняется",
-        1 => $"Проверка завершена · найдено: {SoltedexClient.Number(run, "cases_found")} · изменено: {SoltedexClient.Number(run, "cases_changed")}",
+        1 => $"Проверка завершена · найдено: {SoltedexClient.Number(latest, "cases_found")} · изменено: {SoltedexClient.Number(latest, "cases_changed")}",
         2 => "Проверка завершилась с ошибкой",
         3 => "Проверка завершена частично · проверены не все источники",
         _ => "Состояние проверки неизвестно"
@@ -296,8 +296,10 @@ public sealed class SoltedexSync
             if (!cards.Any(c => c.Id == check.CaseId && c.ServerUsn >= 0)) continue;
             bool failed = check.Status == CaseCheckStatus.Failed;
             // Case data is published before the check so the server card reflects the facts the
-            // check refers to. A failed check has no snapshot and sends only its error.
-            if (!failed) await PublishCaseDataAsync(check, token).ConfigureAwait(false);
+            // check refers to.
+            // A failed check has no snapshot and sends only its error.
+            if (!failed)
+                await PublishCaseDataAsync(check, token).ConfigureAwait(false);
             if (check.OperationId == null || check.SnapshotJson == null)
                 throw new InvalidDataException("Снимок проверки отсутствует.");
             var body = new JsonObject

@@ -10,7 +10,7 @@ public sealed class TrackedCase
  public string Scope{get;set;}="local";
  public string Title{get;set;}="";public string Url{get;set;}="";public CanonicalCase Data{get;set;}=new();
  /// <summary>One of <see cref="Core.MonitoringMode"/>; the app labels them in PortfolioLabels.Modes.</summary>
- public int MonitoringMode{get;set;}=Core.MonitoringMode.Local;
+ public int MonitoringMode{get;set;}=2;
  public DateTimeOffset? LastAttemptAt{get;set;}
  public DateTimeOffset? LastSuccessAt{get;set;}
  public DateTimeOffset? ImportedAt{get;set;}

@@ -235,7 +235,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             // A new request belongs to the current workspace. Outside the local scope every edit
             // becomes the request's pending body, which the push below sends to Soltedex.
             if (!updating) observation.Scope = Scope;
-            if (observation.Scope != MonitoringWorkspace.LocalScope)
+            if (observation.Scope != Workspace.LocalScope)
             {
                 observation.PendingOperationId = Guid.NewGuid().ToString();
                 observation.PendingBodyJson = observation.ToWire().ToJsonString();
@@ -245,7 +245,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             if (!updating)
             {
                 // After an add, the row is looked up by id first. If that fails, it is matched on
-                // display text, input and court, for cases where saving changed the id.
+                // display text, term and court, for cases where saving changed the id.
                 SelectedCase = Cases.FirstOrDefault(c => c.Cards.Any(s => s.Scope == observation.Scope));
                 var display = ObservationRow.EditableText(observation.Title);
                 SelectedObservation = Observations.FirstOrDefault(o => o.Item.Id == observation.Id && o.Item.Scope == observation.Scope)
@@ -263,7 +263,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             {
                 Notify("Запрос отредактирован. Дождитесь завершения текущей проверки, затем запустите новую.");
             }
-            else if (observation.Scope != MonitoringWorkspace.LocalScope)
+            else if (observation.Scope != Workspace.LocalScope)
             {
                 try { await new SoltedexSync(Repository, _soltedex!).PushAsync(observation, token); }
                 finally { await ReloadAsync(CancellationToken.None); }
@@ -328,7 +328,11 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
 
     public async Task RunServerForSelectedAsync(Observation request)
     {
-        await ExecuteAsync(token => RunManualAsync(request, token), false);
+        await ExecuteAsync(async token =>
+        {
+            await RunManualAsync(request, token);
+            Notify("Запрос выполнен.");
+        }, false);
     }
     private bool CanRefreshHistory() => CanEdit && HasServerHistory;
 
@@ -474,8 +478,10 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         await ExecuteAsync(token => RunManualAsync(observation, token), false);
     }
 
-    public Task SignInAsync(string server, string login, string password) =>
-        ExecuteAsync(token => SignInAsync(server, login, password, token), false);
+    public async Task SignInAsync(string server, string login, string password)
+    {
+        await ExecuteAsync(token => SignInAsync(server, login, password, token), false);
+    }
 
     /// <summary>
     /// This performs the same reset as SignInAsync, but for a client that was created elsewhere. It
@@ -558,8 +564,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         await ExecuteAsync(async token =>
         {
             await SetCaseModeAsync(card, mode, token);
-            // The case filter is reset to all cases so the card stays visible. The card is then
-            // reselected because the save rebuilds the rows.
+            // The case filter is reset to all cases so the card stays visible. The
+            // card is then reselected because the save rebuilds the rows.
             CaseFilterIndex = 1;
             SelectedCase = Cases.FirstOrDefault(c => c.Cards.Any(s => s.Id == card.Id && s.Scope == card.Scope));
             SelectedStage = Stages.FirstOrDefault(s => s.Card.Id == card.Id && s.Card.Scope == card.Scope);

@@ -222,7 +222,9 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             Snapshots.Clear();
             // A server track keeps its own prior shot when it has one; otherwise the previous
             // entry in time order is used as the baseline, and the oldest entry has none.
-            for (var i = 0; i < ordered.Count; i++) Snapshots.Add(ordered[i] with { Prior = ordered[i].Prior ?? (i > 0 ? ordered[i - 1].Json : null), VersionNo = i + 1 });
+            for (var i = 0; i < ordered.Count; i++) Snapshots.Add(ordered[i] with { Prior = ordered[i].Prior ?? (i > 0 ? ordered[i - 1].Json : null) });
+            // Versions are numbered oldest first, from 1.
+            for (var i = 0; i < Snapshots.Count; i++) Snapshots[i] = Snapshots[i] with { VersionNo = i + 1 };
         }, preserveMessage: false);
     }
 

@@ -10,7 +10,7 @@ public sealed partial class AppViewModel
 {
 	public async Task SetCaseModeAsync(TrackedCase card, int mode, CancellationToken token)
 	{
-		if (card.Scope != MonitoringWorkspace.LocalScope)
+		if (card.Scope != Workspace.LocalScope)
 		{
 			RequireServerScope(card.Scope);
 			var outbox = await Repository.LoadAsync<PendingUpload>(card.Scope, "outbox", token);

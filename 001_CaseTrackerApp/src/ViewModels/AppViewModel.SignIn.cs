@@ -22,7 +22,7 @@ public sealed partial class AppViewModel
 			AccountNotice = guestDataPresent ? "Для перенесённых запросов проверки по расписанию не включены. Включить их можно в разделе «Запросы»." : "";
 			AccountNoticeOpen = guestDataPresent;
 			if (!App.IsTestProfile) CredentialStore.Save(client.Session);
-			_scope = MonitoringWorkspace.LocalScope;
+			_scope = Workspace.LocalScope;
 			SetClient(client);
 			await RefreshBillingAsync(token);
 			SyncStatus = "Синхронизируем дела и историю с Soltedex…";

@@ -39,9 +39,11 @@ public static class CourtJsonParser
                 result.Documents.Add(new CanonicalDocument { Type=S(item,"DocumentTypeName"), Date=CourtDates.ToIsoDate(S(item,"DisplayDate")), Url=S(item,"Url"), Extra=new Dictionary<string,string>{["id"]=S(item,"Id"),["file_name"]=S(item,"FileName"),["court_name"]=S(item,"CourtName")} });
                 // HearingDate is parsed with the ru-RU culture; a midnight time is treated as
                 // absent and stored as an empty Time.
-                if (DateTime.TryParse(S(item,"HearingDate"),CultureInfo.GetCultureInfo("ru-RU"),DateTimeStyles.None,out var hearing)) result.Events.Add(new CanonicalEvent { Name="Судебное заседание", SourceType="kad.hearing", Date=hearing.ToString("yyyy-MM-dd"), Time=hearing.TimeOfDay==TimeSpan.Zero?"":hearing.ToString("HH:mm"), Place=S(item,"HearingPlace"), Comment=S(item,"CourtName") });
+                if (DateTime.TryParse(S(item,"HearingDate"),CultureInfo.GetCultureInfo("ru-RU"),DateTimeStyles.None,out var hearing)) result.Events.Add(new CanonicalEvent { Name="Судебное заседание", Date=hearing.ToString("yyyy-MM-dd"), Time=hearing.TimeOfDay==TimeSpan.Zero?"":hearing.ToString("HH:mm"), Place=S(item,"HearingPlace"), Comment=S(item,"CourtName") });
             }
         }
+        // Every event here is a hearing read from the card's instance documents.
+        result.Events.ForEach(e => e.SourceType = "kad.hearing");
         result.Extra["source_card_json"] = root.GetRawText();
         // The missing-number check runs after the raw card text is stored, so Extra already holds
         // the card when the exception is thrown.

@@ -365,7 +365,8 @@ public static class MonitoringSnapshotSerializer
                 Name = Scalar(item.Name), Date = CourtDates.ToIsoDate(item.Date), Time = Scalar(item.Time),
                 Place = Scalar(item.Place), Result = Scalar(item.Result), Reason = Scalar(item.Reason),
                 Comment = Scalar(item.Comment), PublishedAt = CourtDates.ToIsoDate(item.PublishedAt),
-                SourceType = Scalar(item.SourceType), Extra = Sorted(item.Extra)
+                SourceType = Scalar(item.SourceType),
+                Extra = Sorted(item.Extra)
             }).ToList(),
             Documents = (value.Documents ?? new()).Where(item => item is not null).Select(item => new CanonicalDocument
             {
