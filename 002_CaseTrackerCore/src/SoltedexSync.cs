@@ -30,6 +30,11 @@ public sealed class SoltedexSync
                 await PullAsync(resource, token).ConfigureAwait(false);
             }
             await ProjectRunHistoryAsync(token).ConfigureAwait(false);
+            // Conditions saved but not yet sent (an edit, or a request adopted from guest data) go
+            // out before the uploads that refer to their requests.
+            foreach (Observation pending in (await _repository.LoadAsync<Observation>(Scope, "observation", token).ConfigureAwait(false))
+                .Where(o => o.PendingOperationId != null && !o.Conflict))
+                await PushAsync(pending, token).ConfigureAwait(false);
             await PublishLocalUploadsAsync(token).ConfigureAwait(false);
             await PublishChecksAsync(token).ConfigureAwait(false);
             await RetryServerRunsAsync(token).ConfigureAwait(false);

@@ -212,6 +212,24 @@ public class SyncBranchTests
         Assert.Equal([card.Id], Assert.Single(await db.Repo.LoadAsync<Observation>(Scope, "observation")).CaseIds);
     }
 
+    [Fact]
+    public async Task RequestAdoptedFromGuestDataIsSentBySync()
+    {
+        using var db = await TempDb.CreateAsync();
+        var request = new Observation { Title = "Гость", Kind = MonitoringRequestKind.Filter, Input = "ООО «Ромашка»" };
+        await db.Repo.SaveAsync("local", "observation", request.Id.ToString(), request);
+        await db.Repo.AdoptGuestAsync(Scope);
+        var http = SoltedexSyncTests.Server([], (path, body) => path == "/sync/v1/monitoring/request"
+            ? FakeHttp.Json(new JsonObject { ["item"] = JsonNode.Parse(body)!.AsObject().Apply(o => o["usn"] = 3) }.ToJsonString()) : null);
+        using var client = new SoltedexClient(SoltedexSyncTests.Session, http);
+
+        await new SoltedexSync(db.Repo, client).SyncAsync();
+
+        Assert.Contains(request.Id.ToString(), Assert.Single(http.Requests, r => r.Path == "/sync/v1/monitoring/request").Body);
+        var sent = Assert.Single(await db.Repo.LoadAsync<Observation>(Scope, "observation"));
+        Assert.Equal((3L, null), (sent.ServerUsn, sent.PendingOperationId));
+    }
+
     [Theory]
     [InlineData("""{"items":[]}""", "Нужен актуальный курсорный контракт")]
     [InlineData("""{"items":[],"has_more":true}""", "Сервер не вернул корректное продолжение")]
