@@ -9,9 +9,10 @@ namespace CaseTracker.App.Services;
 public static partial class Dialogs
 {
     /// <summary>
-    /// The court picker's search, selected list, regional selections and saved sets. Every async
-    /// continuation checks Alive() before touching controls, because the dialog is only valid for
-    /// the account scope and connection state captured when it opened.
+    /// The court picker's search, selected list, regional selections and saved sets.
+    /// Every async continuation checks Alive() before
+    /// touching controls, because the dialog is only valid for the account scope and connection
+    /// state captured when it opened.
     /// </summary>
     private sealed partial class CourtSelectionDialog
     {
@@ -23,7 +24,7 @@ public static partial class Dialogs
 
         // Resets every field of the regional form and drops editingRegion, so the next apply adds
         // a new selection instead of replacing the one being edited.
-        private void ResetRegion()
+        void ClearRegion()
         {
             editingRegion = null;
             regionalTitle.Text = "";
@@ -36,20 +37,24 @@ public static partial class Dialogs
             applyRegion.Content = "Добавить выборку";
         }
 
-        // Loads the stored selection JSON back into the form; each property is read only when the
-        // selection is a JSON object, so a missing or non-object value leaves the field empty.
+        private void ResetRegion() => ClearRegion();
+
+        // Loads the stored selection JSON back into the form; each property is
+        // read only when the selection is a JSON object, so a missing or
+        // non-object value leaves the field empty.
         private void EditRegion(CourtSetItem item)
         {
             editingRegion = item; regionalTitle.Text = item.Title ?? ""; exclusions.Text = string.Join(", ", item.Exclude); var selectionValue = item.Selection; parentCourt.Text = selectionValue is { ValueKind: JsonValueKind.Object } selectionElement && selectionElement.TryGetProperty("parent_code", out var parentCode) ? parentCode.GetString() ?? "" : ""; regions.Text = selectionValue is { ValueKind: JsonValueKind.Object } selectionDetails && selectionDetails.TryGetProperty("regions", out var stored) ? string.Join(", ", stored.EnumerateArray().Select(c => c.ToString())) : ""; allRegions.IsChecked = selectionValue is { ValueKind: JsonValueKind.Object } checkedSelection && checkedSelection.TryGetProperty("all_regions", out var checkedFlag) && checkedFlag.ValueKind == JsonValueKind.True; regions.IsEnabled = regionSearch.IsEnabled = parentCourt.IsEnabled = !allRegions.IsChecked.GetValueOrDefault();
-            // A stored type code that is not in the current list (for example, one saved online
-            // and opened offline) gets a temporary entry, so it is kept when the selection is
-            // saved again. Then the dialog switches to the selection tab, index 3.
+            // A stored type code that is not in the current list (for example, one
+            // saved online and opened offline) gets a temporary entry, so it is
+            // kept when the selection is saved again. Then the dialog switches to
+            // the selection tab, index 3.
             regionalTypes.SelectedItems.Clear(); string[] selectedTypes = selectionValue is { ValueKind: JsonValueKind.Object } typeSelection && typeSelection.TryGetProperty("types", out var storedTypes) ? storedTypes.EnumerateArray().Select(t => t.GetString() ?? "").ToArray() : []; foreach (var code in selectedTypes) { var existing = regionalTypes.Items.OfType<ListViewItem>().FirstOrDefault(t => (string)t.Tag == code); if (existing is null) { existing = Id(new ListViewItem { Content = code, Tag = code }, "CourtRegionType-" + code, null); regionalTypes.Items.Add(existing); } regionalTypes.SelectedItems.Add(existing); } applyRegion.Content = "Сохранить выборку"; tabs.SelectedIndex = 3;
         }
 
         // Rebuilds the selected list and portal checkboxes from draft; it also invalidates any
         // coverage result that has been shown.
-        private void Render()
+        void Refresh()
         {
             changing = true;
             try
@@ -79,9 +84,11 @@ public static partial class Dialogs
             finally { changing = false; }
         }
 
+        private void Render() => Refresh();
+
         // Runs a search; append loads the next page of the same query. Each call takes a new
         // generation, and results from a superseded call are dropped.
-        private async Task LoadCatalogAsync(bool append)
+        async Task Search(bool append)
         {
             var generation = ++queryVersion;
             string text = query.Text.Trim();
@@ -165,33 +172,16 @@ public static partial class Dialogs
             {
                 await Task.Delay(350, token);
                 if (Alive() && generation == queryVersion)
-                    await LoadCatalogAsync(false);
+                    await Search(false);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
             }
         }
 
-        private void RunRegionInput() =>
-            regionSearch.ItemsSource = CourtReferences.Regions.Where(r => r.Matches(regionSearch.Text)).Take(12).ToList();
+        private Task LoadCatalogAsync(bool append) => Search(append);
 
-        private void AddRegion(CourtRegion region)
-        {
-            // Appends the chosen code to the typed list without duplicates.
-            regions.Text = string.Join(", ", CourtSelection.Codes(regions.Text).Append(region.Code).Distinct());
-            regionSearch.Text = "";
-            if (regionalTitle.Text.Length == 0) regionalTitle.Text = region.Name;
-        }
-
-        private void ApplyRegion()
-        {
-            // Regional validates input and throws ArgumentException, whose message is shown to the
-            // user. In edit mode it replaces the item in place, keeping its position.
-            try { var value = CourtSelection.Regional(regionalTitle.Text, regions.Text, regionalTypes.SelectedItems.OfType<ListViewItem>().Select(t => (string)t.Tag), allRegions.IsChecked.GetValueOrDefault(), exclusions.Text, editingRegion, parentCourt.Text); if (editingRegion is null) draft.Add(value, true); else draft.Items[draft.Items.IndexOf(editingRegion)] = value; ResetRegion(); Render(); regionStatus.Text = "Выборка добавлена. Проверьте её охват перед запуском."; }
-            catch (ArgumentException error) { regionStatus.Text = error.Message; }
-        }
-
-        private async Task LoadSetsAsync()
+        async Task LoadSavedAsync()
         {
             loadSets.IsEnabled = false;
             try
@@ -212,5 +202,7 @@ public static partial class Dialogs
                     loadSets.IsEnabled = features?.SavedSets ?? false;
             }
         }
+
+        private Task LoadSetsAsync() => LoadSavedAsync();
     }
 }

@@ -37,8 +37,8 @@ public static partial class Dialogs
         private readonly bool connected;
         private readonly string kinds;
         private readonly JsonElement? instances;
-        // One token source for the whole dialog: Closed cancels it, so any work still running
-        // after the dialog shuts stops instead of touching closed controls.
+        // One token source for the whole dialog: Closed cancels it, so any work still
+        // running after the dialog shuts stops instead of touching closed controls.
         private readonly CancellationTokenSource lifetime = new();
         private readonly CancellationToken token;
         private readonly TextBlock status, count, searchStatus, setsStatus, regionStatus, planStatus;
@@ -47,7 +47,7 @@ public static partial class Dialogs
         private readonly AutoSuggestBox query, regionSearch;
         private readonly ComboBox field, type;
         private readonly Button searchButton, more, loadSets, useSet, saveSet, applyRegion, preview;
-        private readonly List<(CheckBox Box, string Id)> portalBoxes = new();
+        private readonly List<(CheckBox Box, string Id)> portalBoxes;
         private readonly TextBox setTitle, regionalTitle, regions, parentCourt, exclusions;
         private readonly CheckBox allRegions;
         private readonly ScrollViewer planPanel, viewport;
@@ -65,34 +65,33 @@ public static partial class Dialogs
 
         internal CourtSelectionDialog(MainPage page, CourtSelection initial, string kinds, JsonElement? instances)
         {
-            draft = new CourtSelection(initial.Items);
-            this.page = page; vm = page.Vm; owner = vm.Scope; connected = vm.IsConnected;
-            this.kinds = kinds; this.instances = instances;
-            token = lifetime.Token;
-            status = Id(Text(connected
+            var draft = new CourtSelection(initial.Items);
+            var vm = page.Vm; var owner = vm.Scope; var connected = vm.IsConnected;
+            var token = lifetime.Token;
+            var status = Id(Text(connected
                 ? "Загружаем возможности Soltedex…"
                 : "Встроенный список судов Москвы. Полный каталог, другие регионы и наборы доступны после входа в Soltedex."), "CourtPickerStatus");
-            selected = Id(new ListView { SelectionMode = ListViewSelectionMode.None, MaxHeight = 80 }, "CourtSelectedList");
-            count = Id(Text(""), "CourtSelectedCount");
-            tabs = Id(new Pivot(), "CourtPickerTabs");
+            var selected = Id(new ListView { SelectionMode = ListViewSelectionMode.None, MaxHeight = 80 }, "CourtSelectedList");
+            var count = Id(Text(""), "CourtSelectedCount");
+            var tabs = Id(new Pivot(), "CourtPickerTabs");
 
             // Вкладка 1: поиск.
             var searchPanel = new Grid { RowSpacing = 8 };
             foreach (var h in new GridLength[] { GridLength.Auto, GridLength.Auto, new(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto })
                 searchPanel.RowDefinitions.Add(new RowDefinition { Height = h });
-            query = Id(new AutoSuggestBox { Header = "Найти суд", PlaceholderText = "Например, Ковровский" }, "CourtSearchQuery");
+            var query = Id(new AutoSuggestBox { Header = "Найти суд", PlaceholderText = "Например, Ковровский" }, "CourtSearchQuery");
             // The search-field and court-type filters appear only when connected; the built-in Moscow
             // list is searched by name alone.
-            field = Id(new ComboBox { Header = "Искать по", ItemsSource = new[] { "Название", "Код суда", "Адрес" }, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = connected ? Visibility.Visible : Visibility.Collapsed }, "CourtSearchField");
-            type = Id(new ComboBox { Header = "Тип суда", HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = connected ? Visibility.Visible : Visibility.Collapsed }, "CourtSearchType");
+            var field = Id(new ComboBox { Header = "Искать по", ItemsSource = new[] { "Название", "Код суда", "Адрес" }, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = connected ? Visibility.Visible : Visibility.Collapsed }, "CourtSearchField");
+            var type = Id(new ComboBox { Header = "Тип суда", HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = connected ? Visibility.Visible : Visibility.Collapsed }, "CourtSearchType");
             // The empty Tag stands for "all types"; loaded court types are added after this first
             // item, and SelectedIndex 0 keeps it as the default.
             type.Items.Add(new ComboBoxItem { Content = "Все типы", Tag = "" });
             type.SelectedIndex = 0;
-            searchButton = Id(new Button { Content = "Найти" }, "CourtSearchButton");
-            more = Id(new Button { Content = "Показать ещё", Visibility = Visibility.Collapsed }, "CourtSearchMore");
-            results = Id(new ListView { SelectionMode = ListViewSelectionMode.None, MinHeight = 32 }, "CourtSearchResults");
-            searchStatus = Id(Text(""), "CourtSearchStatus");
+            var searchButton = Id(new Button { Content = "Найти" }, "CourtSearchButton");
+            var more = Id(new Button { Content = "Показать ещё", Visibility = Visibility.Collapsed }, "CourtSearchMore");
+            var results = Id(new ListView { SelectionMode = ListViewSelectionMode.None, MinHeight = 32 }, "CourtSearchResults");
+            var searchStatus = Id(Text(""), "CourtSearchStatus");
             var filters = new Grid { ColumnSpacing = 8, Visibility = connected ? Visibility.Visible : Visibility.Collapsed };
             filters.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             filters.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -113,11 +112,12 @@ public static partial class Dialogs
                 Grid.SetRow(element, row);
                 searchPanel.Children.Add(element);
             }
-            tabs.Items.Add(Id(new PivotItem { Header = Strong("Поиск"), Content = searchPanel }, "CourtTabSearch", "Поиск"));
+            tabs.Items.Add(Id(new PivotItem { Header = Dialogs.TabHeader("Поиск"), Content = searchPanel }, "CourtTabSearch", "Поиск"));
 
             // Вкладка 2: порталы.
             var portalPanel = new StackPanel { Spacing = 12 };
             portalPanel.Children.Add(Text("Портал охватывает все указанные в его названии суды. Региональные выборки с исключениями добавляются отдельно."));
+            var portalBoxes = new List<(CheckBox Box, string Id)>();
             // The Moscow city and Supreme Court sets are left out of the portal checkboxes, so those
             // two keys never get a box on this tab.
             foreach (var p in CourtSetItem.PortalNames.Where(p => p.Key is not (CourtSetItem.MoscowCitySet or CourtSetItem.SupremeCourtSet)))
@@ -128,47 +128,47 @@ public static partial class Dialogs
             }
             tabs.Items.Add(Id(new PivotItem
             {
-                Header = Strong("Порталы"),
+                Header = Dialogs.TabHeader("Порталы"),
                 Content = new ScrollViewer { Content = portalPanel }
             }, "CourtTabPortals", "Порталы"));
 
             // Вкладка 3: наборы.
             var setsPanel = new StackPanel { Spacing = 12 };
-            sets = Id(new ListView { SelectionMode = ListViewSelectionMode.Single, Height = 128 }, "CourtSavedSets");
-            loadSets = Id(new Button { Content = "Обновить наборы", IsEnabled = false }, "CourtLoadSets");
-            useSet = Id(new Button { Content = "Добавить выбранный набор", IsEnabled = false }, "CourtUseSet");
-            setTitle = Id(new TextBox { Header = "Название нового набора", MaxLength = 255 }, "CourtSetTitle");
-            saveSet = Id(new Button { Content = "Сохранить выбранные суды как набор", IsEnabled = false }, "CourtSaveSet");
-            setsStatus = Id(Text(connected ? "Проверяем поддержку наборов сервером." : "Войдите в Soltedex, чтобы использовать личные наборы судов."), "CourtSetsStatus");
+            var sets = Id(new ListView { SelectionMode = ListViewSelectionMode.Single, Height = 128 }, "CourtSavedSets");
+            var loadSets = Id(new Button { Content = "Обновить наборы", IsEnabled = false }, "CourtLoadSets");
+            var useSet = Id(new Button { Content = "Добавить выбранный набор", IsEnabled = false }, "CourtUseSet");
+            var setTitle = Id(new TextBox { Header = "Название нового набора", MaxLength = 255 }, "CourtSetTitle");
+            var saveSet = Id(new Button { Content = "Сохранить выбранные суды как набор", IsEnabled = false }, "CourtSaveSet");
+            var setsStatus = Id(Text(connected ? "Проверяем поддержку наборов сервером." : "Войдите в Soltedex, чтобы использовать личные наборы судов."), "CourtSetsStatus");
             foreach (var item in new UIElement[] { setsStatus, loadSets, sets, useSet, setTitle, saveSet }) setsPanel.Children.Add(item);
             tabs.Items.Add(Id(new PivotItem
             {
-                Header = Strong("Наборы"),
+                Header = Dialogs.TabHeader("Наборы"),
                 Content = new ScrollViewer { Content = setsPanel }
             }, "CourtTabSets", "Наборы"));
 
             // Вкладка 4: региональные выборки.
             var regionPanel = new StackPanel { Spacing = 12 };
-            regionStatus = Id(Text(connected ? "Выберите регионы и типы судов. Исключения действуют только внутри этой выборки." : "Региональные выборки выполняются в Soltedex. Для их создания войдите в аккаунт."), "CourtRegionStatus");
-            regionalTitle = Id(new TextBox { Header = "Название выборки", MaxLength = 500 }, "CourtRegionTitle");
-            regionSearch = Id(new AutoSuggestBox { Header = "Добавить регион по названию", PlaceholderText = "Например, Владимирская" }, "CourtRegionSearch");
-            regions = Id(new TextBox { Header = "Коды выбранных регионов", PlaceholderText = "33, 77" }, "CourtRegionCodes");
-            allRegions = Id(new CheckBox { Content = "Все регионы" }, "CourtAllRegions");
-            parentCourt = Id(new TextBox { Header = "Подчинённость — код вышестоящего суда, необязательно", PlaceholderText = "Например, 33OS0000" }, "CourtRegionParent");
-            regionalTypes = Id(new ListView { Header = "Типы судов — пусто означает все", SelectionMode = ListViewSelectionMode.Multiple, Height = 112 }, "CourtRegionTypes");
-            exclusions = Id(new TextBox { Header = "Исключить суды по кодам", PlaceholderText = "Например, 33RS0006", AcceptsReturn = true, MaxHeight = 80 }, "CourtRegionExclusions");
-            applyRegion = Id(new Button { Content = "Добавить выборку", IsEnabled = false }, "CourtApplyRegion");
+            var regionStatus = Id(Text(connected ? "Выберите регионы и типы судов. Исключения действуют только внутри этой выборки." : "Региональные выборки выполняются в Soltedex. Для их создания войдите в аккаунт."), "CourtRegionStatus");
+            var regionalTitle = Id(new TextBox { Header = "Название выборки", MaxLength = 500 }, "CourtRegionTitle");
+            var regionSearch = Id(new AutoSuggestBox { Header = "Добавить регион по названию", PlaceholderText = "Например, Владимирская" }, "CourtRegionSearch");
+            var regions = Id(new TextBox { Header = "Коды выбранных регионов", PlaceholderText = "33, 77" }, "CourtRegionCodes");
+            var allRegions = Id(new CheckBox { Content = "Все регионы" }, "CourtAllRegions");
+            var parentCourt = Id(new TextBox { Header = "Подчинённость — код вышестоящего суда, необязательно", PlaceholderText = "Например, 33OS0000" }, "CourtRegionParent");
+            var regionalTypes = Id(new ListView { Header = "Типы судов — пусто означает все", SelectionMode = ListViewSelectionMode.Multiple, Height = 112 }, "CourtRegionTypes");
+            var exclusions = Id(new TextBox { Header = "Исключить суды по кодам", PlaceholderText = "Например, 33RS0006", AcceptsReturn = true, MaxHeight = 80 }, "CourtRegionExclusions");
+            var applyRegion = Id(new Button { Content = "Добавить выборку", IsEnabled = false }, "CourtApplyRegion");
             var newRegion = Id(new Button { Content = "Новая выборка" }, "CourtNewRegion");
             foreach (var item in new UIElement[] { regionStatus, regionalTitle, regionSearch, regions, allRegions, parentCourt, regionalTypes, exclusions, applyRegion, newRegion }) regionPanel.Children.Add(item);
             tabs.Items.Add(Id(new PivotItem
             {
-                Header = Strong("Выборки"),
+                Header = Dialogs.TabHeader("Выборки"),
                 Content = new ScrollViewer { Content = regionPanel }
             }, "CourtTabRegions", "Выборки"));
 
-            preview = Id(new Button { Content = "Проверить охват", IsEnabled = false }, "CourtPlanButton");
-            planStatus = Id(Text(""), "CourtPlanStatus");
-            planPanel = new ScrollViewer { Content = planStatus, MaxHeight = 64, Visibility = Visibility.Collapsed };
+            var preview = Id(new Button { Content = "Проверить охват", IsEnabled = false }, "CourtPlanButton");
+            var planStatus = Id(Text(""), "CourtPlanStatus");
+            var planPanel = new ScrollViewer { Content = planStatus, MaxHeight = 64, Visibility = Visibility.Collapsed };
         
             // Вся панель — внутри одного ScrollViewer, чтобы помещалась на любом экране.
             var pickerPanel = new Grid { MinWidth = 320, MaxWidth = 520, Height = 560, RowSpacing = 8 };
@@ -183,7 +183,7 @@ public static partial class Dialogs
                 Grid.SetRow(element, row);
                 pickerPanel.Children.Add(element);
             }
-            viewport = Id(new ScrollViewer
+            var viewport = Id(new ScrollViewer
             {
                 Content = pickerPanel,
                 MaxHeight = Math.Clamp(page.ActualHeight - 240, 300, 560),
@@ -191,30 +191,49 @@ public static partial class Dialogs
                 HorizontalScrollMode = ScrollMode.Disabled
             }, "CourtPickerScroll");
 
-            dialog = Dialog(page, "Суды и область поиска", viewport, "Готово", "Отмена");
+            var dialog = Dialog(page, "Суды и область поиска", viewport, "Готово", "Отмена");
+            (this.draft, this.dialog, this.page, this.vm, this.owner, this.connected, this.kinds, this.instances, this.token) = (draft, dialog, page, vm, owner, connected, kinds, instances, token);
+            (this.status, this.count, this.searchStatus, this.setsStatus, this.regionStatus, this.planStatus) = (status, count, searchStatus, setsStatus, regionStatus, planStatus);
+            (this.selected, this.results, this.sets, this.regionalTypes, this.tabs, this.query, this.regionSearch, this.field, this.type) = (selected, results, sets, regionalTypes, tabs, query, regionSearch, field, type);
+            (this.searchButton, this.more, this.loadSets, this.useSet, this.saveSet, this.applyRegion, this.preview, this.portalBoxes) = (searchButton, more, loadSets, useSet, saveSet, applyRegion, preview, portalBoxes);
+            (this.setTitle, this.regionalTitle, this.regions, this.parentCourt, this.exclusions, this.allRegions, this.planPanel, this.viewport) = (setTitle, regionalTitle, regions, parentCourt, exclusions, allRegions, planPanel, viewport);
 
             foreach (var p in portalBoxes)
                 p.Box.Click += (_, _) => PortalChanged(p);
-            searchButton.Click += async (_, _) => await LoadCatalogAsync(false);
-            more.Click += async (_, _) => await LoadCatalogAsync(true);
-            query.QuerySubmitted += async (_, _) => await LoadCatalogAsync(false);
+            searchButton.Click += async (_, _) => await Search(false);
+            more.Click += async (_, _) => await Search(true);
+            query.QuerySubmitted += async (_, _) => await Search(false);
             // Only typed text starts a lookup; text set from code or by choosing a suggestion has
             // another Reason and is ignored here.
             query.TextChanged += (sender, args) => { if (!changing && args.Reason == AutoSuggestionBoxTextChangeReason.UserInput) _ = RunCourtInput(); };
-            regionSearch.TextChanged += (_, args) => { if (!changing && args.Reason == AutoSuggestionBoxTextChangeReason.UserInput) RunRegionInput(); };
-            // Choosing a region suggestion adds only its region code to the code list.
-            regionSearch.SuggestionChosen += (_, args) =>
+            regionSearch.TextChanged += (_, e) =>
             {
-                var item = args.SelectedItem as CourtRegion;
-                if (item != null) AddRegion(item);
+                if (e.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
+                    regionSearch.ItemsSource = CourtReferences.Regions.Where(r => r.Matches(regionSearch.Text)).Take(12).Select(r => r.ToString()).ToList();
+            };
+            regionSearch.SuggestionChosen += (_, e) =>
+            {
+                // Suggestions are matched back by display string; First throws if no region has that
+                // string.
+                var region = CourtReferences.Regions.First(r => r.ToString() == (string)e.SelectedItem);
+                // Appends the chosen code to the typed list without duplicates.
+                regions.Text = string.Join(", ", CourtSelection.Codes(regions.Text).Append(region.Code).Distinct());
+                regionSearch.Text = "";
+                if (regionalTitle.Text.Length == 0) regionalTitle.Text = region.Name;
             };
             // "All regions" clears the code box and locks it so that explicit codes and the
             // all-regions flag are never set together; changing hides this write from the text
             // handlers.
             allRegions.Click += (_, _) => { changing = true; regions.Text = allRegions.IsChecked == true ? "" : regions.Text; regions.IsEnabled = allRegions.IsChecked != true; changing = false; };
-            applyRegion.Click += (_, _) => ApplyRegion();
-            newRegion.Click += (_, _) => ResetRegion();
-            loadSets.Click += async (_, _) => await LoadSetsAsync();
+            applyRegion.Click += (_, _) =>
+            {
+                // Regional validates input and throws ArgumentException, whose message is shown to the
+                // user. In edit mode it replaces the item in place, keeping its position.
+                try { var value = CourtSelection.Regional(regionalTitle.Text, regions.Text, regionalTypes.SelectedItems.OfType<ListViewItem>().Select(t => (string)t.Tag), allRegions.IsChecked.GetValueOrDefault(), exclusions.Text, editingRegion, parentCourt.Text); if (editingRegion is null) draft.Add(value, true); else draft.Items[draft.Items.IndexOf(editingRegion)] = value; ClearRegion(); Refresh(); regionStatus.Text = "Выборка добавлена. Проверьте её охват перед запуском."; }
+                catch (ArgumentException error) { regionStatus.Text = error.Message; }
+            };
+            newRegion.Click += (_, _) => ClearRegion();
+            loadSets.Click += async (_, _) => await LoadSavedAsync();
             useSet.Click += AddSetClick;
             saveSet.Click += SaveSetClick;
             preview.Click += PreviewClick;

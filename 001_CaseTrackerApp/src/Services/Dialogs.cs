@@ -247,6 +247,8 @@ public static partial class Dialogs
         await PreservationHistory(page, page.Vm.Snapshots[^1]);
     }
 
+    private static TextBlock TabHeader(string text) => Strong(text);
+
     internal static TextBlock Strong(string text)
     {
         TextBlock value = new() { Text = text };
