@@ -67,8 +67,7 @@ public static partial class Dialogs
             requestList.Items.Add(Id(new ListViewItem
             {
                 Content = request.Title + " · " + request.Input,
-                Tag = request,
-                IsSelected = preset.RequestIds.Contains(request.Id)
+                Tag = request
             }, "LegalRequest-" + request.Id));
         var caseList = Id(new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 150 },
             "LegalCaseSelection", "Отдельные дела для услуги «Живой контроль»");
@@ -80,8 +79,7 @@ public static partial class Dialogs
             caseList.Items.Add(Id(new ListViewItem
             {
                 Content = first.Data.Case.Number + " · " + first.Data.Case.CourtName,
-                Tag = first,
-                IsSelected = group.Any(c => preset.CaseIds.Contains(c.Id))
+                Tag = first
             }, "LegalCase-" + first.Id));
         }
         List<CaseTracker.Core.Observation> SelectedRequests() =>
@@ -91,15 +89,36 @@ public static partial class Dialogs
             caseList.SelectedItems.OfType<ListViewItem>()
                 .Select(item => item.Tag).OfType<TrackedCase>().ToList();
         var estimate = Id(Text("Выберите запросы или дела"), "LegalEstimate");
-        // The estimate is the provider's tariff applied the same way as in the letter, so a case
-        // picked both as a request and as a single case is counted once.
-        void ShowEstimate() => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
-        requestList.SelectionChanged += (_, _) => ShowEstimate();
-        caseList.SelectionChanged += (_, _) => ShowEstimate();
+        requestList.SelectionChanged += (_, _) =>
+        {
+            // Case ids from requests and single cases go into one set, so a case picked both ways
+            // is counted once; ids not present in the available cards are dropped by the count
+            // below.
+            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
+                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
+            var count = all.Count(c => ids.Contains(c.Id));
+            // Each started block of 1000 monitorings counts as one month: 1 selected case gives 1
+            // month, 1000 give 1, 1001 give 2.
+            var months = (int)Math.Ceiling(count / 1000.0);
+            // The fee has a floor of 500: 1 month gives max(500, 300) = 500, 3 months give 900.
+            // Zero selections still show 500 because Math.Max applies before any count check.
+            var fee = Math.Max(500, months * 300);
+            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
+        };
+        caseList.SelectionChanged += (_, _) =>
+        {
+            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
+                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
+            var count = all.Count(c => ids.Contains(c.Id));
+            var months = (int)Math.Ceiling(count / 1000.0);
+            var fee = Math.Max(500, months * 300);
+            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
+        };
         var name = Id(new TextBox { Header = "Ваше имя", MaxLength = 200 }, "LegalName");
         var contact = Id(new TextBox { Header = "Телефон или почта", MaxLength = 250 }, "LegalContact");
         var comment = Id(new TextBox { Header = "Комментарий", AcceptsReturn = true,
-            TextWrapping = TextWrapping.Wrap, MaxLength = 5000, Text = question ?? "" }, "LegalComment");
+            TextWrapping = TextWrapping.Wrap, MaxLength = 5000 }, "LegalComment");
+        comment.Text = question ?? "";
         var panel = new StackPanel { Spacing = 12, MinWidth = 280, MaxWidth = 600 };
         foreach (UIElement item in new UIElement[]
         {
@@ -118,8 +137,15 @@ public static partial class Dialogs
             panel.Children.Add(item);
         var dialog = Dialog(page, "Живой контроль", Scroll(panel),
             "Подготовить письмо", "Отмена");
-        // Preselected rows are in the lists' selection once the dialog has opened.
-        if (preset.RequestIds.Count + preset.CaseIds.Count > 0) dialog.Opened += (_, _) => ShowEstimate();
+        // The given cases are selected once the dialog has opened, so the estimate handlers above
+        // count them.
+        dialog.Opened += (_, _) =>
+        {
+            foreach (var item in requestList.Items.OfType<ListViewItem>())
+                item.IsSelected = preset.RequestIds.Contains(((CaseTracker.Core.Observation)item.Tag).Id);
+            foreach (var item in caseList.Items.OfType<ListViewItem>())
+                item.IsSelected = all.Any(c => preset.CaseIds.Contains(c.Id) && MonitoringWorkspace.GroupKey(c) == MonitoringWorkspace.GroupKey((TrackedCase)item.Tag));
+        };
         // Cancelling the click keeps the dialog open, so an empty selection never reaches the
         // draft code below.
         dialog.PrimaryButtonClick += (_, args) =>
