@@ -368,7 +368,7 @@ public static partial class Dialogs
             while (next != AccountScreen.Close)
                 next = next switch
                 {
-                    AccountScreen.SignIn => await SignIn(page, draft),
+                    AccountScreen.SignIn => await ShowSignIn(page, draft),
                     AccountScreen.Register => await Register(page, draft),
                     AccountScreen.Confirm => await Confirm(page, draft),
                     AccountScreen.PasswordSent => await ShowPasswordSent(page, draft),

@@ -90,6 +90,194 @@ public static partial class Dialogs
         public string? Problem, ConfirmProblem;
     }
 
+    private static async Task<AccountScreen> ShowSignIn(MainPage page, AccountDraft draft)
+    {
+        StackPanel panel = new()
+        {
+            Spacing = 12
+        };
+        TextBox server = Id(new TextBox
+        {
+            Header = "Сервер",
+            Text = draft.Server,
+            PlaceholderText = "https://soltedex.example"
+        }, "SignInServer");
+        TextBox login = Id(new TextBox
+        {
+            Header = "Логин, телефон или электронная почта",
+            Text = draft.Email
+        }, "SignInLogin");
+        PasswordBox password = Id(new PasswordBox
+        {
+            Header = "Пароль",
+            Password = draft.Password,
+            PasswordRevealMode = PasswordRevealMode.Peek
+        }, "SignInPassword");
+        panel.Children.Add(server);
+        panel.Children.Add(login);
+        TextBlock emailTaken = Id(new TextBlock
+        {
+            Text = "Этот адрес уже занят. Войдите или введите другой.",
+            TextWrapping = TextWrapping.Wrap,
+            Visibility = draft.EmailTaken ? Visibility.Visible : Visibility.Collapsed,
+            Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["ErrorTextForegroundBrush"],
+            Margin = new Thickness(0, -8, 0, 0)
+        }, "SignInEmailTaken");
+        bool navigated = false;
+        AccountScreen next = AccountScreen.SignIn;
+        Button forgot = Id(new Button
+        {
+            Content = "Забыли пароль?"
+        }, "SignInForgotPassword");
+        Button create = Id(new Button
+        {
+            Content = "Создать учётную запись",
+            Visibility = draft.EmailTaken ? Visibility.Visible : Visibility.Collapsed
+        }, "SignInCreateAccount");
+        panel.Children.Add(emailTaken);
+        panel.Children.Add(forgot);
+        panel.Children.Add(create);
+        if (page.Vm.TopUpUri is not null)
+        {
+            // The top-up link goes before the last child that exists at this point, the
+            // create-account button.
+            panel.Children.Insert(panel.Children.Count - 1, TopUp(page, "SignInTopUp"));
+        }
+        InfoBar error = Id(new InfoBar
+        {
+            IsClosable = false,
+            Severity = InfoBarSeverity.Error,
+            IsOpen = draft.Problem is not null,
+            Message = draft.Problem ?? ""
+        }, "SignInError");
+        panel.Children.Add(error);
+        ContentDialog signIn = Id(new ContentDialog
+        {
+            XamlRoot = page.XamlRoot,
+            Title = "Вход",
+            Content = Scroll(panel),
+            PrimaryButtonText = "Войти",
+            SecondaryButtonText = "Создать учётную запись",
+            CloseButtonText = "Отмена",
+            RequestedTheme = page.ActualTheme
+        }, "SignInDialog");
+        // The "Создать учётную запись" button goes to the register
+        // screen. The password is cleared before switching and navigated is set, so the result
+        // after the hide is treated as navigation and not as a cancel.
+        void showRegister(object sender, RoutedEventArgs e)
+        {
+            draft.Email = login.Text ?? "";
+            draft.Server = server.Text ?? "";
+            draft.Problem = null;
+            password.Password = "";
+            navigated = true;
+            next = AccountScreen.Register;
+            signIn.Hide();
+        }
+        create.Click += showRegister;
+        signIn.SecondaryButtonClick += (_, e) =>
+        {
+            draft.Email = login.Text ?? "";
+            draft.Server = server.Text ?? "";
+            next = AccountScreen.Register;
+        };
+        bool alive = true;
+        // Closed sets alive to false. Async handlers check it after each await, so a request
+        // finishing after the dialog is gone changes neither the draft nor the controls.
+        signIn.Closed += (_, _) => alive = false;
+        forgot.Click += async (_, _) =>
+        {
+            try
+            {
+                // The server and login are checked before any request. An empty login throws here
+                // and is shown through the error bar like a service failure.
+                SoltedexClient.ValidateServer(server.Text);
+                if (string.IsNullOrWhiteSpace(login.Text))
+                    throw new ArgumentException("Укажите email или логин, на который зарегистрирована учётка.");
+                // The buttons are disabled for the whole request and re-enabled only on failure.
+                // On success the dialog hides instead.
+                forgot.IsEnabled = false;
+                create.IsEnabled = false;
+                signIn.IsPrimaryButtonEnabled = false;
+                using var client = new SoltedexClient();
+                await client.RequestPasswordResetAsync(server.Text, login.Text);
+                if (!alive) return;
+                // Only after a successful reset request is the address kept for the next screen
+                // and the typed password cleared.
+                draft.Email = login.Text ?? "";
+                draft.Server = server.Text ?? "";
+                draft.Problem = null;
+                password.Password = "";
+                navigated = true;
+                next = AccountScreen.PasswordSent;
+                signIn.Hide();
+            }
+            catch (Exception ex)
+            {
+                if (!alive) return;
+                error.Message = AccountProblem(ex);
+                error.IsOpen = true;
+                forgot.IsEnabled = true;
+                create.IsEnabled = true;
+                signIn.IsPrimaryButtonEnabled = true;
+            }
+        };
+        // Checks the server address and the presence of credentials before closing. An
+        // ArgumentException keeps the dialog open and shows its message.
+        signIn.PrimaryButtonClick += (_, e) =>
+        {
+            try
+            {
+                SoltedexClient.ValidateServer(server.Text);
+                if (string.IsNullOrWhiteSpace(login.Text) || string.IsNullOrEmpty(password.Password))
+                {
+                    throw new ArgumentException("Введите логин и пароль.");
+                }
+            }
+            catch (ArgumentException problem)
+            {
+                error.Message = problem.Message;
+                error.IsOpen = true;
+                e.Cancel = true;
+            }
+        };
+        signIn.Opened += (_, _) => page.Vm.BeginInteraction();
+        signIn.Closed += (_, _) => page.Vm.EndInteraction();
+        ContentDialogResult result = await signIn.ShowAsync();
+        alive = false;
+        // The secondary button goes to registration before the navigated and primary checks are
+        // made.
+        if (result == ContentDialogResult.Secondary)
+        {
+            return AccountScreen.Register;
+        }
+        if (navigated)
+        {
+            return next;
+        }
+        if (result != ContentDialogResult.Primary)
+        {
+            return AccountScreen.Close;
+        }
+        try
+        {
+            draft.Password = password.Password;
+            page.Vm.BeginInteraction();
+            await page.Vm.SignInAsync(server.Text, login.Text, password.Password, CancellationToken.None);
+            return AccountScreen.Close;
+        }
+        catch (Exception problem)
+        {
+            // Any failure returns to the sign-in screen with the message shown there.
+            draft.Problem = AccountProblem(problem);
+            return AccountScreen.SignIn;
+        }
+        finally
+        {
+            page.Vm.EndInteraction();
+        }
+    }
+
     private static async Task<AccountScreen> ShowPasswordSent(MainPage page, AccountDraft draft)
     {
         StackPanel panel = new()
