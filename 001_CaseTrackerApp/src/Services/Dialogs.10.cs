@@ -7,7 +7,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task SignOutAsync(MainPage page)
+    public static async Task ConfirmSignOutAsync(MainPage page)
     {
         var dialog = Dialog(page, "Выйти из Soltedex?",
             Text("Данные аккаунта перестанут показываться в приложении. Серверные запросы продолжат выполняться. Для остановки приостановите их в разделе «Запросы»."),

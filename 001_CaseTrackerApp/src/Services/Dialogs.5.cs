@@ -14,7 +14,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task CheckAsync(MainPage page)
+    public static async Task RunObservationOptionsAsync(MainPage page)
     {
         // The dialog opens only when the local check command could run now; otherwise this returns
         // silently.
@@ -76,7 +76,7 @@ public static partial class Dialogs
             await page.Vm.CheckSelectedCommand.ExecuteAsync(null);
     }
 
-    public static async Task<bool> ConfirmServerRunAsync(MainPage page, CaseTracker.Core.ServerRunPlan plan, System.Threading.CancellationToken token = default)
+    public static async Task<bool> ConfirmCheckDeltaAsync(MainPage page, CaseTracker.Core.ServerRunPlan plan, System.Threading.CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         var panel = new StackPanel { Spacing = 12, MaxWidth = 500 };
@@ -95,7 +95,7 @@ public static partial class Dialogs
         return await dialog.ShowAsync() == ContentDialogResult.Primary && !token.IsCancellationRequested;
     }
 
-    public static async Task<bool> ConfirmServerScheduleAsync(MainPage page, string estimate, System.Threading.CancellationToken token = default)
+    public static async Task<bool> ConfirmCheckEnableAsync(MainPage page, string estimate, System.Threading.CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         var panel = new StackPanel { Spacing = 12, MaxWidth = 500 };

@@ -13,7 +13,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task ImportAsync(MainPage page)
+    public static async Task ImportCardAsync(MainPage page)
     {
         // Import is refused in demo mode.
         if (page.Vm.IsDemo)
@@ -177,7 +177,7 @@ public static partial class Dialogs
         });
     }
 
-    public static async Task LegalHistoryAsync(MainPage page)
+    public static async Task ShowLegalHistoryAsync(MainPage page)
     {
         try
         {

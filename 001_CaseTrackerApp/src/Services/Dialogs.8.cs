@@ -198,7 +198,7 @@ public static partial class Dialogs
         if (editing) await page.Vm.UpdateObservationAsync(value, action == ContentDialogResult.Primary);
         else await page.Vm.AddObservationAsync(value, action == ContentDialogResult.Primary);
     }
-    public static async Task RecentRunsAsync(MainPage page)
+    public static async Task ShowHistoryAsync(MainPage page)
     {
         var rows = new ListView { ItemsSource = page.Vm.RecentRuns.Select(r => $"{r.Date}\n{r.Title}\n{r.Detail}").ToList(), MaxHeight = 420, MinWidth = 280, MaxWidth = 600 };
         await Dialog(page, "Последние запуски запросов", Id(rows, "RecentRuns", "Последние запуски запросов"), "Готово", "Закрыть").ShowAsync();

@@ -7,7 +7,7 @@ namespace CaseTracker.App.Services;
 
 public static partial class Dialogs
 {
-    public static async Task RequestDetailsAsync(MainPage page)
+    public static async Task RequestsAsync(MainPage page)
     {
         if (page.Vm.SelectedObservation?.Item == null) return;
         // The scope is captured before the dialog opens; if it changes while the dialog is up, the
@@ -81,7 +81,7 @@ public static partial class Dialogs
             await page.Vm.SaveScheduleAsync(item, frequency.SelectedIndex, active.IsOn);
     }
 
-    public static async Task RestoreBackupAsync(MainPage page)
+    public static async Task RestoreAsync(MainPage page)
     {
         if (!page.Vm.CanEdit) return;
         // The scope is checked again after the file picker and after the confirmation, so a backup

@@ -54,7 +54,10 @@ public static partial class Dialogs
         return dialog;
     }
 
-    public static Task AddAsync(MainPage page, bool participant) => AddAsync(page, null, participant);
+    public static Task AddAsync(MainPage page, bool participant) => RequestAsync(page, participant);
+
+    private static async Task RequestAsync(MainPage page, bool participant, Observation? original = null)
+        => await AddAsync(page, original, participant);
 
     /// <summary>
     /// Editing is refused while the row has a conflict or a pending operation, because the current
@@ -73,6 +76,35 @@ public static partial class Dialogs
         }
         await AddAsync(page, row, row.Kind == MonitoringRequestKind.Filter);
     }
+
+    // The page calls the dialogs by these names; each leads to the version that fits the view
+    // model.
+    public static async Task CheckAsync(MainPage page)
+        => await RunObservationOptionsAsync(page);
+
+    public static async Task<bool> ConfirmServerRunAsync(MainPage page, ServerRunPlan plan, CancellationToken token)
+        => await ConfirmCheckDeltaAsync(page, plan, token);
+
+    public static async Task<bool> ConfirmServerScheduleAsync(MainPage page, string estimate, CancellationToken token)
+        => await ConfirmCheckEnableAsync(page, estimate, token);
+
+    public static async Task SignOutAsync(MainPage page)
+        => await ConfirmSignOutAsync(page);
+
+    public static async Task ImportAsync(MainPage page)
+        => await ImportCardAsync(page);
+
+    public static async Task RequestDetailsAsync(MainPage page)
+        => await RequestsAsync(page);
+
+    public static async Task RecentRunsAsync(MainPage page)
+        => await ShowHistoryAsync(page);
+
+    public static async Task RestoreBackupAsync(MainPage page)
+        => await RestoreAsync(page);
+
+    public static async Task LegalHistoryAsync(MainPage page)
+        => await ShowLegalHistoryAsync(page);
 
     private static bool JsonNodeEquals(string left, string right) => JsonNode.DeepEquals(JsonNode.Parse(left), JsonNode.Parse(right));
 
