@@ -81,6 +81,82 @@ public static partial class Dialogs
             await page.Vm.SaveScheduleAsync(item, frequency.SelectedIndex, active.IsOn);
     }
 
+    private static async Task<AccountScreen> Confirm(MainPage page, AccountDraft draft)
+    {
+        var message = Id(Text(ConfirmText(draft)), "SoltedexConfirmText");
+        var error = new InfoBar { Severity = InfoBarSeverity.Error, IsClosable = false,
+            IsOpen = draft.ConfirmProblem != null, Message = draft.ConfirmProblem ?? "" };
+        var resendError = new InfoBar { Severity = InfoBarSeverity.Error, IsClosable = false };
+        var resend = Id(new Button { Content = "Отправить письмо ещё раз",
+            HorizontalAlignment = HorizontalAlignment.Stretch }, "SoltedexResend");
+        var retry = Id(new Button { Content = "Повторить регистрацию",
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Visibility = draft.ConfirmProblem != null ? Visibility.Visible : Visibility.Collapsed }, "SoltedexRetryRegister");
+        var panel = new StackPanel { Spacing = 12, MinWidth = 320, MaxWidth = 420 };
+        panel.Children.Add(Text("Ссылка из письма открывается на сайте и включает учётную запись."));
+        panel.Children.Add(error);
+        panel.Children.Add(message);
+        panel.Children.Add(resendError);
+        panel.Children.Add(resend);
+        panel.Children.Add(retry);
+        var dialog = Dialog(page, "Подтвердите почту", panel, "Перейти ко входу", "Закрыть");
+        var alive = true; var navigated = false; var next = AccountScreen.Close;
+        // Retry ends the dialog through Hide, so ShowAsync reports no button; the navigated flag
+        // is what tells this apart from the user closing the dialog.
+        void retryEvent(object? s, RoutedEventArgs a) { next = AccountScreen.Register; navigated = true; dialog.Hide(); }
+        // While resending, every way out except Close is disabled. The finally block re-enables
+        // them only if the dialog is still open.
+        // async void because it is an event handler: every exception has to be caught inside, or
+        // it would reach the UI thread unhandled.
+        async void resendEvent(object? s, RoutedEventArgs a)
+        {
+            if (s is not Button b) return; b.IsEnabled = false; resendError.IsOpen = false;
+            retry.IsEnabled = false;
+            dialog.IsPrimaryButtonEnabled = false;
+            try
+            {
+                using var client = new SoltedexClient();
+                await client.ResendConfirmationAsync(draft.Server, draft.Email);
+                if (!alive) return;
+                // After a successful resend the problem is cleared and ConfirmationResent is set.
+                // The message is rebuilt from the draft, and the return button is hidden.
+                draft.ConfirmProblem = null;
+                draft.ConfirmationResent = true;
+                error.IsOpen = false;
+                message.Text = ConfirmText(draft);
+                retry.Visibility = Visibility.Collapsed;
+            }
+            catch (Exception ex)
+            {
+                if (!alive) return;
+                resendError.Message = AccountProblem(ex);
+                resendError.IsOpen = true;
+            }
+            finally
+            {
+                if (alive)
+                {
+                    resend.IsEnabled = true;
+                    retry.IsEnabled = true;
+                    dialog.IsPrimaryButtonEnabled = true;
+                }
+            }
+        }
+        // Closed clears the password once the dialog is gone; alive stops a resend still running
+        // afterwards from re-enabling buttons that are no longer shown.
+        dialog.Closed += (s, a) => { alive = false; draft.Password = ""; };
+        retry.Click += retryEvent; resend.Click += resendEvent;
+        var result = await dialog.ShowAsync();
+        // The problem is cleared on every exit path, so the next screen starts without the old
+        // error.
+        draft.Problem = null;
+        if (!navigated) return result == ContentDialogResult.Primary ? AccountScreen.SignIn : AccountScreen.Close;
+        // Task.Yield lets the dialog finish closing before the caller opens the next account
+        // screen, since only one ContentDialog can be open at a time.
+        await Task.Yield();
+        return next;
+    }
+
     public static async Task RestoreAsync(MainPage page)
     {
         if (!page.Vm.CanEdit) return;
