@@ -20,7 +20,9 @@ public static partial class Dialogs
 
         // Keeps the scrollable area within the page: a 900-pixel-high page gives 660, clamped to
         // 560; a 500-pixel page gives 260, raised to the 300 floor.
-        private void PageSizeChanged(object sender, SizeChangedEventArgs e) => viewport.MaxHeight = Math.Clamp(page.ActualHeight - 240, 300, 560);
+        void Resize(object sender, SizeChangedEventArgs e) => viewport.MaxHeight = Math.Clamp(page.ActualHeight - 240, 300, 560);
+
+        private void PageSizeChanged(object sender, SizeChangedEventArgs e) => Resize(sender, e);
 
         // Resets every field of the regional form and drops editingRegion, so the next apply adds
         // a new selection instead of replacing the one being edited.
@@ -85,6 +87,8 @@ public static partial class Dialogs
         }
 
         private void Render() => Refresh();
+
+        private void Draw() => Refresh();
 
         // Runs a search; append loads the next page of the same query. Each call takes a new
         // generation, and results from a superseded call are dropped.

@@ -248,12 +248,14 @@ public static partial class Dialogs
             lifetime.Cancel();
         }
 
-        internal bool Same()
+        internal bool SameAccount()
         {
             // The dialog is bound to the scope and connection state it opened with; a sign-in,
             // sign-out or reconnect in the meantime makes it stale.
             return owner == vm.Scope && connected == vm.IsConnected;
         }
+
+        private bool Same() => SameAccount();
 
         internal void EditItem(CourtSetItem item)
         {

@@ -246,7 +246,7 @@ public static partial class Dialogs
             dialog.Opened += DialogOpened;
             dialog.Closed += DialogClosed;
 
-            Render();
+            Draw();
         }
     }
 }
