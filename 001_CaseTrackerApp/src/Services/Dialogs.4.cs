@@ -248,12 +248,14 @@ public static partial class Dialogs
             lifetime.Cancel();
         }
 
-        internal bool Same()
+        internal bool SameAccount()
         {
             // The dialog is bound to the scope and connection state it opened with; a sign-in,
             // sign-out or reconnect in the meantime makes it stale.
             return owner == vm.Scope && connected == vm.IsConnected;
         }
+
+        private bool Same() => SameAccount();
 
         internal void EditItem(CourtSetItem item)
         {
@@ -368,7 +370,7 @@ public static partial class Dialogs
             while (next != AccountScreen.Close)
                 next = next switch
                 {
-                    AccountScreen.SignIn => await SignIn(page, draft),
+                    AccountScreen.SignIn => await ShowSignIn(page, draft),
                     AccountScreen.Register => await Register(page, draft),
                     AccountScreen.Confirm => await Confirm(page, draft),
                     AccountScreen.PasswordSent => await ShowPasswordSent(page, draft),
