@@ -106,8 +106,6 @@ public static class CourtReferences
 /// </summary>
 public sealed class CourtSelection(IEnumerable<CourtSetItem> items)
 {
-    /// <summary>An empty selection, the start of a new court set.</summary>
-    public CourtSelection() : this([]) { }
     public const int MaxItems = 200;
     public const string ItemLimitMessage = "В наборе судов не больше 200 элементов. Уберите лишние элементы.";
     public List<CourtSetItem> Items { get; } = items.Select(i => i.Copy()).ToList();
