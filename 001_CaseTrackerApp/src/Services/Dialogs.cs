@@ -295,8 +295,12 @@ public static partial class Dialogs
         {
             draft.Password = password.Password;
             page.Vm.BeginInteraction();
-            await page.Vm.SignInAsync(server.Text, login.Text, password.Password, CancellationToken.None);
-            return AccountScreen.Close;
+            await page.Vm.SignInAsync(server.Text, login.Text, password.Password);
+            // Once signed in the flow ends, even when the first sync then fails (the page reports
+            // that); a refused sign-in comes back to this screen with the message.
+            if (page.Vm.IsConnected && !page.Vm.SoltedexSignInRequired) return AccountScreen.Close;
+            draft.Problem = page.Vm.Message;
+            return AccountScreen.SignIn;
         }
         catch (Exception problem)
         {
