@@ -289,7 +289,10 @@ public class CheckPublicationTests
         });
         var sync = new SoltedexSync(db.Repo, new SoltedexClient(SoltedexSyncTests.Session, http));
 
-        Assert.True((await Assert.ThrowsAsync<SoltedexException>(() => sync.SyncAsync())).IsRevisionConflict);
+        var refused = await Assert.ThrowsAsync<SoltedexException>(() => sync.SyncAsync());
+        Assert.True(refused.IsRevisionConflict);
+        // The waiting check keeps the reason, for the sync status.
+        Assert.Equal(refused.Message, Assert.Single(await db.Repo.LoadAsync<CaseCheck>(SoltedexSyncTests.Session.Scope, "check"), c => c.Id == check.Id).PublicationError);
         await sync.SyncAsync();
 
         Assert.Equal([5, 7], http.Requests.Where(r => r.Path == "/sync/v1/monitoring/case").Select(r => JsonNode.Parse(r.Body)!["base_usn"]!.GetValue<int>()));

@@ -202,7 +202,7 @@ public static partial class Dialogs
         {
             var destination = new FileSavePicker
             {
-                SuggestedFileName = "soltedex-v" + snapshot.VersionNo + "-" + snapshot.At.Date + ".json",
+                SuggestedFileName = "soltedex-v" + snapshot.VersionNo + "-" + snapshot.At.ToString("yyyy-MM-dd") + ".json",
             };
             destination.FileTypeChoices.Add("Исходные данные Soltedex", [".json"]);
             // In a WinUI 3 desktop app a picker must be tied to a window handle before it is
@@ -299,14 +299,9 @@ public static partial class Dialogs
             }
             picker.SelectionChanged += (_, _) => Show();
             Show();
-            var dialog = new ContentDialog
-            {
-                Title = "Сравнение версий",
-                PrimaryButtonText = "Готово",
-                XamlRoot = page.XamlRoot,
-                Content = new StackPanel { Spacing = 12, Width = 640, Children = { picker, detail, raw } },
-            };
-            _ = dialog.ShowAsync();
+            // One ContentDialog may be open at a time, so the comparison replaces the open dialog's content.
+            dialog.Title = "Сравнение версий";
+            dialog.Content = new StackPanel { Spacing = 12, Width = 640, Children = { picker, detail, raw } };
         }
         var links = new StackPanel { Spacing = 12 };
         // A link is added only when its address is present, so the Uri constructor is never given

@@ -89,31 +89,9 @@ public static partial class Dialogs
             caseList.SelectedItems.OfType<ListViewItem>()
                 .Select(item => item.Tag).OfType<TrackedCase>().ToList();
         var estimate = Id(Text("Выберите запросы или дела"), "LegalEstimate");
-        requestList.SelectionChanged += (_, _) =>
-        {
-            // Case ids from requests and single cases go into one set, so a case picked both ways
-            // is counted once; ids not present in the available cards are dropped by the count
-            // below.
-            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
-                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
-            var count = all.Count(c => ids.Contains(c.Id));
-            // Each started block of 1000 monitorings counts as one month: 1 selected case gives 1
-            // month, 1000 give 1, 1001 give 2.
-            var months = (int)Math.Ceiling(count / 1000.0);
-            // The fee has a floor of 500: 1 month gives max(500, 300) = 500, 3 months give 900.
-            // Zero selections still show 500 because Math.Max applies before any count check.
-            var fee = Math.Max(500, months * 300);
-            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
-        };
-        caseList.SelectionChanged += (_, _) =>
-        {
-            var ids = SelectedRequests().SelectMany(r => r.CaseIds)
-                .Concat(SelectedCases().Select(c => c.Id)).ToHashSet();
-            var count = all.Count(c => ids.Contains(c.Id));
-            var months = (int)Math.Ceiling(count / 1000.0);
-            var fee = Math.Max(500, months * 300);
-            estimate.Text = $"{count} мониторингов × {months} мес. ≈ {fee:N0} ₽";
-        };
+        // The estimate is the library's, from the same tariff the letter quotes.
+        requestList.SelectionChanged += (_, _) => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
+        caseList.SelectionChanged += (_, _) => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
         var name = Id(new TextBox { Header = "Ваше имя", MaxLength = 200 }, "LegalName");
         var contact = Id(new TextBox { Header = "Телефон или почта", MaxLength = 250 }, "LegalContact");
         var comment = Id(new TextBox { Header = "Комментарий", AcceptsReturn = true,

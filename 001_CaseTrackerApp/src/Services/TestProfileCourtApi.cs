@@ -50,6 +50,7 @@ internal static class TestProfileCourtApi
                 if (connectCabinet)
                     session = session with {
                         CabinetAccessToken = "offline-ui-cabinet-fixture",
+                        CabinetRefreshToken = "offline-ui-cabinet-fixture",
                         Access = new AccountAccess(true, null, null, []) };
             }
             // When the client starts disconnected, it gets no session, but the factory still uses

@@ -213,6 +213,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             throw new InvalidOperationException("Отправка писем недоступна в демонстрации.");
         }
         var entry = LegalControlEntry.Create(order, Scope);
+        // The history names the provider the letter was sent to.
+        entry.Provider = LegalProvider.Name;
         await Repository.SaveAsync(Scope, "legal-control", entry.Id.ToString(), entry);
         await ReloadAsync();
     }
@@ -235,6 +237,10 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             // A new request belongs to the current workspace. Outside the local scope every edit
             // becomes the request's pending body, which the push below sends to Soltedex.
             if (!updating) observation.Scope = Scope;
+            // A new or changed schedule of a server request is saved without it first and enabled
+            // through EnableSavedScheduleAsync, which shows its price and keeps the hourly guard.
+            var schedule = observation.Scope != Workspace.LocalScope && observation.Schedule != (_allObservations.FirstOrDefault(c => c.Id == observation.Id && c.Scope == observation.Scope)?.Schedule ?? 0) ? observation.Schedule : 0;
+            if (schedule != 0) observation.Schedule = 0;
             if (observation.Scope != Workspace.LocalScope)
             {
                 observation.PendingOperationId = Guid.NewGuid().ToString();
@@ -265,14 +271,18 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             }
             else if (observation.Scope != Workspace.LocalScope)
             {
-                try { await new SoltedexSync(Repository, _soltedex!).PushAsync(observation, token); }
+                try
+                {
+                    await new SoltedexSync(Repository, _soltedex!).PushAsync(observation, token);
+                    if (schedule != 0) await EnableSavedScheduleAsync(observation.Id, schedule, false, token);
+                }
                 finally { await ReloadAsync(CancellationToken.None); }
             }
             if (run)
             {
                 await RunManualAsync(observation, token);
             }
-            else if (!queued)
+            else if (!queued && schedule == 0)
             {
                 Notify(updating ? "Запрос сохранён." : "Запрос добавлен.");
             }
@@ -330,8 +340,10 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         await ExecuteAsync(async token =>
         {
-            await RunManualAsync(request, token);
-            Notify("Запрос выполнен.");
+            // The server option runs the chosen request in Soltedex even when it is not a server request yet.
+            RequireServerScope(request.Scope);
+            try { await RunPricedServerRequestsAsync(new[] { request }, token); }
+            finally { await ReloadAsync(CancellationToken.None); }
         }, false);
     }
     private bool CanRefreshHistory() => CanEdit && HasServerHistory;
