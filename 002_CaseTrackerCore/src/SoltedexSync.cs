@@ -299,55 +299,7 @@ public sealed class SoltedexSync
             // Checks for cases the server has not yet confirmed (ServerUsn below 0) wait for a
             // later sync.
             if (!cards.Any(c => c.Id == check.CaseId && c.ServerUsn >= 0)) continue;
-            try
-            {
-                bool failed = check.Status == CaseCheckStatus.Failed;
-                // Case data is published before the check so the server card reflects the facts the
-                // check refers to.
-                // A failed check has no snapshot and sends only its error.
-                if (!failed)
-                    await PublishCaseDataAsync(check, token).ConfigureAwait(false);
-                if (check.OperationId == null || check.SnapshotJson == null)
-                    throw new InvalidDataException("Снимок проверки отсутствует.");
-                var body = new JsonObject
-                {
-                    ["guid"] = check.Id.ToString(), ["monitoring_case"] = check.CaseId.ToString(), ["source"] = check.Executor,
-                    ["error_message"] = check.Error, ["have_changes"] = check.Changed
-                };
-                if (failed) body["track_shot"] = null;
-                else if (check.SnapshotVersion == 1)
-                {
-                    using (JsonDocument legacy = JsonDocument.Parse(check.SnapshotJson))
-                        body["track_shot"] = JsonValue.Create(legacy.RootElement.Clone());
-                }
-                else if (check.SnapshotVersion == 2)
-                {
-                    using JsonDocument snapshot = JsonDocument.Parse(check.SnapshotJson);
-                    JsonElement root = snapshot.RootElement;
-                    // A snapshot already carrying "format" is sent as is; a bare body is wrapped in
-                    // the envelope first.
-                    JsonNode envelope = root.TryGetProperty("format", out _) ? JsonNode.Parse(root.GetRawText())! : new JsonObject
-                    {
-                        ["format"] = CourtSnapshotDocument.Format, ["schema"] = CourtSnapshotDocument.Schema,
-                        ["body"] = JsonNode.Parse(root.GetRawText())
-                    };
-                    string envelopeJson = envelope.ToJsonString();
-                    body["track_shot_encoding"] = CourtSnapshotDocument.CompressedJsonEncoding;
-                    body["track_shot_schema"] = CourtSnapshotDocument.Schema;
-                    // The size is of the UTF-8 envelope before gzip, so the receiver can check the
-                    // decompressed length.
-                    body["track_shot_original_size"] = Encoding.UTF8.GetByteCount(envelopeJson);
-                    body["track_shot_z"] = Compression.Gzip.CompressBase64(envelopeJson);
-                }
-                else throw new InvalidDataException("Неизвестный формат снимка проверки.");
-                JsonElement result = await _client.RequestAsync(HttpMethod.Post, $"/sync/v1/monitoring/check/{check.Id}", body,
-                    check.OperationId, token).ConfigureAwait(false);
-                if (!result.TryGetProperty("item", out JsonElement item) || ParseGuid(item, "guid") != check.Id)
-                    throw new InvalidDataException("Soltedex не подтвердил результат проверки.");
-                // A confirmed check leaves the queue, so a later sync does not send it again.
-                check.PendingPublication = false; check.Published = check.TrackPublished = true;
-                await _repository.SaveAsync(scope, "check", check.Id.ToString(), check, token).ConfigureAwait(false);
-            }
+            try { await PublishCheckAsync(scope, check, token).ConfigureAwait(false); }
             catch (Exception error)
             {
                 // The sync status shows why the check is still waiting; the error then goes on as before.
@@ -356,6 +308,56 @@ public sealed class SoltedexSync
                 throw;
             }
         }
+    }
+
+    private async Task PublishCheckAsync(string scope, CaseCheck check, CancellationToken token)
+    {
+        bool failed = check.Status == CaseCheckStatus.Failed;
+        // Case data is published before the check so the server card reflects the facts the
+        // check refers to.
+        // A failed check has no snapshot and sends only its error.
+        if (!failed)
+            await PublishCaseDataAsync(check, token).ConfigureAwait(false);
+        if (check.OperationId == null || check.SnapshotJson == null)
+            throw new InvalidDataException("Снимок проверки отсутствует.");
+        var body = new JsonObject
+        {
+            ["guid"] = check.Id.ToString(), ["monitoring_case"] = check.CaseId.ToString(), ["source"] = check.Executor,
+            ["error_message"] = check.Error, ["have_changes"] = check.Changed
+        };
+        if (failed) body["track_shot"] = null;
+        else if (check.SnapshotVersion == 1)
+        {
+            using (JsonDocument legacy = JsonDocument.Parse(check.SnapshotJson))
+                body["track_shot"] = JsonValue.Create(legacy.RootElement.Clone());
+        }
+        else if (check.SnapshotVersion == 2)
+        {
+            using JsonDocument snapshot = JsonDocument.Parse(check.SnapshotJson);
+            JsonElement root = snapshot.RootElement;
+            // A snapshot already carrying "format" is sent as is; a bare body is wrapped in
+            // the envelope first.
+            JsonNode envelope = root.TryGetProperty("format", out _) ? JsonNode.Parse(root.GetRawText())! : new JsonObject
+            {
+                ["format"] = CourtSnapshotDocument.Format, ["schema"] = CourtSnapshotDocument.Schema,
+                ["body"] = JsonNode.Parse(root.GetRawText())
+            };
+            string envelopeJson = envelope.ToJsonString();
+            body["track_shot_encoding"] = CourtSnapshotDocument.CompressedJsonEncoding;
+            body["track_shot_schema"] = CourtSnapshotDocument.Schema;
+            // The size is of the UTF-8 envelope before gzip, so the receiver can check the
+            // decompressed length.
+            body["track_shot_original_size"] = Encoding.UTF8.GetByteCount(envelopeJson);
+            body["track_shot_z"] = Compression.Gzip.CompressBase64(envelopeJson);
+        }
+        else throw new InvalidDataException("Неизвестный формат снимка проверки.");
+        JsonElement result = await _client.RequestAsync(HttpMethod.Post, $"/sync/v1/monitoring/check/{check.Id}", body,
+            check.OperationId, token).ConfigureAwait(false);
+        if (!result.TryGetProperty("item", out JsonElement item) || ParseGuid(item, "guid") != check.Id)
+            throw new InvalidDataException("Soltedex не подтвердил результат проверки.");
+        // A confirmed check leaves the queue, so a later sync does not send it again.
+        check.PendingPublication = false; check.Published = check.TrackPublished = true;
+        await _repository.SaveAsync(scope, "check", check.Id.ToString(), check, token).ConfigureAwait(false);
     }
 
     private async Task PublishCaseDataAsync(CaseCheck check, CancellationToken token)

@@ -90,8 +90,9 @@ public static partial class Dialogs
                 .Select(item => item.Tag).OfType<TrackedCase>().ToList();
         var estimate = Id(Text("Выберите запросы или дела"), "LegalEstimate");
         // The estimate is the library's, from the same tariff the letter quotes.
-        requestList.SelectionChanged += (_, _) => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
-        caseList.SelectionChanged += (_, _) => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
+        SelectionChangedEventHandler showEstimate = (_, _) => estimate.Text = LegalControl.Estimate(SelectedRequests(), SelectedCases(), all, provider).Caption;
+        requestList.SelectionChanged += showEstimate;
+        caseList.SelectionChanged += showEstimate;
         var name = Id(new TextBox { Header = "Ваше имя", MaxLength = 200 }, "LegalName");
         var contact = Id(new TextBox { Header = "Телефон или почта", MaxLength = 250 }, "LegalContact");
         var comment = Id(new TextBox { Header = "Комментарий", AcceptsReturn = true,

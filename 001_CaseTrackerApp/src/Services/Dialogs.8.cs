@@ -117,7 +117,7 @@ public static partial class Dialogs
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Visibility = participant ? Visibility.Visible : Visibility.Collapsed
         }, "AddOptions");
-        void Mode() { bool person = kind.SelectedIndex == 1; input.Header = person ? "ФИО, название или ИНН участника" : "Ссылка на карточку, УИД или номер в арбитраже"; input.PlaceholderText = person ? "Например, ООО «Север»" : "https://…, 77RS… или А40-3776/2025"; courtPanel.Visibility = person ? Visibility.Visible : Visibility.Collapsed; advanced.Visibility = person ? Visibility.Visible : Visibility.Collapsed; info.Text = person ? "Совпадение по имени нужно проверить перед добавлением дела на контроль." : KnownCase.Hint(input.Text) ?? "УИД объединяет стадии. Обычного номера суда без ссылки недостаточно. Номер арбитражного дела проверяется в Soltedex."; }
+        void Mode() { bool person = kind.SelectedIndex == 1; input.Header = person ? "ФИО, название или ИНН участника" : "Ссылка на карточку, УИД или номер в арбитраже"; input.PlaceholderText = person ? "Например, ООО «Север»" : "https://…, 77RS… или А40-3776/2025"; courtPanel.Visibility = person ? Visibility.Visible : Visibility.Collapsed; advanced.Visibility = person ? Visibility.Visible : Visibility.Collapsed; info.Text = person ? "Совпадение по имени нужно проверить перед добавлением дела на контроль." : KnownCase.Hint(input.Text) ?? KnownCase.RestHint; }
         // Mode also runs on every text change and once now, so the header, hint and court and
         // period sections always follow the selected kind.
         kind.SelectionChanged += (_, _) => Mode(); input.TextChanged += (_, _) => Mode(); Mode();

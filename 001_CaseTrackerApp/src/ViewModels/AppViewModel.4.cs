@@ -239,7 +239,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             if (!updating) observation.Scope = Scope;
             // A new or changed schedule of a server request is saved without it first and enabled
             // through EnableSavedScheduleAsync, which shows its price and keeps the hourly guard.
-            var schedule = observation.Scope != Workspace.LocalScope && observation.Schedule != (_allObservations.FirstOrDefault(c => c.Id == observation.Id && c.Scope == observation.Scope)?.Schedule ?? 0) ? observation.Schedule : 0;
+            var savedSchedule = _allObservations.FirstOrDefault(c => c.Id == observation.Id && c.Scope == observation.Scope)?.Schedule ?? 0;
+            var schedule = observation.Scope != Workspace.LocalScope && observation.Schedule != savedSchedule ? observation.Schedule : 0;
             if (schedule != 0) observation.Schedule = 0;
             if (observation.Scope != Workspace.LocalScope)
             {
@@ -340,10 +341,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         await ExecuteAsync(async token =>
         {
-            // The server option runs the chosen request in Soltedex even when it is not a server request yet.
-            RequireServerScope(request.Scope);
-            try { await RunPricedServerRequestsAsync(new[] { request }, token); }
-            finally { await ReloadAsync(CancellationToken.None); }
+            await RunManualAsync(request, token, onServer: true);
         }, false);
     }
     private bool CanRefreshHistory() => CanEdit && HasServerHistory;

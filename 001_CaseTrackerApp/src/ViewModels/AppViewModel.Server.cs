@@ -9,12 +9,13 @@ public sealed partial class AppViewModel
 	/// <summary>
 	/// The finally block reloads on every path, using CancellationToken.None so the view reflects
 	/// any partial work even after cancellation or failure.
+	/// onServer runs the request in Soltedex even when it is not a server request yet.
 	/// </summary>
-	private async Task RunManualAsync(Observation observation, CancellationToken token)
+	private async Task RunManualAsync(Observation observation, CancellationToken token, bool onServer = false)
 	{
 		try
 		{
-			if (observation.IsServer) { RequireServerScope(observation.Scope); await RunPricedServerRequestsAsync(new[] { observation }, token); }
+			if (onServer || observation.IsServer) { RequireServerScope(observation.Scope); await RunPricedServerRequestsAsync(new[] { observation }, token); }
 			else
 			{
 				// Guards against the workspace switching while the command was queued.
