@@ -204,7 +204,7 @@ PRAGMA user_version=2;
         // Refuses to overwrite an existing file or to back the working file up onto itself. The
         // path comparison ignores case.
         if (File.Exists(path) || string.Equals(path, FilePath, StringComparison.OrdinalIgnoreCase)) throw new IOException("Для резервной копии выберите новый файл.");
-        var builder = new SqliteConnectionStringBuilder { DataSource = path };
+        var builder = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false };
         using var target = new SqliteConnection(builder.ToString()); target.Open();
         // Uses SQLite's online backup of the open connection, so the copy is a consistent image
         // taken while the gate is held.

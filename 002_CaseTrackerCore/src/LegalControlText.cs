@@ -211,9 +211,9 @@ public static class LegalControlText
         IEnumerable<string> parts;
         if (text.StartsWith('['))
         {
-            // The untrimmed raw value is parsed, so JSON elements themselves may carry quotes that
+            // The trimmed text is parsed. JSON elements themselves may carry quotes that
             // are stripped below.
-            try { parts = JsonSerializer.Deserialize<List<string>>(raw) ?? []; }
+            try { parts = JsonSerializer.Deserialize<List<string>>(text) ?? []; }
             catch (JsonException) { parts = [text]; }
         }
         else parts = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -139,8 +139,12 @@ public sealed class Observation
             wire["court_list"] = list;
             // Once a court set is sent, the single-court fields are cleared so the server does not
             // get two court filters at once.
-            wire["filter_court_url"] = null;
-            wire["filter_court_name"] = null;
+            // An empty set clears the server's list and keeps a single court picked instead.
+            if (Courts.Count > 0)
+            {
+                wire["filter_court_url"] = null;
+                wire["filter_court_name"] = null;
+            }
             wire["filter_court_code"] = null;
         }
 

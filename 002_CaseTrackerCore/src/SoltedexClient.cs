@@ -277,7 +277,9 @@ public sealed class SoltedexClient : IDisposable
                     "Сессия Soltedex истекла. Войдите снова; серверные наблюдения продолжают работать независимо от приложения.");
             }
             // Built from current, captured under the gate, so cabinet fields set concurrently may
-            // be overwritten by this copy.
+            // be lost: current is read again here, and a switch to another account drops the result.
+            if (Session?.Scope != current.Scope) return;
+            current = Session;
             Session = current with
             {
                 AccessToken = Required(result, "access_token"),

@@ -202,6 +202,9 @@ public class CourtPageParserTests
         Assert.Equal("Иванов И. И.", result.Parties[3].Extra["Представляет"]);
         CanonicalEvent hearing = Assert.Single(result.Events);
         Assert.Equal(("2024-03-15", "10:30", "5"), (hearing.Date, hearing.Time, hearing.Place));
+        // A titled card whose number block is empty fails as not found yet, not as a crash.
+        var noNumber = Assert.Throws<CourtMonitoringException>(() => Parse("https://vsrf.ru/lk/practice/cases/12345", VsrfPage.Replace("5-КГ24-1.</div>", "</div>")));
+        Assert.True(noNumber.Retryable);
     }
 
     [Fact]

@@ -73,6 +73,10 @@ public class CourtSetsTests
         selection.Apply(request);
         Assert.Equal(("", 5), (request.CourtUrl, request.Courts.Count));
         Assert.Equal(5, CourtSelection.From(request).Items.Count);
+        // The server's copy holds the list; emptying it for one court keeps that court on the wire.
+        request.ServerWireJson = request.ToWire().ToJsonString();
+        request.Courts.Clear(); request.CourtUrl = "https://mos-gorsud.ru/rs/meshchansky";
+        Assert.Equal(request.CourtUrl, request.ToWire()["filter_court_url"]!.GetValue<string>());
     }
 
     [Fact]

@@ -66,6 +66,29 @@ public class SoltedexClientTests
     }
 
     [Fact]
+    public async Task TokenRefreshKeepsCabinetTokensRotatedMeanwhile()
+    {
+        SoltedexClient? client = null;
+        HttpResponseMessage Refreshed()
+        {
+            // The cabinet refresh lands while the token refresh is in flight.
+            Task.Run(() => client!.RefreshAccountAsync()).Wait();
+            return FakeHttp.Json("""{"access_token":"a2","refresh_token":"r2"}""");
+        }
+        var http = new FakeHttp((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/token" => Refreshed(),
+            "/backend/account/refresh" => FakeHttp.Json("""{"token":"c2","refresh_token":"cr2","user":{}}"""),
+            _ => FakeHttp.Json("""{"ok":true}""")
+        });
+        using var owned = client = new SoltedexClient(new AccountSession(AccountId, "Иван", Server, "a1", "r1", DateTimeOffset.UtcNow) { CabinetRefreshToken = "cr1" }, http);
+
+        await client.RequestAsync(HttpMethod.Get, "/sync/v1/me/info");
+
+        Assert.Equal(("a2", "c2", "cr2"), (client.Session!.AccessToken, client.Session.CabinetAccessToken, client.Session.CabinetRefreshToken));
+    }
+
+    [Fact]
     public async Task RegistrationResendAndResetPostTheirForms()
     {
         var http = new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.NoContent));

@@ -580,7 +580,7 @@ public sealed partial class CourtPageParser
         {
             header.ReceiptDate = CourtDates.ToIsoDate(CleanText(FindByClass(title, "vs-items-title-extra")));
             // The number is removed from the title, and the last remaining word becomes the type.
-            string withoutNumber = CleanText(title).Replace(header.Number, "", StringComparison.Ordinal)
+            string withoutNumber = (header.Number.Length == 0 ? CleanText(title) : CleanText(title).Replace(header.Number, "", StringComparison.Ordinal))
                 .Trim(' ', '.');
             header.Type = CourtText.Normalize(withoutNumber.Split(' ').LastOrDefault());
         }
