@@ -15,7 +15,7 @@ public sealed record CourtRegion(string Code, string Name, params string[] Alias
     /// </summary>
     public bool Matches(string query)
     {
-        var value = query.Trim().Replace('ё', 'е');
+        var value = query.Trim().Replace('ё', 'е').Replace('Ё', 'Е');
         return Code.StartsWith(value, StringComparison.OrdinalIgnoreCase)
             || Name.Replace('ё', 'е').Contains(value, StringComparison.OrdinalIgnoreCase)
             || Aliases.Any(alias => alias.Replace('ё', 'е').StartsWith(value, StringComparison.OrdinalIgnoreCase));

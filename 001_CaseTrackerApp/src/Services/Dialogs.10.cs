@@ -193,10 +193,9 @@ public static partial class Dialogs
         taken.Click += (_, _) => { next = AccountScreen.SignIn; dialog.Hide(); };
         dialog.PrimaryButtonClick += async (sender, args) =>
         {
-            // The default close is cancelled, the dialog is hidden manually, and only then does
-            // the registration call run. ShowAsync returns before the call finishes.
-            args.Cancel = true;
-            dialog.Hide();
+            // The deferral keeps the dialog open while the registration call runs; a failure
+            // cancels the close, so the form keeps its input and shows the error.
+            var deferral = args.GetDeferral();
             try
             {
                 if (password.Password != again.Password || consent.IsChecked != true)
@@ -211,10 +210,13 @@ public static partial class Dialogs
             }
             catch (Exception e)
             {
-                alive = false;
-                page.Vm.Notify(e.Message, true);
-                next = AccountScreen.Close;
+                args.Cancel = true;
+                error.Message = e.Message;
+                error.IsOpen = true;
+                // An email already in use offers signing in with it.
+                taken.Visibility = e is SoltedexException { Status: 409 } ? Visibility.Visible : Visibility.Collapsed;
             }
+            finally { deferral.Complete(); }
         };
 
         try
@@ -227,6 +229,15 @@ public static partial class Dialogs
             page.Vm.Notify(e.Message, true);
             return AccountScreen.Close;
         }
+        // What was typed goes back into the draft on every exit path, so the next screen opens
+        // with it.
+        draft.LastName = lastName.Text ?? "";
+        draft.FirstName = firstName.Text ?? "";
+        draft.SecondName = secondName.Text ?? "";
+        draft.Birth = birth.Date;
+        draft.Email = email.Text ?? "";
+        draft.Server = server.Text ?? "";
+        draft.Consent = consent.IsChecked == true;
         // The yield is skipped only when the flow ends. Any other screen is opened after this
         // dialog has fully closed.
         if (next is AccountScreen.Close) return AccountScreen.Close;

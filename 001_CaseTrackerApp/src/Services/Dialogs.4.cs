@@ -312,8 +312,8 @@ public static partial class Dialogs
         /// Treats ё and е as the same letter and ignores case, so either spelling finds the court.
         /// </summary>
         internal static bool Matches(CourtSetCourt court, string text) =>
-            court.Name.Replace('ё', 'е')
-                .Contains(text.Replace('ё', 'е'), StringComparison.OrdinalIgnoreCase);
+            court.Name.Replace('ё', 'е').Replace('Ё', 'Е')
+                .Contains(text.Replace('ё', 'е').Replace('Ё', 'Е'), StringComparison.OrdinalIgnoreCase);
 
         internal void AddCourt(Button add, CourtSetCourt court)
         {

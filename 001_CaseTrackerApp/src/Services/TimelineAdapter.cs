@@ -101,6 +101,8 @@ public static class TimelineAdapter
         // later unwrapped with .Value, so they are expected to parse.
         List<CanonicalEvent> all = [.. card.Data.Events
             .Where(static e => ParserCatalog.KadPlugin.Types.Contains(e.SourceType))];
+        // An event whose date is empty or does not parse is left out, so the unwrapping cannot fail.
+        all.RemoveAll(static e => CaseFacts.Date(e.Date) is null);
         var assigned = new HashSet<CanonicalEvent>();
         int firstStage = -1;
         int n = 0;
